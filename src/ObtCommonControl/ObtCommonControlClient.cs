@@ -2,23 +2,7 @@ namespace Agilent.ObtPhysics.ObtCommonControl {
     
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
-    public class ObtCommonControlClient : System.ServiceModel.DuplexClientBase<Agilent.ObtPhysics.ObtCommonControl.IObtCommonControl>, Agilent.ObtPhysics.ObtCommonControl.IObtCommonControl {
-        
-        public ObtCommonControlClient(System.ServiceModel.InstanceContext callbackInstance) : 
-                base(callbackInstance) {
-        }
-        
-        public ObtCommonControlClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName) : 
-                base(callbackInstance, endpointConfigurationName) {
-        }
-        
-        public ObtCommonControlClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, string remoteAddress) : 
-                base(callbackInstance, endpointConfigurationName, remoteAddress) {
-        }
-        
-        public ObtCommonControlClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-                base(callbackInstance, endpointConfigurationName, remoteAddress) {
-        }
+    public class ObtCommonControlClient : System.ServiceModel.DuplexClientBase<global::IObtCommonControl>, global::IObtCommonControl {
         
         public ObtCommonControlClient(System.ServiceModel.InstanceContext callbackInstance, System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(callbackInstance, binding, remoteAddress) {

@@ -2,23 +2,7 @@ namespace Agilent.ObtPhysics.ReferenceControl {
     
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
-    public class ReferenceControlClient : System.ServiceModel.DuplexClientBase<Agilent.ObtPhysics.ReferenceControl.IReferenceControl>, Agilent.ObtPhysics.ReferenceControl.IReferenceControl {
-        
-        public ReferenceControlClient(System.ServiceModel.InstanceContext callbackInstance) : 
-                base(callbackInstance) {
-        }
-        
-        public ReferenceControlClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName) : 
-                base(callbackInstance, endpointConfigurationName) {
-        }
-        
-        public ReferenceControlClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, string remoteAddress) : 
-                base(callbackInstance, endpointConfigurationName, remoteAddress) {
-        }
-        
-        public ReferenceControlClient(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-                base(callbackInstance, endpointConfigurationName, remoteAddress) {
-        }
+    public class ReferenceControlClient : System.ServiceModel.DuplexClientBase<global::IReferenceControl>, global::IReferenceControl {
         
         public ReferenceControlClient(System.ServiceModel.InstanceContext callbackInstance, System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(callbackInstance, binding, remoteAddress) {

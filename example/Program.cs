@@ -1,0 +1,33 @@
+// The host's part, short: reads an AppConfig XML file and, for each transceiver group, does what
+// the measurement host does with it.
+using System;
+using System.IO;
+using System.Xml.Serialization;
+using Agilent.ObtPhysics.ModuleDriver;
+
+namespace Agilent.ObtPhysics.Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.WriteLine("usage: Example <AppConfig.xml>");
+                return 2;
+            }
+            AppConfig config;
+            using (FileStream file = File.OpenRead(args[0]))
+            {
+                config = (AppConfig)new XmlSerializer(typeof(AppConfig)).Deserialize(file);
+            }
+            foreach (HwConfig group in config.HwConfigs)
+            {
+                string configError;
+                bool valid = group.ValidateConfiguration(out configError);
+                Console.WriteLine("Group {0}: simulated {1}, configuration {2}", group, group.IsSimulated, valid ? "OK" : configError);
+            }
+            return 0;
+        }
+    }
+}
