@@ -26,8 +26,32 @@ namespace Agilent.ObtPhysics.Example
                 string configError;
                 bool valid = group.ValidateConfiguration(out configError);
                 Console.WriteLine("Group {0}: simulated {1}, configuration {2}", group, group.IsSimulated, valid ? "OK" : configError);
+                PimChassis chassis = new PimChassis(group.CommonHwControlInstance, group.IsSimulated);
+                try
+                {
+                    chassis.Open();
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("  chassis: Open failed: {0} (InitStatus \"{1}\")", ex.Message, chassis.InitStatus);
+                    continue;
+                }
+                chassis.SetMaxRPMTemperature(group.MaxRPMTemperature);
+                PrintPim("chassis", chassis, chassis);
+                Console.WriteLine("  chassis: InitStatus \"{0}\"", chassis.InitStatus);
+
+                chassis.Shutdown();
             }
             return 0;
+        }
+
+        private static void PrintPim(string name, PimObject pim, IPimDiagAccess diag)
+        {
+            string[] header;
+            diag.GetAssemblyHeader(out header);
+            Console.WriteLine("  {0}: {1} {2}", name, pim.ModelName, pim.SerialNumber);
+            foreach (string line in header)
+                Console.WriteLine("  {0} header: {1}", name, line);
         }
     }
 }

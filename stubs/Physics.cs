@@ -54,3 +54,13 @@ namespace Agilent.Physics
         }
     }
 }
+
+namespace Agilent.SAPhysics.PhysicsHardwareStatistics
+{
+    /// <summary>
+    /// Which hardware statistics a reset puts back to their defaults.
+    /// </summary>
+    public enum ResetHardwareStats
+    {
+    }
+}
