@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Xml.Serialization;
 using Agilent.ObtPhysics.ModuleDriver;
+using Agilent.SAPhysics;
 
 namespace Agilent.ObtPhysics.Example
 {
@@ -21,7 +22,7 @@ namespace Agilent.ObtPhysics.Example
             {
                 config = (AppConfig)new XmlSerializer(typeof(AppConfig)).Deserialize(file);
             }
-            foreach (HwConfig group in config.HwConfigs)
+            foreach (B2Config group in config.HwConfigs)
             {
                 string configError;
                 bool valid = group.ValidateConfiguration(out configError);
@@ -40,6 +41,18 @@ namespace Agilent.ObtPhysics.Example
                 PrintPim("chassis", chassis, chassis);
                 Console.WriteLine("  chassis: InitStatus \"{0}\"", chassis.InitStatus);
 
+                PimM9300aReference reference = new PimM9300aReference(group.M9300A, true, group.IsSimulated);
+                reference.Open();
+                reference.Initialize();
+                Console.WriteLine("  reference: InitStatus {0}, SetupStatus {1}", reference.InitStatus, reference.SetupStatus);
+                PrintPim("reference", reference, reference);
+                HWCapabilitiesContainer capabilities = new HWCapabilitiesContainer();
+                reference.GetCapabilities(ref capabilities, new HWConstructInfo());
+                Console.WriteLine("  reference capabilities: sources {0}, external {1} Hz to {2} Hz",
+                    string.Join(" ", capabilities.FreqRefCapabilities.RefFreqSource),
+                    capabilities.FreqRefCapabilities.MinExtRefFreq, capabilities.FreqRefCapabilities.MaxExtRefFreq);
+
+                reference.Shutdown();
                 chassis.Shutdown();
             }
             return 0;

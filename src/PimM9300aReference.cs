@@ -173,7 +173,7 @@ namespace Agilent.ObtPhysics
 
         public void Setup(FrequencyReferenceType refSource, double externalFrequency)
         {
-            FreqReferenceType refType = refSource;
+            FreqReferenceType refType = (FreqReferenceType)refSource;
             // The flag can be changed after construction through CanControlReference. Open reads
             // it only once, so changing it later affects Setup and capabilities only.
             if (CanControlReference == true)  // Don't allow to setup if the radio doesn't support it (by device model)
@@ -211,7 +211,7 @@ namespace Agilent.ObtPhysics
         {
             try
             {
-                StatusReporter.SetFrequencyReferenceStatus(eventArgs.SelectedReferenceSource,
+                StatusReporter.SetFrequencyReferenceStatus((FrequencyReferenceType)eventArgs.SelectedReferenceSource,
                     eventArgs.ExternalValid,
                     eventArgs.ExternalPresent,
                     eventArgs.Unlocked);
@@ -650,7 +650,7 @@ namespace Agilent.ObtPhysics
         {
         }
 
-        public void DefaultHardwareStatistics(PhysicsHardwareStatistics.ResetHardwareStats arg)
+        public void DefaultHardwareStatistics(SAPhysics.PhysicsHardwareStatistics.ResetHardwareStats arg)
         {
         }
         #endregion

@@ -1,3 +1,5 @@
+using Agilent.Physics;
+
 namespace Agilent.ObtPhysics
 {
     /// <summary>
@@ -10,6 +12,19 @@ namespace Agilent.ObtPhysics
 
         private StatusReporter()
         {
+        }
+
+        public FrequencyReferenceType FrequencyReferenceSource { get; private set; }
+        public bool ExternalReferenceValid { get; private set; }
+        public bool ExternalReferencePresent { get; private set; }
+        public bool ReferenceUnlocked { get; private set; }
+
+        public void SetFrequencyReferenceStatus(FrequencyReferenceType source, bool externalValid, bool externalPresent, bool unlocked)
+        {
+            FrequencyReferenceSource = source;
+            ExternalReferenceValid = externalValid;
+            ExternalReferencePresent = externalPresent;
+            ReferenceUnlocked = unlocked;
         }
     }
 }

@@ -3,6 +3,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Agilent.Physics;
+using Agilent.SAPhysics;
 
 namespace Agilent.ObtPhysics
 {
@@ -80,5 +82,46 @@ namespace Agilent.ObtPhysics
         void ClearCalOverrides();
         string GetAlignmentFileHistoryName();
         bool RunSelfTest(string logFileName, bool closeLog);
+    }
+}
+
+namespace Agilent.ObtPhysics
+{
+    /// <summary>
+    /// What the host calls on a frequency reference PIM.
+    /// </summary>
+    public interface IPimReference
+    {
+        void Open();
+        bool InitStatus { get; set; }
+        bool SetupStatus { get; set; }
+        void Setup(FrequencyReferenceType refSource, double externalFrequency);
+        bool CanControlReference { get; set; }
+        void Initialize();
+        void Shutdown();
+        bool FpgaVersionMismatch { get; }
+        bool OFCalDataMissingFromEE { get; }
+    }
+}
+
+namespace Agilent.ModularInstruments.Core.Module
+{
+    /// <summary>
+    /// A PIM that reports its capabilities to the host.
+    /// </summary>
+    public interface ICapability
+    {
+        void GetCapabilities(ref HWCapabilitiesContainer hwCapabilities, HWConstructInfo hwConstructInfo);
+        bool IsMimoSupported { get; set; }
+    }
+}
+
+namespace Agilent.ObtPhysics.HWCapability
+{
+    /// <summary>
+    /// Arguments of the host's capability-complete notice.
+    /// </summary>
+    public class CompleteEventArgs : EventArgs
+    {
     }
 }
