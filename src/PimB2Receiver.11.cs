@@ -16,6 +16,7 @@ using AcquisitionMode = Agilent.SAPhysics.PowerServo.AcquisitionMode;
 using TriggerSource = Agilent.ModularInstruments.Trigger.TriggerSource;
 using TriggerMode = Agilent.ModularInstruments.Trigger.TriggerMode;
 using TriggerTermination = Agilent.ModularInstruments.Trigger.TriggerTermination;
+using TriggerTimeoutMode = Agilent.SAPhysics.PowerServo.TriggerTimeoutMode;
 
 namespace Agilent.ObtPhysics
 {

@@ -116,15 +116,15 @@ namespace Agilent.ObtPhysics
 				// yields null and the next member access throws.
 				switch (inputs.FrontEndSetup.RangingMode)
 				{ 
-					case PowerRanging.PowerRangingMode.Auto:
-						PowerRanging.ModularFrontEndSetup mfes = inputs.FrontEndSetup as PowerRanging.ModularFrontEndSetup;
+					case SAPhysics.PowerRanging.PowerRangingMode.Auto:
+						SAPhysics.PowerRanging.ModularFrontEndSetup mfes = inputs.FrontEndSetup as SAPhysics.PowerRanging.ModularFrontEndSetup;
 						m_receiver.FEGainModeAuto = true;
 						m_receiver.Power = mfes.NominalPower;
 						m_receiver.DownConverter.MixerLevelOffset = mfes.MixerLevelOffset;
 						m_receiver.DownConverter.PeakToAverage = mfes.PeakToAveragePowerRatio;
 						break;
-					case PowerRanging.PowerRangingMode.Manual:
-						PowerRanging.ManualFrontEndSetup mafes = inputs.FrontEndSetup as PowerRanging.ManualFrontEndSetup;
+					case SAPhysics.PowerRanging.PowerRangingMode.Manual:
+						SAPhysics.PowerRanging.ManualFrontEndSetup mafes = inputs.FrontEndSetup as SAPhysics.PowerRanging.ManualFrontEndSetup;
 						m_receiver.FEGainModeAuto = false;
 						m_receiver.Power = mafes.InputPower;
 						m_receiver.DownConverter.MixerLevelOffset = mafes.MixerLevelOffset;

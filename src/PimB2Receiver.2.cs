@@ -22,6 +22,7 @@ using Agilent.SAPhysics;
 using Agilent.SAPhysics.PowerRanging;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
 using BlockMemoryManager;
+using TriggerSource = Agilent.ModularInstruments.Trigger.TriggerSource;
 
 namespace Agilent.ObtPhysics
 {

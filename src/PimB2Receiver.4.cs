@@ -14,7 +14,6 @@ using Agilent.PhysicsServices;
 using System.ServiceProcess;
 using Keysight.M9000.PowerSpectralEngine;
 using System.ServiceModel;
-using Agilent.Physics.AbortHandler;
 
 namespace Agilent.ObtPhysics
 {

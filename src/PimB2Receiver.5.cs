@@ -161,6 +161,8 @@ namespace Agilent.ObtPhysics
             return calculatedTaps;
         }
 
+        private const string MPA = "Mpa";
+
         private void ApplyAllExternalCorrections(FixedTunedAcquisitionParameters input)
         {
             ModularFrontEndSetup rangeSetup = null;

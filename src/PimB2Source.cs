@@ -38,6 +38,7 @@ namespace Agilent.ObtPhysics
     using System.Text;
     using System.Threading.Tasks;
     using TriggerMode = Agilent.ModularInstruments.Trigger.TriggerMode;
+    using TriggerSource = Agilent.ModularInstruments.Trigger.TriggerSource;
     using TriggerTermination = Agilent.ModularInstruments.Trigger.TriggerTermination;
     using TriggerTimeoutMode = Agilent.ModularInstruments.Trigger.TriggerTimeoutMode;
     using TrigSource = Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.BBG.BBG_SubModule.TrigSource;

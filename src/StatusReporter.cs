@@ -3,10 +3,17 @@ using Agilent.Physics;
 namespace Agilent.ObtPhysics
 {
     /// <summary>
+    /// What the PIMs hand to their helpers that report status.
+    /// </summary>
+    public interface IStatusReporter
+    {
+    }
+
+    /// <summary>
     /// The one place every PIM reports its status to. It keeps the latest state of each status it
     /// is told, for the host to read.
     /// </summary>
-    public class StatusReporter
+    public class StatusReporter : IStatusReporter
     {
         public static StatusReporter Instance { get; } = new StatusReporter();
 

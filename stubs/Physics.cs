@@ -1,7 +1,8 @@
-// Stand-in for the measurement host's framework (the Agilent.Physics, Agilent.SAPhysics and
-// related namespaces): plain types with only the members that the driver layer uses.
+// Stand-in for the measurement host's framework (the Agilent.Physics namespaces and the host's
+// services, settings and UED namespaces): plain types with only the members that the driver layer
+// uses.
+using System;
 using System.Threading;
-using Agilent.Physics;
 
 namespace Agilent.Physics
 {
@@ -64,52 +65,5 @@ namespace Agilent.Physics
                 m_abortEvent = null;
             }
         }
-    }
-}
-
-namespace Agilent.SAPhysics.PhysicsHardwareStatistics
-{
-    /// <summary>
-    /// Which hardware statistics a reset puts back to their defaults.
-    /// </summary>
-    public enum ResetHardwareStats
-    {
-    }
-}
-
-namespace Agilent.SAPhysics
-{
-    /// <summary>
-    /// What the host is told about the frequency reference a PIM offers.
-    /// </summary>
-    public class FrequencyRefCapabilitiesContainer
-    {
-        public FrequencyReferenceType[] RefFreqSource { get; set; }
-        public bool ExtRefPulseCapable { get; set; }
-        public int RefTimebaseDACBitness { get; set; }
-        public bool IsExtRefLockBWPathWideAvailable { get; set; }
-        public bool IsExtRefLockBWPathXWideAvailable { get; set; }
-        public double MaxExtRefFreq { get; set; }
-        public double MinExtRefFreq { get; set; }
-    }
-
-    /// <summary>
-    /// The capabilities the PIMs hand to the host; it keeps each part it is given.
-    /// </summary>
-    public class HWCapabilitiesContainer
-    {
-        public FrequencyRefCapabilitiesContainer FreqRefCapabilities { get; private set; }
-
-        public void SetFreqRefCapabilitiesContainer(FrequencyRefCapabilitiesContainer container)
-        {
-            FreqRefCapabilities = container;
-        }
-    }
-
-    /// <summary>
-    /// What the host knows of the hardware when it asks for capabilities.
-    /// </summary>
-    public class HWConstructInfo
-    {
     }
 }

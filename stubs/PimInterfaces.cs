@@ -103,25 +103,3 @@ namespace Agilent.ObtPhysics
         bool OFCalDataMissingFromEE { get; }
     }
 }
-
-namespace Agilent.ModularInstruments.Core.Module
-{
-    /// <summary>
-    /// A PIM that reports its capabilities to the host.
-    /// </summary>
-    public interface ICapability
-    {
-        void GetCapabilities(ref HWCapabilitiesContainer hwCapabilities, HWConstructInfo hwConstructInfo);
-        bool IsMimoSupported { get; set; }
-    }
-}
-
-namespace Agilent.ObtPhysics.HWCapability
-{
-    /// <summary>
-    /// Arguments of the host's capability-complete notice.
-    /// </summary>
-    public class CompleteEventArgs : EventArgs
-    {
-    }
-}

@@ -12,6 +12,7 @@ using System;
 using System.Linq;
 using Agilent.Physics;
 using Moonstone = Agilent.ModularInstruments.M9214.MoonstoneAPI;
+using TriggerSource = Agilent.ModularInstruments.Trigger.TriggerSource;
 
 namespace Agilent.ObtPhysics.SigGen
 {

@@ -10,6 +10,7 @@ using Agilent.Physics;
 using Agilent.Physics.Logging;
 using HADS.SigGen;
 using M9712A_BACKEND_DLL;
+using TriggerSource = Agilent.ModularInstruments.Trigger.TriggerSource;
 
 namespace Agilent.ObtPhysics.SigGen
 {

@@ -2,7 +2,6 @@ using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;
 using Agilent.Physics;
 using Agilent.SAPhysics.CRFSPlay;
 using System;
-using HADS = Agilent.PhysicsServices.HardwareAndDataServerInterfaces;
 using System.ServiceModel;
 
 

@@ -8,6 +8,7 @@ using Agilent.Physics;
 using Agilent.SAPhysics;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.BBG;
 using Agilent.ModularInstruments.Trigger;
+using TriggerSource = Agilent.ModularInstruments.Trigger.TriggerSource;
 
 namespace Agilent.ObtPhysics.SigGen
 {
@@ -165,7 +166,7 @@ namespace Agilent.ObtPhysics.SigGen
         {
             // Throughout this method the first segment's step is the one that defines the trigger
             // configuration.
-            CRFSPlay.TimeStepData timeStepData = sigGenConfig.SourceSegmentInfoList[0].RequestedSourceStep;
+            SAPhysics.CRFSPlay.TimeStepData timeStepData = sigGenConfig.SourceSegmentInfoList[0].RequestedSourceStep;
             m_TrigSrc = timeStepData.TriggerSource;
             m_TrigOut = timeStepData.TriggerOut;
             m_PXITrigOut = timeStepData.PXITriggerOut;
@@ -971,7 +972,7 @@ namespace Agilent.ObtPhysics.SigGen
         /// </summary>
         public void PreConfigureRemoteTriggerPort(SigGenBaseConfig config)
         {
-            CRFSPlay.TimeStepData timeStepData =
+            SAPhysics.CRFSPlay.TimeStepData timeStepData =
                 config.SourceSegmentInfoList[0].RequestedSourceStep;
             var trigOut = timeStepData.TriggerOut;
             var receiver = this.GetReceiverModule();
