@@ -52,6 +52,24 @@ namespace Agilent.ObtPhysics.Example
                     string.Join(" ", capabilities.FreqRefCapabilities.RefFreqSource),
                     capabilities.FreqRefCapabilities.MinExtRefFreq, capabilities.FreqRefCapabilities.MaxExtRefFreq);
 
+                if (valid)
+                {
+                    PimB2Receiver receiver;
+                    PimB2Source source;
+                    PimB2ModuleUtility.CreatePimB2Modules(group.M9430AR, group.M9430AS, group.DriverOptions, group.IsSimulated, out receiver, out source);
+                    source.Open();
+                    source.Initialize();
+                    receiver.Open();
+                    receiver.Initialize();
+                    reference.ReferenceStatusChange += source.ReferenceStatusChangedHandler;
+                    reference.ReferenceStatusChange += receiver.ReferenceStatusChangedHandler;
+                    PrintPim("source", source, source);
+                    PrintPim("receiver", receiver, receiver);
+
+                    source.Shutdown();
+                    receiver.Shutdown();
+                    PimB2ModuleUtility.ClearPimB2Modules();
+                }
                 reference.Shutdown();
                 chassis.Shutdown();
             }

@@ -3,7 +3,6 @@ using Agilent.ModularInstruments;
 using System.Threading;
 
 using Agilent.ObtPhysics.ModuleDriver.Common;
-using Agilent.ObtPhysics.ModuleDriver.Common.Interfaces;
 using Agilent.ObtPhysics.ModuleDriver;
 
 namespace Agilent.ObtPhysics

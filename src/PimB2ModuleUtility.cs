@@ -11,13 +11,7 @@ using System.ServiceProcess;
 
 using Agilent.ModularInstruments;
 using Agilent.ModularInstruments.Core.Module;
-using Agilent.ModularInstruments.Common.Exceptions;
-using Agilent.ModularInstruments.Common.Utility;
-using Agilent.ModularInstruments.Common.Sfp;
-using Agilent.ModularInstruments.Common.Sfp.Ivi;
 using Agilent.ModularInstruments.Core.Utility;
-using Agilent.ModularInstruments.Core.HP5401;
-using Agilent.ObtPhysics.PimInterfaces;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Common;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;

@@ -4,32 +4,20 @@ using Agilent.ObtPhysics.ModuleDriver.TRxModule;
 using System.ServiceModel;
 using System.Threading;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer;
-using Agilent.ObtPhysics.ModuleDriver.Core.Common;
-using Agilent.ObtPhysics.ModuleDriver.Core.Utility;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Rfio;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Common;
 
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
 using Agilent.ObtPhysics.ModuleDriver.Core;
-using Agilent.ObtPhysics.PimInterfaces;
 using HADS;
 using HADS.SigAcq;
 
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.Routers;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;
-using Agilent.ModularInstruments.OperationMonitor;
 using Agilent.ModularInstruments.Core.Events;
 using Agilent.ModularInstruments.Core.Utility;
 using Agilent.ModularInstruments.Receiver;
 using Agilent.SAPhysics.FixedTunedAcquisition;
 using Agilent.SAPhysics.PowerServo;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.Routers.PasHost;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.RouterPA;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.Routers.Pas2Bu;
-using Agilent.SAPhysics.Capability;
-using Keysight.M9000.PowerSpectralEngine;
-using Agilent.ObtPhysics.IMpa;
-using Agilent.ObtPhysics.ModuleDriver.Core.Repository.Keysight.TRxModule.BasebandBoard.M9700;
 
 namespace Agilent.ObtPhysics
 {
@@ -54,7 +42,7 @@ namespace Agilent.ObtPhysics
             {
                 // If the abort event cannot be obtained, abortFailure is set and no wait is done,
                 // so the method returns ACQ_ABORT_ERROR.
-                AutoResetEvent abortEvent = abortHandler.getAbortEvent(out abortFailure);
+                AutoResetEvent abortEvent = abortHandler.getAbortEvent(ref abortFailure);
                 if (!abortFailure)
                 {
                     // A TriggerTimeout of 0 means wait forever, so it maps to -1 (no timeout) for

@@ -10,7 +10,6 @@ using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Peer2Peer;
 using Agilent.ModularInstruments.Receiver;
 using Agilent.ModularInstruments.Trigger;
-using Keysight.M9000.PowerSpectralEngine.Adapters;
 
 using AcquisitionMode = Agilent.SAPhysics.PowerServo.AcquisitionMode;
 using TriggerSource = Agilent.ModularInstruments.Trigger.TriggerSource;

@@ -9,19 +9,11 @@ using System.Text;
 using HADS;
 using Agilent.Physics;
 using Agilent.SAPhysics;
-using Agilent.ObtPhysics.IMpa;
-using Agilent.ObtPhysics.ModuleDriver.Common.Interfaces;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Peer2Peer;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Digitizer;
 using Agilent.ModularInstruments.Core.Module;
-using Agilent.ObtPhysics.ModuleDriver.Channel;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.Common.Interface;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.RfGenerator;
-using Agilent.ObtPhysics.Common;
-using Agilent.SASupport.ConfigurationManager;
-using Agilent.ObtPhysics.FDTCorrection;
 
 namespace Agilent.ObtPhysics
 {

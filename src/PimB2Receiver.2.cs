@@ -1,27 +1,19 @@
-using HADS.ReceiverInterface;
 using HADS.SigAcq;
 using System;
 using System.Linq;
 using System.Runtime;
 using Agilent.ModularInstruments;
 using Agilent.ModularInstruments.Core.Module;
-using Agilent.ModularInstruments.Core.Settings;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI;
 using Agilent.ModularInstruments.Receiver;
 using Agilent.ModularInstruments.Trigger;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer;
-using Agilent.ObtPhysics.Tools;
 using Agilent.Physics;
-using Agilent.PhysicsServices;
-using Agilent.SAPhysics.DSPSignal;
 using Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter;
-using Agilent.ObtPhysics.Tools.SysTools;
-using Agilent.ObtPhysics.PimInterfaces ;
 using Agilent.SAPhysics;
 using Agilent.SAPhysics.PowerRanging;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
-using BlockMemoryManager;
 using TriggerSource = Agilent.ModularInstruments.Trigger.TriggerSource;
 
 namespace Agilent.ObtPhysics
@@ -232,7 +224,7 @@ namespace Agilent.ObtPhysics
                 vch.TriggerHoldoff = ich.TriggerHoldoff;
 
                 ich.CaptureSegment = (CaptureMemorySegment) currentConfig.CaptureSegment;
-                bool use32Bit = BitPacking32Bits(CaptureBitPackingEnum.RawSIQFloat, currentConfig.SampleRate);
+                bool use32Bit = BitPacking32Bits(CaptureBitPackingEnum.RawSIQFloat, currentConfig.SampleRate, false);
                 if (use32Bit)
                 {
                     // With 32-bit packing, samples go in pairs, so an odd AdjustedPoints is
@@ -283,7 +275,7 @@ namespace Agilent.ObtPhysics
                 listResult.Acquisitions[sequenceIndex].TriggerDelayRemainderInSecs  = currentConfig.TriggerConfig.TriggerDelaySec - remainderInSecs;
 
                 // if RF burst trigger, adjust the trigger delay
-                if (trigConfig.TriggerType == TriggerSource.RFBurst || trigConfig.TriggerType == TriggerSource.RFBurstExt)
+                if (trigConfig.TriggerType == Physics.TriggerSource.RFBurst || trigConfig.TriggerType == Physics.TriggerSource.RFBurstExt)
                 {
                     // RF burst triggers add a fixed latency that depends on the edge. The offset
                     // is converted to samples for each channel at that channel's own rate.
@@ -302,11 +294,11 @@ namespace Agilent.ObtPhysics
                 // calculation. Video triggers add the channel's transit delay on top of it.
                 prevAcqTime = -remainderInSecs;
                 // if video trigger, add the PM delay
-                if (currentConfig.TriggerConfig.TriggerType == TriggerSource.Video_A)
+                if (currentConfig.TriggerConfig.TriggerType == Physics.TriggerSource.Video_A)
                 {
                     prevAcqTime += iChTransitDelay;
                 }
-                else if (currentConfig.TriggerConfig.TriggerType == TriggerSource.Video_B)
+                else if (currentConfig.TriggerConfig.TriggerType == Physics.TriggerSource.Video_B)
                 {
                     prevAcqTime += vChTransitDelay;
                 }
@@ -317,14 +309,14 @@ namespace Agilent.ObtPhysics
                     double measFramingDelay = 0.0;
                     var updatedPmtPeDepth = digi.MaxMeasDataDelay;
 
-                    if (currentConfig.TriggerConfig.TriggerType == TriggerSource.Video_A)
+                    if (currentConfig.TriggerConfig.TriggerType == Physics.TriggerSource.Video_A)
                     {
                         // This is the smallest allowed power accumulation delay for a video
                         // trigger. It is the trigger path's transit delay, less the measurement
                         // pipeline depth in power samples and less the trigger delay.
                         measFramingDelay = iChTransitDelay - (double) (updatedPmtPeDepth - 1) / (double) powerAccConfig.SampleRate - currentConfig.TriggerConfig.TriggerDelaySec;
                     }
-                    else if (currentConfig.TriggerConfig.TriggerType == TriggerSource.Video_B)
+                    else if (currentConfig.TriggerConfig.TriggerType == Physics.TriggerSource.Video_B)
                     {
                         measFramingDelay = vChTransitDelay - (double) (updatedPmtPeDepth - 1) / (double) powerAccConfig.SampleRate - currentConfig.TriggerConfig.TriggerDelaySec;
                     }
@@ -492,7 +484,7 @@ namespace Agilent.ObtPhysics
             
             switch(acquisition.TriggerConfig.TriggerType)
             {
-                case TriggerSource.Line:
+                case Physics.TriggerSource.Line:
                     ich.TriggerSource = TriggerSources.Line;
                     vch.TriggerSource = TriggerSources.Line;
 
@@ -506,7 +498,7 @@ namespace Agilent.ObtPhysics
                     inputTrigger.Polarity = acquisition.TriggerConfig.TriggerSlopeInvert ? TriggerPolarity.ActiveLow : TriggerPolarity.ActiveHigh;
 
                     break;
-                case TriggerSource.External:
+                case Physics.TriggerSource.External:
                     ich.TriggerSource = TriggerSources.Source_EXT;
                     vch.TriggerSource = TriggerSources.Source_EXT;
 
@@ -520,13 +512,13 @@ namespace Agilent.ObtPhysics
                     inputTrigger.Polarity = TriggerPolarity.ActiveHigh;
 
                     break;
-                case TriggerSource.None:
-                case TriggerSource.Immediate:
+                case Physics.TriggerSource.None:
+                case Physics.TriggerSource.Immediate:
                     ich.TriggerSource = TriggerSources.TimeoutElapsed;
                     vch.TriggerSource = TriggerSources.TimeoutElapsed;
                     break;
 
-                case TriggerSource.Video_A:
+                case Physics.TriggerSource.Video_A:
                     CalculateVideoTriggerLevel(acquisition.TriggerConfig.TriggerLevel, out normalizedTrigLevel, out triggerHysteresis);
                     ich.TriggerSource = TriggerSources.IFMagnitude;
                     ich.TriggerLevel = normalizedTrigLevel;
@@ -535,7 +527,7 @@ namespace Agilent.ObtPhysics
                     // channel has no source.
                     vch.TriggerSource = TriggerSources.None;
                     break;
-                case TriggerSource.Video_B:
+                case Physics.TriggerSource.Video_B:
                     CalculateVideoTriggerLevel(acquisition.TriggerConfig.TriggerLevel, out normalizedTrigLevel, out triggerHysteresis);
                     vch.TriggerSource = TriggerSources.IFMagnitude;
                     vch.TriggerLevel = normalizedTrigLevel;
@@ -543,8 +535,8 @@ namespace Agilent.ObtPhysics
                     ich.TriggerSource = TriggerSources.None;
                     break;
 
-                case TriggerSource.RFBurst:
-                case TriggerSource.RFBurstExt:
+                case Physics.TriggerSource.RFBurst:
+                case Physics.TriggerSource.RFBurstExt:
                     ich.TriggerSource = TriggerSources.Source_EXT;
                     vch.TriggerSource = TriggerSources.Source_EXT;
 
@@ -577,7 +569,7 @@ namespace Agilent.ObtPhysics
                     inputTrigger.Polarity = acquisition.TriggerConfig.TriggerSlopeInvert ? TriggerPolarity.ActiveLow : TriggerPolarity.ActiveHigh; // default, then have the user have option to invert
 
                     break;
-                case TriggerSource.IOTest:
+                case Physics.TriggerSource.IOTest:
                     ich.TriggerSource = TriggerSources.Source_EXT;
                     vch.TriggerSource = TriggerSources.Source_EXT;
 

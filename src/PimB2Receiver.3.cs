@@ -1,17 +1,8 @@
 using Agilent.Physics;
 using Agilent.Physics.Logging;
-using Agilent.PhysicsServices.LocalPimService;
 using Agilent.SAPhysics;
-using Agilent.SAPhysics.DSPSignal;
-using Agilent.SAPhysics.Interfaces;
-using Agilent.SAPhysics.Interfaces.Enums;
-using Agilent.SAPhysics.Interfaces.ValueRanges;
-using Agilent.SAPhysics.Telemetry;
-using Agilent.PhysicsNative;
 using HADS;
 using HADS.SigAcq;
-using HADS.SigAcq.PimB2;
-using HADS.SigAcq.PimB2.Types;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receivers;
 using System;
 using System.Diagnostics;
@@ -22,7 +13,6 @@ using Agilent.ModularInstruments.Core.Events;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI.Filter;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
-using Agilent.Physics.Exceptions;
 
 namespace Agilent.ObtPhysics
 {

@@ -10,9 +10,7 @@ using Agilent.SAPhysics.FixedTunedAcquisition;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Rfio;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Common;
-using Agilent.PhysicsServices;
 using System.ServiceProcess;
-using Keysight.M9000.PowerSpectralEngine;
 using System.ServiceModel;
 
 namespace Agilent.ObtPhysics

@@ -4,32 +4,13 @@ using System.Threading;
 using HADS;
 using HADS.SigAcq;
 using Agilent.Physics;
-using Agilent.Physics.Util;
-using Agilent.Physics.PowerSpectralEngine;
-using Agilent.Physics.CommonSfp;
-using Agilent.Physics.MPA;
-using Agilent.Physics.TRXModule;
-using Agilent.Physics.PimUtility;
-using Agilent.ModularInstruments.M9500.ModuleInstruments;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI;
-using Agilent.ModularInstruments.Core.Exceptions;
 using Agilent.ModularInstruments.Core.Utility;
-using Agilent.ModularInstruments.Core.Settings.Parameters;
-using Agilent.ModularInstruments.Core.Settings;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI.Filter;
 using Agilent.SAPhysics;
 using Agilent.SAPhysics.PowerRanging;
-using Agilent.SAPhysics.ExternalAmpCorSetup;
 using Agilent.SAPhysics.FixedTunedAcquisition;
-using Agilent.SAPhysics.DSPSignal;
-using Agilent.ObtPhysics.PimPowerSpectralEngine;
-using M9000Common;
-using M9000Interfaces13.Trigger;
-using Agilent.ObtPhysics.ModuleDriver.Core.Exceptions;
-using Agilent.ObtPhysics.PimInterfaces;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.PseAdapterDll;
-using SAPhysics_rev8.Src.ObtPhysics;
 
 namespace Agilent.ObtPhysics
 {
@@ -565,7 +546,7 @@ namespace Agilent.ObtPhysics
                 {  
                     // GROUP_3: Receiver -> Gen
                     // Adjust trigger delay
-                    this.m_receiver.Digitizer.Channels[0].TriggerDelay -= (int)(PimB2Receiver.SyncMultipleChassisLatency * m_receiver.Digitizer.Channels[0].SampleRate);
+                    this.m_receiver.Digitizer.Channels[0].TriggerDelay -= (int)(SyncMultipleChassisLatency * m_receiver.Digitizer.Channels[0].SampleRate);
                     
                     //PET Route on T2
                     this.m_receiver.Triggers[1].Mode = Agilent.ModularInstruments.Trigger.TriggerMode.Input;

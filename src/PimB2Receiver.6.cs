@@ -7,12 +7,8 @@ using HADS.SigAcq;
 using System.ServiceModel;
 
 using Agilent.Physics;
-using Agilent.Physics.Automation;
-using Agilent.Physics.OSEnvironment;
 using Agilent.ObtPhysics;
 using Agilent.ObtPhysics.Mpa;
-using Agilent.ObtPhysics.MpaObject;
-using Agilent.ModularInstruments.M9211.MoonstoneAPI;
 
 using Agilent.ModularInstruments;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI;
@@ -27,23 +23,13 @@ using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.LO;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Cal;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.Cal.FactoryDrivers;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.Cal.FactoryCals;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Cal.Common;
 
-using Agilent.Physics.SAPhysicsInterfaces;
 using Agilent.SAPhysics;
-using Agilent.SAPhysics.DSPSignal;
-using Agilent.SAPhysics.SASignal;
-using Agilent.SAPhysics.BMM;
 using Agilent.SAPhysics.FixedTunedAcquisition;
-using PhysicsInterfaces = Agilent.Physics.SAPhysicsInterfaces;
 using Agilent.SAPhysics.HADS;
 
-using Agilent.ObtPhysics.IMpa;
 using System.Security.Cryptography;
-using Agilent.ObtPhysics.ModuleDriver.Interfaces;
-using Agilent.PhysicsServices.Communication;
 
 namespace Agilent.ObtPhysics
 {

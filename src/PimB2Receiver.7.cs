@@ -6,35 +6,18 @@ using System.IO;
 using System.Linq;
 
 using Agilent.SAPhysics;
-using Agilent.SAPhysics.DSPSignal;
 using Agilent.SAPhysics.PhysicsHardwareStatistics;
-using Agilent.SAPhysics.Sweep;
-using Agilent.PhysicsServices.Diagnostics;
 
-using Agilent.Physics.Alignment;
 using Agilent.Physics;
-using Agilent.Physics.Startup;
-using Agilent.Physics.Utility;
 using Agilent.ObtPhysics;
-using Agilent.PhysicsHardware;
-using Agilent.PhysicsSettings;
-using Agilent.ObtPhysics.TunerControl;
 using Agilent.ObtPhysics.ReferenceControl;
 using Agilent.Physics.Logging;
 
-using Keysight.UED.Physics.OnlineHelpSystem;
-using Agilent.UED.CommonSA;
 
-using Agilent.ObtPhysics.IMpa.If;
-using Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter.PseAdapter;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.MockCore;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.TransceiverModule;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule;
-using Keysight.UED.Physics.Interfaces;
 
-using Agilent.UED.PimInterfaces;
 
-using Agilent.ModularInstruments.Core.Exceptions;
 
 namespace Agilent.ObtPhysics
 {

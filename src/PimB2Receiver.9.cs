@@ -3,16 +3,11 @@ using System;
 using Agilent.SAPhysics;
 using Agilent.SAPhysics.FixedTunedAcquisition;
 using Agilent.Physics;
-using Agilent.PhysicsServices;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer;
-using Agilent.ObtPhysics.PimInterfaces;
 using Agilent.ModularInstruments.Core.Events;
-using Keysight.M9000.PowerSpectralEngine;
 using Agilent.ModularInstruments.Trigger;
-using Agilent.ModularInstruments.M9210.RF6GHz;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI;
-using Agilent.ModularInstruments.M9014.Common;
 using Agilent.ModularInstruments.Core.Utility;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer.TriggerConstants;
 using Agilent.ObtPhysics.ModuleDriver.Core;
@@ -374,7 +369,7 @@ namespace Agilent.ObtPhysics
             }
             // This call relies on the slope captured before the switch. TriggerSlope itself is
             // written only afterwards, at the end of this method.
-            SetupTriggerDelayAndGlitchMask(m_receiver.Digitizer.Channels[(int)RxSources.I], 0.0, trigDelay,
+            SetupTriggerDelayAndGlitchMask(m_receiver.Digitizer.Channels[(int)RxSources.I], 0, trigDelay,
                 trigConfig.TriggerGlitchMaskHigh, trigConfig.TriggerGlitchMaskLow, trigSlope, m_receiver.Digitizer.Channels[(int)RxSources.Q]);
             if (m_inputs.SyncRoute != SyncConfig.None)
             {

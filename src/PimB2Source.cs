@@ -2,9 +2,7 @@ namespace Agilent.ObtPhysics
 {
     using Agilent.Common.MemoryManager;
     using Agilent.ModularInstruments.Core;
-    using Agilent.ModularInstruments.Core.DspLib;
     using Agilent.ModularInstruments.Core.Module;
-    using Agilent.ModularInstruments.Core.Settings;
     using Agilent.ModularInstruments.Core.Utility;
     using Agilent.ModularInstruments.M9214.MoonstoneAPI;
     using Agilent.ModularInstruments.Receiver;
@@ -14,7 +12,6 @@ namespace Agilent.ObtPhysics
     using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Rfio;
     using Agilent.ObtPhysics.ModuleDriver.TRxModule.Cal;
     using Agilent.ObtPhysics.ModuleDriver.TRxModule.Cal.Common;
-    using Agilent.ObtPhysics.ModuleDriver.TRxModule.Cal.FactoryDrivers;
     using Agilent.ObtPhysics.ModuleDriver.TRxModule.Common;
     using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
     using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;
@@ -23,7 +20,6 @@ namespace Agilent.ObtPhysics
     using Agilent.Physics;
     using Agilent.Physics.Logging;
     using Agilent.SAPhysics;
-    using Agilent.SAPhysics.Configurations;
     using Agilent.SAPhysics.CRFSArbMemoryConfigure;
     using Agilent.SAPhysics.CRFSPlay;
     using Agilent.SAPhysics.PowerServo;
@@ -2934,7 +2930,7 @@ namespace Agilent.ObtPhysics
             if (hwConstructInfo.InstrumentModelNumber == "M9420A" || hwConstructInfo.InstrumentModelNumber == "M9421A")
             {
                 ModuleDriver.TRxModule.Transceiver mod = m_source.TransceiverModule;
-                string[] swOptions = mod.Options;
+                string swOptions = mod.Options;
 
                 System.Collections.Hashtable RangeRFOutMain = new System.Collections.Hashtable();
                 System.Collections.Hashtable RangeRFOUTAux = new System.Collections.Hashtable();

@@ -18,7 +18,7 @@ namespace Agilent.ObtPhysics
             NumberOfSamples = 0;
             SamplesLoaded = 0;
             HeldBackData = null;
-            DataType = default(CRFSArbMemoryConfigure.DataType);
+            DataType = default(DataType);
             DataFormat = ArbDataFormat.ArbDataIq16iqwOffset18;
             MemorySegment = null;
         }
@@ -27,7 +27,7 @@ namespace Agilent.ObtPhysics
         /// SamplesLoaded always starts at zero and HeldBackData at null; loading progress is
         /// tracked separately from NumberOfSamples.
         /// </summary>
-        public SigGenArbWaveform(string id, ulong numberOfSamples, CRFSArbMemoryConfigure.DataType dataType, ArbDataFormat dataFormat, MemorySegment memorySegment)
+        public SigGenArbWaveform(string id, ulong numberOfSamples, DataType dataType, ArbDataFormat dataFormat, MemorySegment memorySegment)
         {
             this.ID = id;
             NumberOfSamples = numberOfSamples;
@@ -72,7 +72,7 @@ namespace Agilent.ObtPhysics
         /// <summary>
         /// The data type required by a waveforom
         /// </summary>
-        public CRFSArbMemoryConfigure.DataType DataType { get; set; }
+        public DataType DataType { get; set; }
 
         /// <summary>
         /// Data Format needed by ARB Waveform

@@ -1,4 +1,5 @@
 using Agilent.Physics;
+using Agilent.ObtPhysics.ModuleDriver.TRxModule.MockCore;
 
 namespace Agilent.ObtPhysics
 {
@@ -32,6 +33,70 @@ namespace Agilent.ObtPhysics
             ExternalReferenceValid = externalValid;
             ExternalReferencePresent = externalPresent;
             ReferenceUnlocked = unlocked;
+        }
+
+        public bool LOUnlocked { get; private set; }
+        public FrequencyReferenceLockStatus SecondLOLockStatus { get; private set; }
+        public bool SourceFrequencyUnlocked { get; private set; }
+        public bool TemperatureAlarm { get; private set; }
+        public bool TemperatureOverDetected { get; private set; }
+        public bool WaitingForTrigger { get; private set; }
+        public bool SourceWaitingForTrigger { get; private set; }
+        public bool SourceInControlStream { get; private set; }
+
+        public void SetLOUnlock()
+        {
+            LOUnlocked = true;
+        }
+
+        public void ClearLOUnlock()
+        {
+            LOUnlocked = false;
+        }
+
+        public void Set4800MHzSecondLOLockStatus(FrequencyReferenceLockStatus status)
+        {
+            SecondLOLockStatus = status;
+        }
+
+        public void SetCRFSourceFreqUnlock()
+        {
+            SourceFrequencyUnlocked = true;
+        }
+
+        public void ClearCRFSourceFreqUnlock()
+        {
+            SourceFrequencyUnlocked = false;
+        }
+
+        public void SetTemperatureAlarm()
+        {
+            TemperatureAlarm = true;
+        }
+
+        public void ClearTemperatureAlarm()
+        {
+            TemperatureAlarm = false;
+        }
+
+        public void SetTemperatureOverDetected()
+        {
+            TemperatureOverDetected = true;
+        }
+
+        public void SetWaitingForTrigger(bool waiting)
+        {
+            WaitingForTrigger = waiting;
+        }
+
+        public void SetSourceWaitingForTrigger(bool waiting)
+        {
+            SourceWaitingForTrigger = waiting;
+        }
+
+        public void SetSourceInControlStream(bool inControlStream)
+        {
+            SourceInControlStream = inControlStream;
         }
     }
 }

@@ -24,12 +24,116 @@ namespace Agilent.ObtPhysics
     /// </summary>
     public interface IPimLatchAccess
     {
+        bool Set(UInt64 value);
+    }
+
+    /// <summary>
+    /// Describes one latch: a software latch, a whole register or a bit field of a register.
+    /// Two definitions are equal when their names are equal, so a name alone finds a latch.
+    /// </summary>
+    public class LatchDef
+    {
+        public LatchDef(string name)
+        {
+            Name = name ?? string.Empty;
+            BitFieldName = Name;
+            GroupName = string.Empty;
+            RegisterName = string.Empty;
+        }
+
+        public LatchDef(string name, string groupName, string registerName,
+            Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver.LatchAccessType accessType,
+            int startBit, int numBits, int count, Agilent.ModularInstruments.LatchType latchType)
+        {
+            // A latch without a field name (a whole register) is named after its register.
+            BitFieldName = name ?? string.Empty;
+            Name = BitFieldName.Length > 0 ? BitFieldName : (registerName ?? string.Empty);
+            GroupName = groupName;
+            RegisterName = registerName;
+            AccessType = accessType;
+            StartBit = startBit;
+            NumBits = numBits;
+            Count = count;
+            LatchType = latchType;
+        }
+
+        public string Name { get; private set; }
+        public string GroupName { get; private set; }
+        public string RegisterName { get; private set; }
+        public string BitFieldName { get; private set; }
+        public Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver.LatchAccessType AccessType { get; private set; }
+        public int StartBit { get; private set; }
+        public int NumBits { get; private set; }
+        public int Count { get; private set; }
+        public Agilent.ModularInstruments.LatchType LatchType { get; private set; }
+
+        public override bool Equals(object obj)
+        {
+            LatchDef other = obj as LatchDef;
+            return other != null && string.Equals(Name, other.Name, StringComparison.Ordinal);
+        }
+
+        public override int GetHashCode()
+        {
+            return StringComparer.Ordinal.GetHashCode(Name);
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
     }
 
     /// <summary>
     /// Describes one alignment a PIM offers.
     /// </summary>
     public class AlignmentInstanceInformation
+    {
+        public int AlignmentID { get; set; }
+        public string AlignmentName { get; set; }
+        public string AlignmentGroup { get; set; }
+        public bool IsAlignNowAll { get; set; }
+        public bool IsPowerUpAlign { get; set; }
+        public bool IsFactoryOnly { get; set; }
+        public double ValidTemperatureChange { get; set; }
+        public TimeSpan ValidTimeChange { get; set; }
+        public object Pim { get; set; }
+        public int Setup { get; set; }
+        public int RefTemperatureIndex { get; set; }
+    }
+
+    /// <summary>
+    /// What the host calls on a receiver PIM: peer-to-peer streaming and stepped sweep setup.
+    /// </summary>
+    public interface IPimReceiver
+    {
+        void PrepareMaster(HADS.SigGen.PhysicsPeerToPeerDigitizerArgs args, int PortIndex);
+        int StartAsync(int PeerVisaSessionId, short PeerSpace, ulong PeerOffset, long Length, int PortIndex);
+        bool Wait(Int32 timeoutMs, int PortIndex);
+        void Stop(int PortIndex);
+        HADS.SacqReturnCODE SetupSweep(
+            Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver.SteppedBuckets.SteppedBucketsParameters inputs,
+            AbortHandler abortHandler);
+    }
+
+    /// <summary>
+    /// What the host calls on a source PIM: signal generation.
+    /// </summary>
+    public interface IPimSource
+    {
+        void PreviewStepSettleTimes(HADS.SigGen.CRFSPlayParameters config, float[] sourceSettleTimes);
+        HADS.SigGen.SigGenReturnCode InitiateSignalGeneration(HADS.SigGen.CRFSPlayParameters config, AbortHandler abortHandler);
+        HADS.SigGen.SigGenReturnCode SetupSignalGeneration();
+        HADS.SigGen.SigGenReturnCode StartSignalGeneration();
+        void CleanupSignalGeneration();
+        void stop();
+        void SwTrigger();
+    }
+
+    /// <summary>
+    /// A PIM that drives a front-panel LED for the host.
+    /// </summary>
+    public interface IPimLedControl
     {
     }
 

@@ -1,4 +1,3 @@
-using Agilent.ObtPhysics.ModuleDriver.Interfaces.Triggering.ConfigureSignalRouting;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.BBG;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;
 using Agilent.Physics;

@@ -1,5 +1,4 @@
 using Agilent.ObtPhysics.ModuleDriver.Core;
-using Agilent.ObtPhysics.CarrierCommon;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;
 using Agilent.Physics;
 using System.Collections.Generic;

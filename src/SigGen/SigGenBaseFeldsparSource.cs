@@ -1,6 +1,5 @@
 using Agilent.ModularInstruments;
 using Agilent.ModularInstruments.Core.Module;
-using Agilent.ModularInstruments.Core.Settings;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI;
 using Agilent.ModularInstruments.Trigger;
 using Agilent.ObtPhysics.ModuleDriver.Core.TriggerSettings;

@@ -6,7 +6,6 @@ using Agilent.ObtPhysics.ModuleDriver.TRxModule;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Rfio;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Rfio.RFIOChannels;
 using Agilent.SAPhysics.CRFSPlay;
 using Agilent.SAPhysics.CRFSArbMemoryConfigure;
 

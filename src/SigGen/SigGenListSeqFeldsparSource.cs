@@ -5,11 +5,9 @@ using Agilent.ModularInstruments.Trigger;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.BBG;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Common;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;
-using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source.OptionM9712A.Backend;
 using Agilent.Physics;
 using Agilent.Physics.Logging;
 using HADS.SigGen;
-using M9712A_BACKEND_DLL;
 using TriggerSource = Agilent.ModularInstruments.Trigger.TriggerSource;
 
 namespace Agilent.ObtPhysics.SigGen

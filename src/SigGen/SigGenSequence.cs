@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Agilent.PhysicsServices.HardwareAndDataServerInterfaces.SigGen;
 using Agilent.SAPhysics.CRFSArbMemoryConfigure;
 using System.ServiceModel;
 

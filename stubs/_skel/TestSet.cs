@@ -1,7 +1,0 @@
-// Stand-in skeleton (temporary): empty types placed where the driver looks for them.
-using System;
-
-namespace Agilent.ObtPhysics.Mpa
-{
-    public interface IMpa { }
-}
