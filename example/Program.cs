@@ -65,6 +65,14 @@ namespace Agilent.ObtPhysics.Example
                     reference.ReferenceStatusChange += receiver.ReferenceStatusChangedHandler;
                     PrintPim("source", source, source);
                     PrintPim("receiver", receiver, receiver);
+                    HWCapabilitiesContainer sourceCaps = new HWCapabilitiesContainer();
+                    source.GetCapabilities(ref sourceCaps, new HWConstructInfo { InstrumentModelNumber = source.ModelName });
+                    Console.WriteLine("  source capabilities: ARB memory {0} bytes, list sequence {1}",
+                        sourceCaps.InternalSourceCapabilities.SourceArbMemorySizeBytes, sourceCaps.InternalSourceCapabilities.SourceListSequence);
+                    HWCapabilitiesContainer receiverCaps = new HWCapabilitiesContainer();
+                    receiver.GetCapabilities(ref receiverCaps, new HWConstructInfo { InstrumentModelNumber = receiver.ModelName });
+                    Console.WriteLine("  receiver capabilities: {0} Hz to {1} Hz, IF bandwidths {2}", receiverCaps.MinFreq, receiverCaps.MaxFreq,
+                        string.Join(" ", Array.ConvertAll(receiverCaps.DifCapabilitiesContainer(), dif => dif.Name + " " + dif.MaxIFBw + " Hz")));
 
                     source.Shutdown();
                     receiver.Shutdown();

@@ -42,7 +42,7 @@ namespace Agilent.ObtPhysics
           // A missing directory falls back to the current directory instead of failing.
           if (!Directory.Exists(preferedPath))
           {
-            preferedPath = @".\";
+            preferedPath = ".";
           }
 
           m_filename = Path.Combine(preferedPath, filename);

@@ -524,13 +524,13 @@ namespace Agilent.ObtPhysics
                     windowEnbw = 1.0;
                     break;
                 case FFTWindowShapeEnum.Flattop:
-                    windowEnbw = 1.50;
+                    windowEnbw = 3.822108760;
                     break;
                 case FFTWindowShapeEnum.BlackmanHarris:
                     windowEnbw = 2.215349684;
                     break;
                 case FFTWindowShapeEnum.Hanning:
-                    windowEnbw = 3.822108760;
+                    windowEnbw = 1.50;
                     break;
                 default:
                     // An unsupported window throws here, before any receiver setting is changed.
@@ -786,7 +786,7 @@ namespace Agilent.ObtPhysics
                 // throwing, so that value is returned instead of -999.
                 max = 10.0 * Math.Log10(max);
                 // This removes the window's noise-bandwidth gain so summed bins read as channel
-                // power. For example, Hanning at 3.822 subtracts about 5.82 dB.
+                // power. For example, Hanning at 1.5 subtracts about 1.76 dB.
                 max -= 10.0 * Math.Log10(this.windowEnbw);
 
                 return max;

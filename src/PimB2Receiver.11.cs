@@ -82,7 +82,7 @@ namespace Agilent.ObtPhysics
         public void SaveAcquisitionStates()
         {
             CurrentFrequency = m_receiver.Frequency;
-            CurrentOffsetFreuency = m_receiver.Digitizer.Channels[0].OffsetFrequency;
+            CurrentOffsetFreuency = m_receiver.BasebandFrequencyOffset;
         }
         public void RecallAcquisitionStates()
         {

@@ -54,7 +54,7 @@ namespace Agilent.ObtPhysics
         private const double RFBurstPositiveEdgeDelayOffset = -5.2e-6;
         private const double RFBurstNegativeEdgeDelayOffset = -2.4e-6;
         protected SacqResolvedSettings m_resolvedSettings;
-        protected FixedTunedAcquisitionParameters m_inputs;
+        protected FixedTunedAcquisitionParameters m_inputs = new FixedTunedAcquisitionParameters();
         protected double m_scaleFactor;
         private CaptureSettings m_captureSettings;
         private ICoreWaitObject m_armed;

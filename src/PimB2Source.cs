@@ -418,12 +418,10 @@ namespace Agilent.ObtPhysics
         #region ** IPimSource methods **
 
         /// <summary>
-        /// The parameter is reassigned locally, so the caller's array is not filled. Inside the
-        /// method each step gets 1e-3 s.
+        /// Fills the caller's array: each entry gets 1e-3 s.
         /// </summary>
         public void PreviewStepSettleTimes(CRFSPlayParameters config, float[] sourceSettleTimes)
         {
-            sourceSettleTimes = new float[config.TimeStepData.Count];
             for (int i = 0; i < sourceSettleTimes.Length; i++)
             {
                 sourceSettleTimes[i] = 1e-3f;
@@ -828,6 +826,7 @@ namespace Agilent.ObtPhysics
                 // The held-back buffer is released back to the memory manager once its contents
                 // have been copied.
                 heldbackdata.KeepAlive = false;
+                waveform.HeldBackData = null;
             }
 
             ulong totalLength = waveform.NumberOfSamples;
@@ -870,7 +869,7 @@ namespace Agilent.ObtPhysics
             {
                 // Keeps the trimmed tail, OldData samples or 2*OldData values, which start right
                 // after the loaded part. KeepAlive keeps it alive until the next call takes it.
-                var heldbackarray = MemoryManager.GetSegmentInt((int)OldData * 2);
+                var heldbackarray = MemoryManager.GetSegmentDouble((int)OldData * 2);
                 heldbackarray.KeepAlive = true;
                 formattedWaveformData.CopyTo(heldbackarray, (int)LoadSample * 2, 0, (int)OldData * 2);
                 waveform.HeldBackData = heldbackarray;
@@ -956,7 +955,7 @@ namespace Agilent.ObtPhysics
 
         public Dictionary<String, ulong> ViewCurrentMemoryContent()
         {
-            return null;
+            return m_arbManager.ViewCurrentMemoryContent();
         }
 
         #region ** Private arb memoy related method **

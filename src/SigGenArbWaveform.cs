@@ -57,7 +57,7 @@ namespace Agilent.ObtPhysics
         /// Data that was held back because it could not be loaded into memory
         /// due to the DMA being full
         /// </summary>
-        public ArraySegmentEx<int> HeldBackData { get; set; }
+        public ArraySegmentEx<double> HeldBackData { get; set; }
 
         /// <summary>
         /// Waveform Size in bytes

@@ -303,7 +303,10 @@ namespace HADS.SigAcq
     {
     }
 
-    /// <summary>Resolution bandwidth filter types; the upper-case names are the same values.</summary>
+    /// <summary>
+    /// Resolution bandwidth filter types; the upper-case names are the same values, and so is Flat
+    /// (the flat-top filter, whose bandwidth table the receiver looks up under Flat).
+    /// </summary>
     public enum RBWType
     {
         Unspecified,
@@ -312,7 +315,7 @@ namespace HADS.SigAcq
         GAUSSIAN = Gaussian,
         FlatTop,
         FLATTOP = FlatTop,
-        Flat,
+        Flat = FlatTop,
         BlackmanHarris,
         Custom,
     }
@@ -1195,6 +1198,12 @@ namespace HADS.SigGen
             return m_segments.Any(s => ReferenceEquals(s.Value, segment));
         }
 
+        /// <summary>The segments placed, in address order.</summary>
+        public IList<global::Agilent.ModularInstruments.M9214.MoonstoneAPI.MemorySegment> Segments
+        {
+            get { return m_segments.Select(s => s.Value).ToList(); }
+        }
+
         internal void Pack()
         {
             uint next = 0;
@@ -1287,6 +1296,22 @@ namespace HADS.SigGen
             {
                 Array.Copy(markers.Array, markers.Offset, marks, sampleOffset, count);
             }
+        }
+
+        /// <summary>
+        /// The interleaved I/Q values a segment holds (zeros where nothing of type T was written).
+        /// </summary>
+        public T[] GetMemory<T>(global::Agilent.ModularInstruments.M9214.MoonstoneAPI.MemorySegment segment)
+        {
+            Array stored;
+            return m_data.TryGetValue(segment, out stored) && stored is T[] ? (T[])((T[])stored).Clone() : new T[segment.Length * 2];
+        }
+
+        /// <summary>The marker byte of each sample of a segment (zeros where none was written).</summary>
+        public byte[] GetMarkers(global::Agilent.ModularInstruments.M9214.MoonstoneAPI.MemorySegment segment)
+        {
+            byte[] marks;
+            return m_markers.TryGetValue(segment, out marks) ? (byte[])marks.Clone() : new byte[segment.Length];
         }
 
         private T[] Store<T>(global::Agilent.ModularInstruments.M9214.MoonstoneAPI.MemorySegment segment, int sampleOffset, ArraySegment<T> data)

@@ -31,9 +31,10 @@ namespace Agilent.ModularInstruments
         Register,
         BitField,
         Software,
-        RegisterLatch,
-        BitPerFieldRegister,
-        FieldPerBitRegister
+        // Other names for the same three kinds: a software latch, a whole register, a field of a register.
+        RegisterLatch = Software,
+        BitPerFieldRegister = Register,
+        FieldPerBitRegister = BitField
     }
 }
 

@@ -115,17 +115,17 @@ namespace Agilent.ObtPhysics.ModuleDriver.Common
         // register with several named fields.
         private static readonly object[][] s_registerTable =
         {
-            new object[] { "Control", "MAIN_CTRL", 0x0000, 1, "Read", 0L,
+            new object[] { "Control", "MAIN_CTRL", 0x0000, 1, "Read|Write", 0L,
                 new object[] { "RESET", 0, 1, "ENABLE", 1, 1, "MODE", 2, 3, "GAIN", 5, 8 } },
-            new object[] { "Control", "ATTEN_CTRL", 0x0004, 1, "Read", 0L,
+            new object[] { "Control", "ATTEN_CTRL", 0x0004, 1, "Read|Write", 0L,
                 new object[] { "ATTEN", 0, 6 } },
-            new object[] { "Control", "DacConstant-I", 0x0010, 2, "Read", 0L,
+            new object[] { "Control", "DacConstant-I", 0x0010, 2, "Read|Write", 0L,
                 new object[] { "DAC_I", 0, 16 } },
-            new object[] { "Control", "DacConstant-Q", 0x0014, 2, "Read", 0L,
+            new object[] { "Control", "DacConstant-Q", 0x0014, 2, "Read|Write", 0L,
                 new object[] { "DAC_Q", 0, 16 } },
             new object[] { "Status", "BOARD_STATUS", 0x0100, 3, "Read", 1L,
                 new object[] { "STATUS", 0, 32 } },
-            new object[] { "Buffers", "CAPTURE_BUFFER", 0x1000, 4, "Read", 0L,
+            new object[] { "Buffers", "CAPTURE_BUFFER", 0x1000, 4, "Read|Write", 0L,
                 new object[] { "DATA", 0, 32 } },
         };
 
@@ -360,6 +360,15 @@ namespace Agilent.ObtPhysics.ModuleDriver.Common
             }
         }
 
+        /// <summary>
+        /// The image last programmed into the board's FPGA, or null.
+        /// </summary>
+        public string ProgrammedFpgaFile(int boardIndex)
+        {
+            string fileName;
+            return m_programmedFpgaFiles.TryGetValue(boardIndex, out fileName) ? fileName : null;
+        }
+
         private RegisterEntry FindRegister(string groupName, string registerName)
         {
             RegisterEntry reg = m_registers.FirstOrDefault(r => r.Group == groupName && r.Name == registerName);
@@ -474,13 +483,21 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Common
         public double Temperature { get; set; }
 
         /// <summary>
+        /// The number of trigger lines the module has (the receiver's two by default).
+        /// </summary>
+        protected virtual int TriggerLineCount
+        {
+            get { return 2; }
+        }
+
+        /// <summary>
         /// The module's trigger lines, created as they are first asked for.
         /// </summary>
         public IList<ICoreTrigger> Triggers
         {
             get
             {
-                EnsureTriggers(2);
+                EnsureTriggers(TriggerLineCount);
                 return m_triggers.AsReadOnly();
             }
         }
@@ -1163,11 +1180,14 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule
         }
 
         /// <summary>
-        /// The upgrade licences waiting for this module ("module_option,serial;..."): none.
+        /// The upgrade licences waiting for this module ("module_option,serial;..."): none until a
+        /// caller puts some there. Listing one installs nothing.
         /// </summary>
+        public string PendingUpgradeLicenses { get; set; } = string.Empty;
+
         public string UpgradeLicenses(string licenseSource)
         {
-            return string.Empty;
+            return PendingUpgradeLicenses ?? string.Empty;
         }
 
         /// <summary>
@@ -1206,10 +1226,21 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule
         }
 
         /// <summary>
-        /// The simulated module has no access LED to light.
+        /// The lines of the self-test log so far.
         /// </summary>
+        public string[] SelfTestLog
+        {
+            get { return m_selfTestLog.ToArray(); }
+        }
+
+        /// <summary>
+        /// True once the access LED shows driver access.
+        /// </summary>
+        public bool DriverAccessLedOn { get; private set; }
+
         public void SetLedForDriverAccess()
         {
+            DriverAccessLedOn = true;
         }
 
         public Agilent.ObtPhysics.ModuleDriver.TRxModule.Cal.Common.Calibration GetCalibrationObject()
@@ -1257,8 +1288,16 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule
             PendingModuleCalInterval = -1;
         }
 
+        /// <summary>
+        /// The write type and authorization of the last Write.
+        /// </summary>
+        public HADS.SigAcq.SecureWriteType LastWriteType { get; private set; }
+        public string LastAuthorization { get; private set; }
+
         public void Write(HADS.SigAcq.SecureWriteType writeType, string authorization)
         {
+            LastWriteType = writeType;
+            LastAuthorization = authorization;
             if (PendingModuleAdjustDate != null)
             {
                 ModuleAdjustDate = PendingModuleAdjustDate;

@@ -286,25 +286,30 @@ namespace Agilent.Physics
         tsBus
     }
 
+    /// <summary>
+    /// The kind of a play step. The driver names one kind in several ways (the list-sequence
+    /// source calls CW steps Alc, stored waveforms CustomWaveform, waveform sequences
+    /// SoftwareSequence and mark-only steps BreakingPoint), so those names are one value.
+    /// </summary>
     public enum CRFSWaveformType
     {
         cwNone,
         Cw,
-        CW,
+        CW = Cw,
         Arb,
         Sequence,
         Cont_Mod,
-        Alc,
-        CustomWaveform,
-        SoftwareSequence,
+        Alc = Cw,
+        CustomWaveform = Arb,
+        SoftwareSequence = Sequence,
         BreakingPoint,
         USERFILEIQ,
         SMERFILE,
         MEASEDIQ,
-        CRFSWaveformTypeCW,
-        CRFSWaveformTypeArb,
-        CRFSWaveformTypeSequence,
-        CRFSWaveformTypeMarkOnly
+        CRFSWaveformTypeCW = Cw,
+        CRFSWaveformTypeArb = Arb,
+        CRFSWaveformTypeSequence = Sequence,
+        CRFSWaveformTypeMarkOnly = BreakingPoint
     }
 
     public enum CRFSourceInputMode

@@ -942,6 +942,7 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer
         private readonly long[] m_readPosition = new long[ChannelCount];
         private readonly ManualResetEvent m_captureDone = new ManualResetEvent(false);
         private CapturedSignal m_lastCapture;
+        private bool m_triggerPending;
         private bool m_syncPxieToSource;
         private bool m_syncTrigIoToSource;
         private int[] m_syncConnectedModules = new int[0];
@@ -1140,15 +1141,53 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer
         }
 
         /// <summary>
-        /// Starts the board: the capture is taken at once (armed, triggered and done). A channel
-        /// set up for power results adds them to the power FIFO.
+        /// Starts the board: the capture is taken at once (armed, triggered and done), unless
+        /// channel 0 waits for a trigger line from outside (see WaitsForTriggerLine): then it is
+        /// armed only, and ForceTrigger takes the capture. A channel set up for power results
+        /// adds them to the power FIFO.
         /// </summary>
         public void Start(bool multiCapture)
+        {
+            bool waits = WaitsForTriggerLine(Channels[0]);
+            lock (m_lock)
+            {
+                IsRunning = true;
+                m_triggerPending = waits;
+            }
+            if (waits)
+            {
+                CoreEvents.RaiseEvent(DigitizerEventBits.Armed);
+                return;
+            }
+            Capture();
+            CoreEvents.RaiseEvent(DigitizerEventBits.Armed | DigitizerEventBits.Triggered | DigitizerEventBits.Done | DigitizerEventBits.CaptureAvailable);
+        }
+
+        /// <summary>
+        /// Nothing in the simulation drives the front-panel trigger input (External) or a PXI
+        /// trigger line (Internal, fed by trigger line 2 set as an input), so a channel triggered
+        /// from one of them waits.
+        /// </summary>
+        private bool WaitsForTriggerLine(DigitizerChannel channel)
+        {
+            if (channel.TriggerSource == TriggerSources.External)
+            {
+                return true;
+            }
+            if (channel.TriggerSource != TriggerSources.Internal)
+            {
+                return false;
+            }
+            Agilent.ModularInstruments.Trigger.TriggerDirection direction = m_module.GetTrigger(2).Direction;
+            return direction == Agilent.ModularInstruments.Trigger.TriggerDirection.In
+                || direction == Agilent.ModularInstruments.Trigger.TriggerDirection.Input;
+        }
+
+        private void Capture()
         {
             CapturedSignal signal = m_module.SampleInputSignal();
             lock (m_lock)
             {
-                IsRunning = true;
                 m_lastCapture = signal;
                 for (int i = 0; i < ChannelCount; i++)
                 {
@@ -1165,26 +1204,42 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer
                 }
             }
             m_captureDone.Set();
-            CoreEvents.RaiseEvent(DigitizerEventBits.Armed | DigitizerEventBits.Triggered | DigitizerEventBits.Done | DigitizerEventBits.CaptureAvailable);
         }
 
         public void Stop()
         {
             IsRunning = false;
+            m_triggerPending = false;
         }
 
         public void StopWithoutForceIdle()
         {
             IsRunning = false;
+            m_triggerPending = false;
         }
 
         public void ForceIdle()
         {
             IsRunning = false;
+            m_triggerPending = false;
         }
 
+        /// <summary>
+        /// Triggers the board now; a capture waiting for its trigger is taken.
+        /// </summary>
         public void ForceTrigger()
         {
+            bool pending;
+            lock (m_lock)
+            {
+                pending = m_triggerPending;
+                m_triggerPending = false;
+            }
+            if (pending)
+            {
+                Capture();
+                CoreEvents.RaiseEvent(DigitizerEventBits.CaptureAvailable);
+            }
             CoreEvents.RaiseEvent(DigitizerEventBits.Triggered | DigitizerEventBits.Done);
         }
 
@@ -1204,6 +1259,15 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer
         public void ClearFeldSparMark1()
         {
         }
+
+        /// <summary>
+        /// The MIMO sync set up last: PXIe and TrigIO following the source, the connected
+        /// modules, and whether it spans chassis.
+        /// </summary>
+        public bool SyncPxieToSource { get { return m_syncPxieToSource; } }
+        public bool SyncTrigIoToSource { get { return m_syncTrigIoToSource; } }
+        public int[] SyncConnectedModules { get { return (int[])m_syncConnectedModules.Clone(); } }
+        public bool SyncForMultipleChassis { get { return m_syncForMultipleChassis; } }
 
         public void SetupSyncForMIMO(bool syncPxieToSource, bool syncTrigIoToSource, int[] connectedModules, bool IsForMultipleChassisMimo)
         {
@@ -1450,8 +1514,12 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Peer2Peer
 
         public int VisaSessionID { get; private set; }
 
+        /// <summary>
+        /// A digitizer transfer streams each IQ sample as two 32-bit words: 8 bytes a sample.
+        /// </summary>
         public void Prepare(PeerToPeerDigitizerArgs args)
         {
+            args.NumBytes = args.NumSamples * 8;
             m_preparedArgs = args;
         }
 
@@ -1459,6 +1527,14 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Peer2Peer
         {
             m_preparedArgs = args;
         }
+
+        /// <summary>
+        /// The peer session, address space, offset and length of the last transfer started.
+        /// </summary>
+        public int PeerVisaSessionId { get { return m_peerVisaSessionId; } }
+        public short PeerSpace { get { return m_peerSpace; } }
+        public ulong PeerOffset { get { return m_peerOffset; } }
+        public long Length { get { return m_length; } }
 
         public void StartAsync(int peerVisaSessionId, short peerSpace, ulong peerOffset, long length, out int handle)
         {
@@ -1868,7 +1944,8 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver
     public enum LatchAccessType
     {
         NoAccess = 0,
-        Read = 1
+        Read = 1,
+        Write = 2
     }
 
     public enum ReportEnumType
@@ -1951,6 +2028,13 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver
     public class FoundDevice
     {
         public string ResourceName { get; set; }
+
+        /// <summary>
+        /// "vendor:model" PCI ids, for example "15BC:123C".
+        /// </summary>
+        public string DeviceId { get; set; }
+
+        public string Model { get; set; }
     }
 
     /// <summary>
@@ -1978,12 +2062,36 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver
         public List<FoundDevice> Modules { get; private set; }
 
         /// <summary>
-        /// Scans for modules of the given models. The simulation has no VISA bus, so no module is
-        /// found.
+        /// The instruments on the simulated VISA bus (resource name and device id): what a scan
+        /// can find. Empty until a caller puts instruments there.
+        /// </summary>
+        public static List<FoundDevice> Instruments { get; } = new List<FoundDevice>();
+
+        /// <summary>
+        /// Finds the instruments whose resource name matches the resource pattern and whose device
+        /// id maps to one of the given models.
         /// </summary>
         public void Find(IEnumerable<string> models)
         {
             Modules.Clear();
+            List<string> wanted = new List<string>(models);
+            // VISA resource expression: '?' is any one character, '*' repeats the one before it.
+            System.Text.StringBuilder regex = new System.Text.StringBuilder("^");
+            foreach (char c in m_resourcePattern ?? string.Empty)
+            {
+                regex.Append(c == '?' ? "." : c == '*' ? "*" : System.Text.RegularExpressions.Regex.Escape(c.ToString()));
+            }
+            System.Text.RegularExpressions.Regex pattern = new System.Text.RegularExpressions.Regex(
+                regex.Append('$').ToString(), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            foreach (FoundDevice instrument in Instruments)
+            {
+                string model;
+                if (instrument.ResourceName != null && pattern.IsMatch(instrument.ResourceName) && instrument.DeviceId != null
+                    && m_modelsByDeviceId.TryGetValue(instrument.DeviceId, out model) && wanted.Contains(model))
+                {
+                    Modules.Add(new FoundDevice { ResourceName = instrument.ResourceName, DeviceId = instrument.DeviceId, Model = model });
+                }
+            }
         }
     }
 
@@ -2080,6 +2188,9 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver
         // Thermal noise density at 290 K, in dBm/Hz.
         private static readonly double ThermalNoiseDensity = 10.0 * Math.Log10(1.380649e-23 * 290.0 * 1000.0);
         private const double OversampleRatio = 1.25;
+        // Peak level (dBm) the front end keeps at the mixer, and the loss (dB) of the input limiter.
+        private const double MixerLevel = -10.0;
+        private const double LimiterLoss = 3.0;
         private const int MinSpectrumBins = 16;
         private const int MaxSpectrumBins = 65536;
 
@@ -2281,7 +2392,7 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver
         }
 
         /// <summary>
-        /// Bands where the receiver shifts its IF; this model has none.
+        /// Bands where the receiver shifts its IF (its IF routing rows); none until they are set.
         /// </summary>
         public IEnumerable<FrequencyBandWithShiftedIF> GetFrequencyBandsWithShiftedIF()
         {
@@ -2291,13 +2402,25 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver
             }
         }
 
+        public void SetFrequencyBandsWithShiftedIF(IEnumerable<FrequencyBandWithShiftedIF> bands)
+        {
+            lock (m_lock)
+            {
+                m_shiftedIfBands.Clear();
+                m_shiftedIfBands.AddRange(bands);
+            }
+        }
+
         /// <summary>
-        /// Displayed average noise level in dBm/Hz: the simulated receiver adds no noise of its
-        /// own, so it is the thermal noise floor on every path.
+        /// Displayed average noise level in dBm/Hz: the thermal floor plus the noise figure of the
+        /// path (indexed by RFIOPath), plus the attenuation that brings a peak power above the
+        /// mixer level down to it, plus the limiter's loss when it is active.
         /// </summary>
         public double GetDanlValue(double frequency, double peakPower, HADS.SigAcq.RFIOPath path, bool activeLimiting)
         {
-            return ThermalNoiseDensity;
+            double[] noiseFigures = { 8.0, 10.0, 12.0, 14.0, 10.0, 16.0, 20.0 };
+            double attenuation = Math.Max(0.0, peakPower - MixerLevel);
+            return ThermalNoiseDensity + noiseFigures[(int)path] + attenuation + (activeLimiting ? LimiterLoss : 0.0);
         }
 
         #endregion
@@ -2454,7 +2577,8 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver
                 return new CapturedSignal(false, 0.0, 0.0, fullScale);
             }
             double toneFrequency = (source.Frequency + source.BasebandFrequencyOffset) - (Frequency + BasebandFrequencyOffset);
-            return new CapturedSignal(true, toneFrequency, source.PowerLevel, fullScale);
+            // The programmed output level is the RF level plus the baseband power offset.
+            return new CapturedSignal(true, toneFrequency, source.PowerLevel + source.BasebandPowerOffset, fullScale);
         }
 
         private CapturedSignal CurrentCapture()

@@ -340,8 +340,14 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.BBG
             return 0;
         }
 
+        /// <summary>
+        /// How often the MIMO synchronisation has been set up (or set up again).
+        /// </summary>
+        public int SyncSetups { get; private set; }
+
         public void SetupSyncForMIMO(bool isRef10, bool syncEnable, int connectedModules, bool apply)
         {
+            SyncSetups++;
             m_syncIsRef10 = isRef10;
             m_syncEnabled = syncEnable;
             m_syncConnectedModules = connectedModules;
@@ -395,8 +401,10 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.BBG
             {
                 StartSourcePlay();
             }
-            else if (command == CommandForceTrigger && m_waitingForTrigger)
+            else if (command == CommandForceTrigger && (m_waitingForTrigger || Signal.ArbRestart == SignalSources.High))
             {
+                // A forced trigger starts a waiting arb, and restarts it while the restart signal
+                // follows the software trigger (High).
                 StartSourcePlay();
             }
         }
@@ -744,6 +752,14 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Source
             ADCTrigger = 8,
         }
 
+        /// <summary>
+        /// Lines 0 to 6, the dedicated input and the ADC trigger.
+        /// </summary>
+        protected override int TriggerLineCount
+        {
+            get { return (int)SourceTriggerCoreIndexes.ADCTrigger + 1; }
+        }
+
         public enum eRfBlankingMode
         {
             Off,
@@ -763,6 +779,8 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Source
         private readonly Dictionary<string, List<SequenceStep>> m_sequences = new Dictionary<string, List<SequenceStep>>();
         // Name of the waveform or sequence the arb plays, or null.
         private string m_playingWaveform;
+        private readonly List<Tuple<double, double, bool>> m_recordedRf = new List<Tuple<double, double, bool>>();
+        private bool m_recordingRf;
 
         public SourceModule(Transceiver transceiver)
             : base(transceiver)
@@ -861,6 +879,14 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Source
             get { return BBG.IsRunning; }
         }
 
+        /// <summary>
+        /// Name of the waveform or sequence last started, or null after StopModulation.
+        /// </summary>
+        public string PlayingWaveform
+        {
+            get { lock (m_lock) { return m_playingWaveform; } }
+        }
+
         #endregion
 
         /// <summary>
@@ -923,6 +949,38 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Source
                 throw new ArgumentOutOfRangeException("period", "The timer period must be positive.");
             }
             RecordingControl.AddStep("Timer:" + period.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
+        /// The RF settings (frequency, level, RF on) of the last recorded control stream, in the
+        /// order they were applied while it was recorded.
+        /// </summary>
+        public IList<Tuple<double, double, bool>> RecordedRfSettings
+        {
+            get { return m_recordedRf.AsReadOnly(); }
+        }
+
+        /// <summary>
+        /// Settings take effect as they are written; while a control stream is recorded, each
+        /// applied change of the RF setting goes into it.
+        /// </summary>
+        public override void Apply(bool force = false)
+        {
+            if (!RecordingControl.Record)
+            {
+                m_recordingRf = false;
+                return;
+            }
+            if (!m_recordingRf)
+            {
+                m_recordedRf.Clear();
+                m_recordingRf = true;
+            }
+            Tuple<double, double, bool> rf = Tuple.Create(Frequency, PowerLevel, OutputEnabled);
+            if (m_recordedRf.Count == 0 || !m_recordedRf[m_recordedRf.Count - 1].Equals(rf))
+            {
+                m_recordedRf.Add(rf);
+            }
         }
 
         #endregion
