@@ -208,17 +208,7 @@ namespace Agilent.ModularInstruments.Core.Events
         /// </summary>
         public void ClearEvent(Enum eventBits)
         {
-            ulong mask = ToMask(eventBits);
-            lock (m_lock)
-            {
-                foreach (CoreWaitObject waitObject in m_waitObjects)
-                {
-                    if ((waitObject.EventMask & mask) != 0)
-                    {
-                        waitObject.Reset();
-                    }
-                }
-            }
+            SignalWaiting(eventBits, false);
         }
 
         /// <summary>
@@ -227,6 +217,14 @@ namespace Agilent.ModularInstruments.Core.Events
         /// </summary>
         public virtual void RaiseEvent(Enum eventBits)
         {
+            SignalWaiting(eventBits, true);
+        }
+
+        /// <summary>
+        /// Sets or resets every wait object waiting for one of the given bits.
+        /// </summary>
+        private void SignalWaiting(Enum eventBits, bool set)
+        {
             ulong mask = ToMask(eventBits);
             lock (m_lock)
             {
@@ -234,7 +232,10 @@ namespace Agilent.ModularInstruments.Core.Events
                 {
                     if ((waitObject.EventMask & mask) != 0)
                     {
-                        waitObject.Set();
+                        if (set)
+                            waitObject.Set();
+                        else
+                            waitObject.Reset();
                     }
                 }
             }
