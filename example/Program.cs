@@ -22,6 +22,7 @@ namespace Agilent.ObtPhysics.Example
             {
                 config = (AppConfig)new XmlSerializer(typeof(AppConfig)).Deserialize(file);
             }
+            MimoConfig mimo = PimB2ModuleUtility.GetMimoConfig();
             foreach (B2Config group in config.HwConfigs)
             {
                 string configError;
@@ -57,6 +58,7 @@ namespace Agilent.ObtPhysics.Example
                     PimB2Receiver receiver;
                     PimB2Source source;
                     PimB2ModuleUtility.CreatePimB2Modules(group.M9430AR, group.M9430AS, group.DriverOptions, group.IsSimulated, out receiver, out source);
+                    HandOverMimoConfig(mimo, reference, source, receiver);
                     source.Open();
                     source.Initialize();
                     receiver.Open();
@@ -82,6 +84,20 @@ namespace Agilent.ObtPhysics.Example
                 chassis.Shutdown();
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Sets the MIMO settings file's values on the PIMs of one group and prints what it set.
+        /// </summary>
+        public static void HandOverMimoConfig(MimoConfig mimo, PimM9300aReference reference, PimB2Source source, PimB2Receiver receiver)
+        {
+            reference.IsMimoSupported = mimo.MIMOModeFlag;
+            source.IsMimoSupported = mimo.MIMOModeFlag;
+            receiver.IsMimoSupported = mimo.MIMOModeFlag;
+            source.SyncMultipleChassisLatency = mimo.MultipleChassisSourceLatency;
+            receiver.SyncMultipleChassisLatency = mimo.MultipleChassisReceiverLatency;
+            Console.WriteLine("  MIMO settings: IsMimoSupported {0}, source latency {1} s, receiver latency {2} s",
+                mimo.MIMOModeFlag, source.SyncMultipleChassisLatency, receiver.SyncMultipleChassisLatency);
         }
 
         private static void PrintPim(string name, PimObject pim, IPimDiagAccess diag)

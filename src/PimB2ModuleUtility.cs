@@ -151,7 +151,7 @@ namespace Agilent.ObtPhysics
             try
             {
                 reader = new StreamReader
-                        (Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Keysight\X-Series Instrument\MimoConfig.xml"));
+                        (Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Keysight", "X-Series Instrument", "MimoConfig.xml"));
 
                 XmlSerializer deserializer = new XmlSerializer(typeof(MimoConfig));
                 mimoConfig = (MimoConfig)deserializer.Deserialize(reader);

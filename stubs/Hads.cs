@@ -1039,10 +1039,14 @@ namespace HADS.SigGen
         OnTrigger,
     }
 
-    /// <summary>Numbers of the source's core triggers; Out1 is the trigger output line 0.</summary>
+    /// <summary>
+    /// Numbers of the source's core triggers; Out1, the RF-blanking marker output, is the second
+    /// trigger output, line 4 after the shared output at line 3 (the trigger setup programs lines
+    /// 0 to 3 and 6 for itself).
+    /// </summary>
     public static class ICoreTriggerIndex
     {
-        public const int Out1 = 0;
+        public const int Out1 = 4;
     }
 
     /// <summary>Waveform markers of an ARB file.</summary>
@@ -1071,15 +1075,19 @@ namespace HADS.SigGen
         TriggerOut,
     }
 
+    /// <summary>
+    /// The PA-test setup writes the same trigger-system register as user register 3, with 2 for a
+    /// restart and 1 for go, so the names have those numbers.
+    /// </summary>
     public enum SigGenUserRegister
     {
-        TriggerSystemStatus,
+        TriggerSystemStatus = 3,
     }
 
     public enum UserRegisterValues
     {
-        Restart,
-        Go,
+        Restart = 2,
+        Go = 1,
     }
 
     public enum UserRegisters

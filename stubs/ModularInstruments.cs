@@ -288,14 +288,18 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
         VXISync
     }
 
+    /// <summary>
+    /// The MIMO group of a module; the source names the groups Group0 to Group2 and the receiver
+    /// GROUP_0 to GROUP_2, so those names are one value each.
+    /// </summary>
     public enum SyncRouteGroup
     {
         Group0,
         Group1,
         Group2,
-        GROUP_0,
-        GROUP_1,
-        GROUP_2
+        GROUP_0 = Group0,
+        GROUP_1 = Group1,
+        GROUP_2 = Group2
     }
 
     public enum TriggerSlopes

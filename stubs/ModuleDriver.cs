@@ -581,6 +581,8 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Common
     public class ModuleRecordingControl
     {
         private readonly List<string> m_steps = new List<string>();
+        // What each step does again when the stream plays it (null for a step with no setting).
+        private readonly List<Action> m_replays = new List<Action>();
         private bool m_running;
         private int m_iterations;
         private int m_loopCount;
@@ -591,9 +593,15 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Common
 
         public bool Record { get; set; }
 
+        /// <summary>
+        /// Raised by Start, for the module's own answer to a started stream.
+        /// </summary>
+        internal event EventHandler Started;
+
         public void Clear()
         {
             m_steps.Clear();
+            m_replays.Clear();
             m_mainSectionIndex = 0;
             m_loopbackSectionIndex = 0;
             m_endSectionIndex = 0;
@@ -630,6 +638,20 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Common
             m_loopCount = loopCount;
             m_waitForArm = waitForArm;
             m_running = true;
+            // The stream plays its recorded settings from the start up to its first wait for an
+            // event (the first step's trigger), where it stays.
+            for (int i = 0; i < m_steps.Count && !m_steps[i].StartsWith("WaitForEvent:", StringComparison.Ordinal); i++)
+            {
+                if (m_replays[i] != null)
+                {
+                    m_replays[i]();
+                }
+            }
+            EventHandler started = Started;
+            if (started != null)
+            {
+                started(this, EventArgs.Empty);
+            }
         }
 
         public void Abort()
@@ -648,11 +670,12 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Common
             m_running = false;
         }
 
-        internal void AddStep(string step)
+        internal void AddStep(string step, Action replay = null)
         {
             if (Record)
             {
                 m_steps.Add(step);
+                m_replays.Add(replay);
             }
         }
     }

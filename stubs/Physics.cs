@@ -195,16 +195,20 @@ namespace Agilent.Physics
         Sequence
     }
 
+    /// <summary>
+    /// The modulation of a step. The configs carry the CRFSModulationType names and the source
+    /// board's setup switches on the MOD_ names, so None, AM and FM are one value each.
+    /// </summary>
     public enum CRFSModulationType
     {
         CRFSModulationTypeNone,
         CRFSModulationTypeAM,
         CRFSModulationTypeFM,
         CRFSModulationTypePM,
-        MOD_None,
-        MOD_AM,
-        MOD_FM,
-        MOD_IQ
+        MOD_IQ,
+        MOD_None = CRFSModulationTypeNone,
+        MOD_AM = CRFSModulationTypeAM,
+        MOD_FM = CRFSModulationTypeFM
     }
 
     public enum CRFSNextTriggerAction
@@ -219,6 +223,12 @@ namespace Agilent.Physics
         Hold
     }
 
+    /// <summary>
+    /// How a step plays. The list-sequence source times StepAndRepeat and StepAndStop steps by
+    /// the mark period that the generator computes for the duration-only and play-count-only
+    /// modes (a StepAndStop CW step loops, a stored waveform plays its count), so those names are
+    /// one value each.
+    /// </summary>
     public enum CRFSPlaybackMode
     {
         pmNone,
@@ -231,8 +241,8 @@ namespace Agilent.Physics
         StepAndStop,
         HoldAndStop,
         HoldAndAbort,
-        CRFSPlaybackModeDurationOnly,
-        CRFSPlaybackModeNumberOfPlayCountOnly
+        CRFSPlaybackModeDurationOnly = StepAndRepeat,
+        CRFSPlaybackModeNumberOfPlayCountOnly = StepAndStop
     }
 
     public enum CRFSTriggerOutSelection
@@ -258,7 +268,10 @@ namespace Agilent.Physics
 
     /// <summary>
     /// The source's trigger inputs. PimB2Source derives the PXI line as (value - 9), so
-    /// Ext1_Pxi01 is 9 (PXI line 0) up to Ext1_Pxi08 at 16 (PXI line 7).
+    /// Ext1_Pxi01 is 9 (PXI line 0) up to Ext1_Pxi08 at 16 (PXI line 7). The driver names one
+    /// input in several ways (the trigger setup External1 and Software, the ARB source
+    /// ExternalTrig1/ExternalTrig2/BusTrigger, the list source ExternalTrigger1/ExternalTrigger2,
+    /// the PA-test setup Instr_Ext1TrigIn and SW), so those names are one value each.
     /// </summary>
     public enum CRFSTriggerSource
     {
@@ -266,11 +279,11 @@ namespace Agilent.Physics
         Instr_Ext1TrigIn,
         Inter,
         SW,
-        Software,
-        BusTrigger,
-        External1,
-        ExternalTrig1,
-        ExternalTrig2,
+        Software = SW,
+        BusTrigger = SW,
+        External1 = Instr_Ext1TrigIn,
+        ExternalTrig1 = Instr_Ext1TrigIn,
+        ExternalTrig2 = 8,
         Ext1_Pxi01 = 9,
         Ext1_Pxi02 = 10,
         Ext1_Pxi03 = 11,
@@ -279,9 +292,9 @@ namespace Agilent.Physics
         Ext1_Pxi06 = 14,
         Ext1_Pxi07 = 15,
         Ext1_Pxi08 = 16,
-        ExternalTrigger1,
-        ExternalTrigger2,
-        SigBus1,
+        ExternalTrigger1 = Instr_Ext1TrigIn,
+        ExternalTrigger2 = ExternalTrig2,
+        SigBus1 = 17,
         UserDefinedData,
         tsBus
     }

@@ -422,9 +422,13 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.BBG
         {
         }
 
+        /// <summary>
+        /// Takes effect at once; while a control stream records, the write is also a step of it.
+        /// </summary>
         public void WriteUserRegister(long register, int value)
         {
             m_userRegisters[register] = value;
+            m_module.RecordingControl.AddStep("UserRegister:" + register + "=" + value, () => m_userRegisters[register] = value);
         }
 
         public int ReadUserRegister(long register)
@@ -744,8 +748,9 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Source
     /// </summary>
     public class SourceModule : Agilent.ObtPhysics.ModuleDriver.TRxModule.Common.CommonParentModule
     {
-        // Trigger lines 0 to 6 are the shared input, input 2, SigBus, shared output and PXI lines
-        // the driver programs; the dedicated input and the ADC trigger follow them.
+        // Trigger lines 0 to 6 are the shared input, input 2, SigBus, shared output, the marker
+        // output (ICoreTriggerIndex.Out1) and PXI lines the driver programs; the dedicated input
+        // and the ADC trigger follow them.
         public enum SourceTriggerCoreIndexes
         {
             TrigInDedicated = 7,
@@ -794,6 +799,8 @@ namespace Agilent.ObtPhysics.ModuleDriver.TRxModule.Source
             WaveformLicenseCatalog = new WaveformLicenseCatalog();
             MimoRole = eMimoRole.mimoStandalone;
             RmsModulation = 1.0;
+            // Starting the recorded control stream arms the source: the module raises ARM.
+            RecordingControl.Started += (sender, e) => CoreEvents.RaiseArm();
         }
 
         #region Boards and parts

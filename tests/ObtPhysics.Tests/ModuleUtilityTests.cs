@@ -3,11 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Agilent.ModularInstruments;
+using Agilent.ModularInstruments.M9214.MoonstoneAPI;
 using Agilent.ObtPhysics;
+using Agilent.ObtPhysics.Example;
 using Agilent.ObtPhysics.ModuleDriver.Common;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
 using Agilent.Physics;
+using Agilent.SAPhysics.CRFSPlay;
+using HADS.SigGen;
 using Xunit;
 
 namespace ObtPhysics.Tests
@@ -15,7 +19,7 @@ namespace ObtPhysics.Tests
     public class ModuleUtilityTests : IDisposable
     {
         private static readonly string s_mimoFile = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Keysight\X-Series Instrument\MimoConfig.xml");
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Keysight", "X-Series Instrument", "MimoConfig.xml");
 
         private PimB2Receiver m_receiver;
         private PimB2Source m_source;
@@ -25,6 +29,7 @@ namespace ObtPhysics.Tests
             PimB2ModuleUtility.ClearPimB2Modules();
             PimB2ModuleUtility.CreatePimB2Modules("PXI0::10-0.0::INSTR", "PXI0::11-0.0::INSTR", "Simulate=true", true, out m_receiver, out m_source);
             DeviceFinder.Instruments.Clear();
+            Directory.CreateDirectory(Path.GetDirectoryName(s_mimoFile));
         }
 
         public void Dispose()
@@ -130,6 +135,27 @@ namespace ObtPhysics.Tests
             Assert.Equal(3, config.MIMOChassisNumber);
             Assert.Equal(1e-6, config.MultipleChassisSourceLatency);
             Assert.Equal(0.54e-6, config.MultipleChassisReceiverLatency);
+        }
+
+        [Fact]
+        public void HostHandsTheMimoSettingsToThePims()
+        {
+            File.WriteAllText(s_mimoFile, "<MimoConfig><MIMOModeFlag>true</MIMOModeFlag><MultipleChassisSourceLatency>2.5E-07</MultipleChassisSourceLatency>"
+                + "<MultipleChassisReceiverLatency>7.5E-07</MultipleChassisReceiverLatency></MimoConfig>");
+            var reference = new PimM9300aReference("PXI0::12-0.0::INSTR", true, true);
+            Program.HandOverMimoConfig(PimB2ModuleUtility.GetMimoConfig(), reference, m_source, m_receiver);
+            Assert.True(reference.IsMimoSupported && m_source.IsMimoSupported && m_receiver.IsMimoSupported);
+            Assert.Equal(7.5e-7, m_receiver.SyncMultipleChassisLatency);
+
+            // A multi-chassis master moves its baseband by half the file's source latency.
+            m_source.Open();
+            m_source.Initialize();
+            var config = new CRFSPlayParameters { OperatingMode = CRFSOperatingMode.PlayArb, SyncRoute = SyncConfig.ExtendOscillator, SyncRouteGroup = SyncRouteGroup.Group1 };
+            config.TimeStepData.Add(new TimeStepData { WaveformType = CRFSWaveformType.Cw, Frequency = 1e9, Amplitude = -10, RFOutputOn = true });
+            m_source.InitiateSignalGeneration(config, new AbortHandler());
+            m_source.SetupSignalGeneration();
+            m_source.Shutdown();
+            Assert.Equal(1.25e-7, Module.SourceModule.BBG.BasebandDelay, 12);
         }
 
         [Fact]

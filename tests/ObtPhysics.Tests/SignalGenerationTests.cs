@@ -76,6 +76,40 @@ namespace ObtPhysics.Tests
             return config;
         }
 
+        /// <summary>A list sequence of the given steps, initiated and set up.</summary>
+        private void SetupList(int repeatCount, params TimeStepData[] steps)
+        {
+            CRFSPlayParameters config = Play(CRFSOperatingMode.ListSequence, steps);
+            config.RepeatCount = repeatCount;
+            Assert.Equal(SigGenReturnCode.Success, m_source.InitiateSignalGeneration(config, new AbortHandler()));
+            Assert.Equal(SigGenReturnCode.Success, m_source.SetupSignalGeneration());
+        }
+
+        private static TimeStepData ListStep(CRFSWaveformType type, double frequency, double level, CRFSPlaybackMode mode)
+        {
+            TimeStepData step = Step(type, frequency, level);
+            step.PlaybackMode = mode;
+            step.Duration = 1e-3;
+            step.TriggerSource = CRFSTriggerSource.Software;
+            return step;
+        }
+
+        /// <summary>Starts the signal generation as the host does; it must return by itself.</summary>
+        private SigGenReturnCode Start()
+        {
+            Task<SigGenReturnCode> start = Task.Run(() => m_source.StartSignalGeneration());
+            Assert.True(start.Wait(5000), "StartSignalGeneration did not return");
+            return start.Result;
+        }
+
+        private void LoadWaveform(string id, ulong samples)
+        {
+            var data = new byte[4 * samples];
+            data[0] = 0x40;
+            m_source.InitiateArbWaveform(new CRFSArbMemoryConfigureParameters { ID = id, DataType = DataType.ArbWaveform, NumberOfSamples = samples });
+            m_source.LoadArb(new CRFSArbMemoryConfigureParameters { ID = id, DataType = DataType.ArbWaveform, NumberOfSamples = samples, WaveformData = data });
+        }
+
         private static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 500 && !condition(); i++)
@@ -88,17 +122,8 @@ namespace ObtPhysics.Tests
         [Fact]
         public void ListSequenceRecordsEachStepArmsTriggersAndStops()
         {
-            CRFSPlayParameters config = Play(CRFSOperatingMode.ListSequence,
-                Step(CRFSWaveformType.CW, 1e9, -10), Step(CRFSWaveformType.CW, 2e9, -20), Step(CRFSWaveformType.CW, 3e9, -30));
-            foreach (TimeStepData step in config.TimeStepData)
-            {
-                step.PlaybackMode = CRFSPlaybackMode.StepAndRepeat;
-                step.Duration = 1e-3;
-                step.TriggerSource = CRFSTriggerSource.Software;
-            }
-            config.RepeatCount = 1;
-            Assert.Equal(SigGenReturnCode.Success, m_source.InitiateSignalGeneration(config, new AbortHandler()));
-            Assert.Equal(SigGenReturnCode.Success, m_source.SetupSignalGeneration());
+            SetupList(1, ListStep(CRFSWaveformType.CW, 1e9, -10, CRFSPlaybackMode.StepAndRepeat),
+                ListStep(CRFSWaveformType.CW, 2e9, -20, CRFSPlaybackMode.StepAndRepeat), ListStep(CRFSWaveformType.CW, 3e9, -30, CRFSPlaybackMode.StepAndRepeat));
 
             // Each step's RF setting is in the recorded control stream; the repeat loops back to the first.
             Assert.Equal(new[] { Tuple.Create(1e9, -10.0, true), Tuple.Create(2e9, -20.0, true), Tuple.Create(3e9, -30.0, true), Tuple.Create(1e9, -10.0, true) },
@@ -107,12 +132,8 @@ namespace ObtPhysics.Tests
             Assert.Equal(3, sequences.Count);
             Assert.Equal(0, sequences[2].NextSequence);
 
-            Task<SigGenReturnCode> start = Task.Run(() => m_source.StartSignalGeneration());
-            while (!start.Wait(10))
-            {
-                Module.CoreEvents.RaiseArm();
-            }
-            Assert.Equal(SigGenReturnCode.Success, start.Result);
+            // Starting the recorded stream arms the source by itself.
+            Assert.Equal(SigGenReturnCode.Success, Start());
             Assert.True(StatusReporter.Instance.SourceInControlStream);
             Assert.False(StatusReporter.Instance.SourceWaitingForTrigger);
             Module.BBG.WriteUserRegister(1, 1);
@@ -126,6 +147,65 @@ namespace ObtPhysics.Tests
             Assert.False(StatusReporter.Instance.SourceInControlStream);
             Assert.False(StatusReporter.Instance.SourceWaitingForTrigger);
             m_source.CleanupSignalGeneration();
+        }
+
+        [Fact]
+        public void ListStepsLastTheirDurationOrTheirPlayCount()
+        {
+            LoadWaveform("wave", 100);
+            TimeStepData cw = ListStep(CRFSWaveformType.CW, 1e9, -10, CRFSPlaybackMode.StepAndRepeat);
+            cw.Duration = 2.5e-3;
+            TimeStepData arb = ListStep(CRFSWaveformType.Arb, 2e9, -20, CRFSPlaybackMode.StepAndStop);
+            arb.ID = "wave";
+            arb.PlayCount = 3;
+            arb.SampleRate = 50e6;
+            SetupList(0, cw, arb, ListStep(CRFSWaveformType.CW, 3e9, -30, CRFSPlaybackMode.StepAndRepeat));
+
+            // The CW step plays 2.5 ms at the CW sample rate, the waveform three times its 100 samples.
+            SequenceList sequences = Module.BBG.Channels[0].Arb.SequenceList;
+            Assert.Equal((uint)(2.5e-3 * 200e6), sequences[0].FieldList.Single().Length);
+            Assert.Equal(3, sequences[1].Repeats);
+            Assert.Equal(100u, sequences[1].FieldList.Single().Length);
+        }
+
+        [Fact]
+        public void SoftwareTriggerStartsAListThatDoesNotRepeat()
+        {
+            SetupList(0, ListStep(CRFSWaveformType.CW, 1e9, -10, CRFSPlaybackMode.StepAndRepeat),
+                ListStep(CRFSWaveformType.CW, 2e9, -20, CRFSPlaybackMode.StepAndRepeat));
+            Assert.Equal(SigGenReturnCode.Success, Start());
+            m_source.SwTrigger();
+            Assert.True(Module.IsPlaying);
+            m_source.stop();
+        }
+
+        [Fact]
+        public void ExternalTriggerOneIsSetUpAndRestartsThePlay()
+        {
+            TimeStepData step = Step(CRFSWaveformType.Cw, 1e9, -10);
+            step.TriggerSource = CRFSTriggerSource.External1;
+            CRFSPlayParameters config = Play(CRFSOperatingMode.PlayArb, step);
+            config.NextTriggerAction = CRFSNextTriggerAction.Restart;
+            Assert.Equal(SigGenReturnCode.Success, m_source.InitiateSignalGeneration(config, new AbortHandler()));
+            Assert.Equal(SigGenReturnCode.Success, m_source.SetupSignalGeneration());
+
+            Assert.Equal(TrigSource.Ext2, Module.BBG.TriggerSource);
+            Assert.Equal(TriggerDirection.Input, Module.GetTrigger(1).Direction);
+            Assert.Equal(SignalSources.Ext1TrigIn, Module.BBG.Signal.ArbRestart);
+            // The trigger system register holds a restart as the PA-test setup numbers it.
+            Assert.Equal(2, Module.BBG.ReadUserRegister(3));
+        }
+
+        [Fact]
+        public void AnAmStepReachesTheModuleAsAm()
+        {
+            TimeStepData step = Step(CRFSWaveformType.Cw, 1e9, -10);
+            step.ModulationType = CRFSModulationType.CRFSModulationTypeAM;
+            step.ModulationDepth = 0.5;
+            step.ModulationRate = 1e3;
+            Assert.Equal(SigGenReturnCode.Success, m_source.InitiateSignalGeneration(Play(CRFSOperatingMode.PlayArb, step), new AbortHandler()));
+            Assert.Equal(SigGenReturnCode.Success, m_source.SetupSignalGeneration());
+            Assert.Equal(BBG_SubModule.ModulationTypes.Amplitude, Module.BBG.Channels[0].Modulation);
         }
 
         [Fact]
@@ -156,14 +236,12 @@ namespace ObtPhysics.Tests
         [Fact]
         public void PlayArbPlaysTheLoadedWaveformsSegment()
         {
-            var samples = new byte[400];
-            samples[0] = 0x40;
-            m_source.InitiateArbWaveform(new CRFSArbMemoryConfigureParameters { ID = "wave", DataType = DataType.ArbWaveform, NumberOfSamples = 100 });
-            m_source.LoadArb(new CRFSArbMemoryConfigureParameters { ID = "wave", DataType = DataType.ArbWaveform, NumberOfSamples = 100, WaveformData = samples });
+            LoadWaveform("wave", 100);
             TimeStepData step = Step(CRFSWaveformType.Arb, 1.5e9, -12);
             step.ID = "wave";
             step.SampleRate = 50e6;
             step.RMS = 2;
+            step.PulseRouting = 2;
 
             Assert.Equal(SigGenReturnCode.Success, m_source.InitiateSignalGeneration(Play(CRFSOperatingMode.PlayArb, step), new AbortHandler()));
             Assert.Equal(SigGenReturnCode.Success, m_source.SetupSignalGeneration());
@@ -176,6 +254,11 @@ namespace ObtPhysics.Tests
             Assert.Equal(1.5e9, Module.Frequency);
             Assert.Equal(-12 - 20 * Math.Log10(2), Module.PowerLevel, 9);
             Assert.True(Module.IsPlaying);
+
+            // The RF-blanking marker keeps its own trigger output through the trigger setup.
+            ICoreTrigger blanking = Module.GetTrigger(ICoreTriggerIndex.Out1);
+            Assert.True(blanking.Enabled);
+            Assert.Equal(TriggerSource.Marker2, blanking.OutputPortSource);
         }
 
         [Fact]
@@ -220,6 +303,10 @@ namespace ObtPhysics.Tests
             CRFSPlayParameters config = SetupCw(SyncConfig.ExtendOscillator, SyncRouteGroup.Group2);
             Assert.Equal(eMimoRole.mimoGroupThreeMaster, Module.MimoRole);
             Assert.Equal(CRFSTriggerSource.Instr_Ext1TrigIn, config.TimeStepData[0].TriggerSource);
+
+            // The receiver's name of a group is the same group.
+            SetupCw(SyncConfig.In, SyncRouteGroup.GROUP_1);
+            Assert.Equal(eMimoRole.mimoGroupTwo, Module.MimoRole);
         }
 
         [Fact]
