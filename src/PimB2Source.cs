@@ -827,6 +827,7 @@ namespace Agilent.ObtPhysics
                 // have been copied.
                 heldbackdata.KeepAlive = false;
                 waveform.HeldBackData = null;
+                markers = waveform.HeldBackMarkers.Concat(markers).ToArray();
             }
 
             ulong totalLength = waveform.NumberOfSamples;
@@ -856,10 +857,10 @@ namespace Agilent.ObtPhysics
                 bool ConvertType = parameters.DataType == DataType.ArbWaveform ? true : false;
 
                 // Writes at offset samplesLoaded with LoadSample*2 doubles taken from the start of
-                // the merged buffer. The markers cover only this chunk's samples.
+                // the merged buffer, with the markers of those same samples.
                 m_arbManager.SetArbMemory(waveform.MemorySegment, samplesLoaded,
                     new ArraySegment<double>(formattedWaveformData.InnerArray(), formattedWaveformData.InnerLowerBound, (int)(LoadSample * 2)),
-                    new ArraySegment<byte>(markers), ConvertType);
+                    new ArraySegment<byte>(markers, 0, (int)LoadSample), ConvertType);
             }
 
             // Now update the samples loaded
@@ -873,6 +874,7 @@ namespace Agilent.ObtPhysics
                 heldbackarray.KeepAlive = true;
                 formattedWaveformData.CopyTo(heldbackarray, (int)LoadSample * 2, 0, (int)OldData * 2);
                 waveform.HeldBackData = heldbackarray;
+                waveform.HeldBackMarkers = markers.Skip((int)LoadSample).Take((int)OldData).ToArray();
             }
 
             return waveform.SamplesLoaded;

@@ -60,6 +60,11 @@ namespace Agilent.ObtPhysics
         public ArraySegmentEx<double> HeldBackData { get; set; }
 
         /// <summary>
+        /// Markers of the samples in HeldBackData
+        /// </summary>
+        public byte[] HeldBackMarkers { get; set; }
+
+        /// <summary>
         /// Waveform Size in bytes
         /// </summary>
         public ulong SizeInBytes

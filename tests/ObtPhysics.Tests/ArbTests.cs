@@ -86,7 +86,7 @@ namespace ObtPhysics.Tests
             MemorySegment segment = Memory.DramSegmentList.Segments.Single();
             double[] iq = Memory.GetMemory<double>(segment);
             Assert.Equal(Enumerable.Range(0, 100).SelectMany(n => new[] { I(n) / 32768.0, -I(n) / 32768.0 }), iq);
-            Assert.Equal(Enumerable.Range(0, 8).Select(n => (byte)n), Memory.GetMarkers(segment).Take(8));
+            Assert.Equal(Enumerable.Range(0, 100).Select(n => (byte)(n % 16)), Memory.GetMarkers(segment));
         }
 
         [Fact]
