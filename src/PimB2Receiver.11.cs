@@ -528,6 +528,11 @@ namespace Agilent.ObtPhysics
             catch (Exception ex)
             {
                 PhysicsTrace.TraceException("Arm Trigger: waiting for armed event: ", ex);
+                if (signalWaitingArmState)
+                {
+                    SignalWaitingToArmTriggerState(false);
+                }
+                return HADS.SacqReturnCODE.HardwareError;
             }
             return HADS.SacqReturnCODE.OK;
         }
@@ -560,8 +565,6 @@ namespace Agilent.ObtPhysics
                         m_receiver.CoreEvents.WaitForEvent(m_Triggered, -1, abortEvent);
                         break;
                 }
-
-                SignalWaitForTriggerState(false);
             }
             catch (Agilent.ModularInstruments.Core.Utility.WaitForEventAbortException)
             {
@@ -571,9 +574,11 @@ namespace Agilent.ObtPhysics
             catch (Exception ex)
             {
                 PhysicsTrace.TraceException("Arm Trigger: waiting for triggerred event: ", ex);
+                throw;
             }
             finally
             {
+                SignalWaitForTriggerState(false);
                 abortHandler.releaseAbortEvent();
             }
             if ((!waitState && TriggerTimeoutMode.forceTriggerAndWait != timeOutmMde) ||
@@ -597,6 +602,7 @@ namespace Agilent.ObtPhysics
             TriggerTimeoutMode timeOutmMde, double timeOut, AbortHandler abortHandler)
         {
             Boolean abortRequestedPriorToHardwareDone = false;
+            HADS.SacqReturnCODE ret = HADS.SacqReturnCODE.OK;
             SignalTriggeredState(true);
 
             System.Threading.AutoResetEvent abortEvent = abortHandler.getAbortEvent(ref abortRequestedPriorToHardwareDone);
@@ -607,17 +613,19 @@ namespace Agilent.ObtPhysics
             catch (Agilent.ModularInstruments.Core.Utility.WaitForEventAbortException ex)
             {
                 PhysicsTrace.TraceException("Arm Trigger: waiting for done abort: ", ex);
+                ret = HADS.SacqReturnCODE.WasAbort;
             }
             catch (Exception ex)
             {
                 PhysicsTrace.TraceException("Arm Trigger: waiting for done event: ", ex);
+                ret = HADS.SacqReturnCODE.HardwareError;
             }
             finally
             {
                 abortHandler.releaseAbortEvent();
             }
             SignalTriggeredState(false);
-            return HADS.SacqReturnCODE.OK;
+            return ret;
         }
 
         public void MapMeasStatusToTriggerOutput(bool enable)

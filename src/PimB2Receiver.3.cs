@@ -687,15 +687,17 @@ namespace Agilent.ObtPhysics
             Int32 timeout = Timeout.Infinite;
             bool saveState = false;
 
-            AutoResetEvent waitAbortEvent = abortHandler.getAbortEvent(ref saveState);
             // The loop exits on an abort request or when user register 3 holds the Abort command.
-            // Wait exceptions are swallowed and the loop rechecks.
+            // Each pass takes the abort event and releases it. An abort ends the wait and the loop
+            // rechecks; any other wait error fails the retrieval.
             while (!abortHandler.abortRequested() && m_receiver.Digitizer.ReadUserRegister(3) != ((int)DigitizerCommand.Abort))
                 try
                 {
+                    AutoResetEvent waitAbortEvent = abortHandler.getAbortEvent(ref saveState);
                     m_receiver.CoreEvents.WaitForEvent(m_waitEventUser, timeout, waitAbortEvent);
                 }
-                catch (Exception) { }
+                catch (Agilent.ModularInstruments.Core.Utility.WaitForEventAbortException) { }
+                catch (Exception) { return false; }
                 finally
                 {
                     abortHandler.releaseAbortEvent();
@@ -821,10 +823,8 @@ namespace Agilent.ObtPhysics
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
 
-            // Exceptions are swallowed, so this always returns true and callers' false paths never
-            // run.
             return true;
         }
 

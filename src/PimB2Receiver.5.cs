@@ -429,8 +429,8 @@ namespace Agilent.ObtPhysics
             {
                 if (m_inputs.ChannelFilterShape == ChannelFilterShapeEnum.CUSTOM)
                 {
-                    // This cast, not TranslateChannelFilterShape, selects the custom shape code.
-                    m_receiver.Digitizer.Channels[0].ChannelFilter.Shape = (FilterShapes)SIMULATED_TEST_DATA_SIZE;
+                    // The custom shape code, which TranslateChannelFilterShape does not map.
+                    m_receiver.Digitizer.Channels[0].ChannelFilter.Shape = FilterShapes.Custom;
                     m_receiver.Digitizer.Channels[0].ChannelFilter.Delay = m_inputs.ChannelFilterDelay;
                     m_receiver.Digitizer.Channels[0].ChannelFilter.TapCount = m_inputs.ChannelFilterTapCount;
                     m_receiver.Digitizer.Channels[0].ChannelFilter.SetCustomFilterTaps(m_inputs.ChannelFilterTaps);

@@ -471,7 +471,7 @@ namespace Agilent.ObtPhysics
 
             var capSettings = (Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer.CaptureSettings)settings.CaptureSettings;
 
-            if (capSettings.MultiCaptureMode)
+            if (capSettings != null && capSettings.MultiCaptureMode)
             {
                 m_receiver.Digitizer.StartDataOutput(settings.Channel, 
                     capSettings,

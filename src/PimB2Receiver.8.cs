@@ -234,7 +234,7 @@ namespace Agilent.ObtPhysics {
 			m_receiver.Digitizer.DitherRate = 20E6;
 			m_receiver.Digitizer.SyncConnection = SyncConnections.None;
 			m_receiver.Digitizer.SyncMode = SyncModes.Sync;
-            m_receiver.Digitizer.Channels[0].OutputDataType = DataTypes.ASCII;
+            m_receiver.Digitizer.Channels[0].OutputDataType = DataTypes.IQFloat;
 			m_receiver.Digitizer.Channels[0].Accumulation.Mode = AccumulationModes.None;
 			m_receiver.Digitizer.Channels[0].BlocksPerCapture = 1;
 			m_receiver.Digitizer.Channels[0].ContinuousMode = false;

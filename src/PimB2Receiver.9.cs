@@ -109,7 +109,7 @@ namespace Agilent.ObtPhysics
             case TriggerSource.RFBurst:
                 {
                     // Set the trigger source for digitalizer
-                    TriggerSlopes i1 = m_receiver.Digitizer.Channels[(int)RxSources.I].TriggerSlope;
+                    TriggerSlopes i1 = TranslateTriggerSlope(trigConfig.TriggerSlope);
                     // Any slope other than Positive or Negative leaves sense false.
                     bool sense = false;
                     if (i1 == TriggerSlopes.Positive)
@@ -169,6 +169,7 @@ namespace Agilent.ObtPhysics
                 // requested offset of 5e-3 with 2e-3 already synced programs 3e-3. ArmAcquisition
                 // updates the synced value only after a successful arm.
                 m_receiver.Digitizer.SchedulePeriodOffset = trigConfig.FrameTrigOffsetOnce- m_PeriodicTriggerLastSyncedOffset;
+                m_PeriodicTriggerLastRequestedOffset = trigConfig.FrameTrigOffsetOnce;
                 m_receiver.Digitizer.ScheduleResetMode = ScheduleResetModes.TriggerArmReset;
 
                 framePulseTrigger = m_receiver.GetTrigger((int)RoutableTriggers.FramePulse);
@@ -252,8 +253,6 @@ namespace Agilent.ObtPhysics
                     goto case TriggerSource.TriggerBus_7;
                 }
 
-                // This line is reached only when no sync branch above jumped away.
-                m_PeriodicTriggerLastRequestedOffset = trigConfig.FrameTrigOffsetOnce;
                 break;
             case TriggerSource.TriggerBus_0:            
                 m_receiver.Digitizer.Channels[(int)RxSources.I].TriggerSource = TriggerSources.External3;

@@ -422,7 +422,8 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI.Filter
         NyquistLong,
         NyquistShort,
         ShortNyquistVNA,
-        HarmonicImageRejection
+        HarmonicImageRejection,
+        Custom
     }
 }
 

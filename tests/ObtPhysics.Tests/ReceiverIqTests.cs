@@ -4,6 +4,8 @@ using Agilent.Common.MemoryManager;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI.Filter;
 using Agilent.ObtPhysics;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer;
+using Agilent.ObtPhysics.ModuleDriver.TRxModule.Receiver;
+using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;
 using Agilent.Physics;
 using Agilent.SAPhysics;
 using Agilent.SAPhysics.FixedTunedAcquisition;
@@ -11,6 +13,7 @@ using HADS;
 using HADS.SigAcq;
 using HADS.SigGen;
 using Xunit;
+using TriggerPolarity = Agilent.ModularInstruments.Trigger.TriggerPolarity;
 
 namespace ObtPhysics.Tests
 {
@@ -34,6 +37,11 @@ namespace ObtPhysics.Tests
         public void Dispose()
         {
             PimB2ModuleUtility.ClearPimB2Modules();
+        }
+
+        private static ReceiverModule Rx
+        {
+            get { return PimB2ModuleUtility.TransceiverObject.ReceiverModule; }
         }
 
         private static DigitizerChannel IqChannel
@@ -238,9 +246,43 @@ namespace ObtPhysics.Tests
             Assert.Equal(FilterShapes.Undefined, gaussShape);
             Assert.Equal(FilterShapes.Undefined, IqChannel.ChannelFilter.Shape);
 
+            rrc.ChannelFilterShape = ChannelFilterShapeEnum.CUSTOM;
+            rrc.ChannelFilterTaps = new[] { 0.25, 0.5, 0.25 };
+            rrc.ChannelFilterTapCount = 3;
+            Setup(rrc);
+            Assert.Equal(FilterShapes.Custom, IqChannel.ChannelFilter.Shape);
+
             Assert.Equal(new[] { 50e6, 50e6, 160e6, 0.0 },
                 new[] { RBWType.GAUSSIAN, RBWType.AUTO, RBWType.FLATTOP, RBWType.Custom }.Select(m_receiver.MaxIFBw));
             Assert.Equal((ulong)((1L << 28) - 1024 * 4), m_receiver.MaxCaptureSamples());
+        }
+
+        [Fact]
+        public void TriggerSetupFollowsTheRequestedSlopeAndSyncedPeriodicOffset()
+        {
+            // A periodic IF trigger synced to external trigger 1: the offset once armed is the base of the next.
+            FixedTunedAcquisitionParameters periodic = Iq(4e6, RBWType.GAUSSIAN, 64);
+            periodic.TriggerSource = TriggerSource.IF;
+            periodic.FrameTriggerSync = PeriodTrigSyncSource.ExternalTrigger1;
+            periodic.FrameTriggerPeriod = 10e-3;
+            periodic.FrameTrigOffsetOnce = 5e-3;
+            Setup(periodic);
+            Assert.Equal(5e-3, Rx.Digitizer.SchedulePeriodOffset, 12);
+            Assert.Equal(SacqReturnCODE.SACQ_API_SUCCESS, m_receiver.ArmIQAcquisition(66, new AbortHandler()));
+            periodic.FrameTrigOffsetOnce = 7e-3;
+            Setup(periodic);
+            Assert.Equal(2e-3, Rx.Digitizer.SchedulePeriodOffset, 12);
+
+            // The RF burst input from the source takes the slope asked for, not the one set before.
+            var burstInput = PimB2ModuleUtility.TransceiverObject.SourceModule.GetTrigger((int)SourceModule.SourceTriggerCoreIndexes.TrigInDedicated);
+            FixedTunedAcquisitionParameters burst = Iq(4e6, RBWType.GAUSSIAN, 64);
+            burst.TriggerSource = TriggerSource.RFBurst;
+            burst.TriggerSlope = TriggerSlope.Positive;
+            Setup(burst);
+            TriggerPolarity positive = burstInput.Polarity;
+            burst.TriggerSlope = TriggerSlope.Negative;
+            Setup(burst);
+            Assert.NotEqual(positive, burstInput.Polarity);
         }
 
         [Fact]
@@ -317,6 +359,12 @@ namespace ObtPhysics.Tests
             Assert.Equal("ReadCaptureData: data type is not supportedSystem.Int16[]", Assert.Throws<Exception>(() =>
                 m_receiver.ReadCaptureData(playback(new short[128], DataType.DataType64), new CapturePlaybackResults(), segment)).Message);
             Assert.Equal(SacqReturnCODE.SACQ_ABORT, m_receiver.ReadCaptureData(aborted, new CapturePlaybackResults(), segment));
+            // Without capture settings the channel's own sample size is used.
+            CapturePlaybackSettings unset = playback(new double[128], DataType.Double);
+            unset.CaptureSettings = null;
+            CapturePlaybackResults read = new CapturePlaybackResults();
+            Assert.Equal(SacqReturnCODE.SACQ_OK, m_receiver.ReadCaptureData(unset, read, segment));
+            Assert.Equal(64, read.SamplesRead);
             Assert.Throws<InvalidOperationException>(() => m_receiver.AllocateCaptureMemorySegment((int)(1L << 28)));
         }
     }

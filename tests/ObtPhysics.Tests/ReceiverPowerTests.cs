@@ -104,6 +104,8 @@ namespace ObtPhysics.Tests
             Assert.Equal(1 / 4e6, high.ActualSamplePeriod, 15); // 40 x decimation of the 100 kS/s point rate
             Assert.False(high.ADCOverRange);
             Assert.Equal(1e9, Module.Frequency);
+            // Read back as two binary values a sample, so the channel outputs I/Q, not text.
+            Assert.Equal(DataTypes.IQFloat, Module.Digitizer.Channels[0].OutputDataType);
         }
 
         [Fact]

@@ -206,6 +206,29 @@ namespace ObtPhysics.Tests
         }
 
         [Fact]
+        public void WaitsReportAnAbortOrAnErrorAndClearTheirStates()
+        {
+            SetupVsa(TriggerSource.Port1);
+            var waitForTrigger = new System.Collections.Generic.List<bool>();
+            m_receiver.FireWaitForTriggerMethod = (sender, e) => waitForTrigger.Add(e.State);
+
+            // No arm yet: the trigger wait fails, and the wait-for-trigger state is taken back.
+            Assert.Throws<ArgumentException>(() => m_receiver.WaitTrigger(false, TimeoutMode.Error, 0.05, new AbortHandler()));
+            Assert.Equal(new[] { true, false }, waitForTrigger);
+            Assert.Equal(SacqReturnCODE.HardwareError, m_receiver.WaitDone(false, TimeoutMode.Error, 0.05, new AbortHandler()));
+
+            m_receiver.WaitArm(false, TimeoutMode.Error, 0.05);
+            AbortHandler abort = new AbortHandler();
+            abort.requestAbort();
+            Assert.Throws<Exception>(() => m_receiver.WaitTrigger(false, TimeoutMode.Wait, 0, abort));
+            Assert.Equal(new[] { true, false, true, false }, waitForTrigger);
+            Assert.Equal(SacqReturnCODE.WasAbort, m_receiver.WaitDone(false, TimeoutMode.Error, 0.05, abort));
+
+            m_receiver.Shutdown();
+            Assert.Equal(SacqReturnCODE.HardwareError, m_receiver.WaitArm(true, TimeoutMode.Error, 0.05));
+        }
+
+        [Fact]
         public void ArmedAcquisitionVerifiesItsTriggerOrForcesItOnTimeout()
         {
             AbortHandler abort = new AbortHandler();
