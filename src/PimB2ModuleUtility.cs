@@ -581,11 +581,11 @@ namespace Agilent.ObtPhysics
                 // Starts from AlignFinished so that, unless the ValidationCompleted handler
                 // reports AlignSuccess, this method returns false.
                 m_ValidationStatus = AlignDoneStatusEnum.AlignFinished;
+                m_DataStored = false;
 
                 module.CalModel.RunSingleAlignment(calId, cal, setup);
-                // m_DataStored is set only by the ValidationCompleted handler and is never reset
-                // here, so a value left over from an earlier run can skip this write when that
-                // event is not raised.
+                // m_DataStored is reset above and set only by the ValidationCompleted handler, so
+                // only this run's validation can skip this write.
                 if (!m_DataStored)
                 {
                     String calFileName = String.Empty;

@@ -86,6 +86,9 @@ namespace Agilent.ObtPhysics
                 binding.MaxBufferPoolSize = 524288;
                 binding.MaxReceivedMessageSize = 65536;
                 EndpointAddress addr = new EndpointAddress("net.pipe://localhost/ServicesObtCommonControl/Service");
+                // A client left by an earlier Open is aborted before it is replaced.
+                if (m_client != null)
+                    m_client.Abort();
                 m_client = new ObtCommonControlClient(context, binding, addr);
             }
             catch (Exception ex)
@@ -396,7 +399,7 @@ namespace Agilent.ObtPhysics
                 throw new Exception("Unable to find Address of Chassis");
             }
 
-            Process prog = new Process();
+            using Process prog = new Process();
             int reprogramMode = 1;
             int biosParameter = 2;
 

@@ -107,6 +107,9 @@ namespace Agilent.ObtPhysics
                 binding.MaxBufferPoolSize = 524288;
                 binding.MaxReceivedMessageSize = 65536;
 
+                // A client left by an earlier Open is aborted before it is replaced.
+                if (m_client != null)
+                    m_client.Abort();
                 m_client = new ReferenceControlClient(ic, binding, new EndpointAddress("net.pipe://localhost/ServicesReferenceControl/Service"));
             }
             catch (Exception e)
@@ -175,8 +178,9 @@ namespace Agilent.ObtPhysics
         {
             FreqReferenceType refType = (FreqReferenceType)refSource;
             // The flag can be changed after construction through CanControlReference. Open reads
-            // it only once, so changing it later affects Setup and capabilities only.
-            if (CanControlReference == true)  // Don't allow to setup if the radio doesn't support it (by device model)
+            // it only once, so changing it later affects Setup and capabilities only. Without a
+            // client, as when simulated or before Open, nothing is set, as in FpgaReprogram.
+            if (CanControlReference == true && m_client != null)  // Don't allow to setup if the radio doesn't support it (by device model)
             {
                 // The service is called only when the source or the frequency differs from the
                 // cached pair. Repeating the current setting costs nothing.

@@ -35,15 +35,14 @@ namespace ObtPhysics.Tests
         }
 
         [Fact]
-        public void SetupGoesToTheServiceOnlyForAChange()
+        public void SetupWithoutAClientSetsNothing()
         {
             PimM9300aReference reference = OpenSimulated();
             reference.Setup(FrequencyReferenceType.Internal, 10e6);
-
-            Exception ex = Assert.Throws<Exception>(() => reference.Setup(FrequencyReferenceType.External, 10e6));
-            Assert.Equal("Exception from Reference Control Service caught in Agilent.ObtPhysics.PimM9300aReference.Setup", ex.Message);
-            Assert.IsType<NullReferenceException>(ex.InnerException);
-            Assert.Throws<Exception>(() => reference.Setup(FrequencyReferenceType.Internal, 20e6));
+            reference.Setup(FrequencyReferenceType.External, 10e6);
+            reference.Setup(FrequencyReferenceType.Internal, 20e6);
+            Assert.True(reference.SetupStatus);
+            new PimM9300aReference("PXI0::12-0.0::INSTR", true, false).Setup(FrequencyReferenceType.External, 20e6);
 
             reference.CanControlReference = false;
             reference.Setup(FrequencyReferenceType.External, 20e6);
