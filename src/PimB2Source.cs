@@ -464,18 +464,17 @@ namespace Agilent.ObtPhysics
             }
 
             SigGenBaseConfig sigGenConfig = new SigGenBaseConfig();
-            // This call also rebuilds m_MpaSetupSteps and can add MPA corrections to step
-            // amplitudes in place, so it must run before any later read of TimeStepData
-            // amplitudes.
+            // This call also rebuilds m_MpaSetupSteps and keeps each step's MPA correction with
+            // its segment.
             SetupSignalGenerationConfiguration(ref sigGenConfig);
 
             switch (m_crfsInputs.OperatingMode)
             {
                 case CRFSOperatingMode.ListSequence: m_sigGen = m_sigGenListSeqGen; break;
                 case CRFSOperatingMode.PlayArb: m_sigGen = m_sigGenArbGen; break;
-                // Pulsed picks no generator. m_sigGen keeps its previous value, or stays null
-                // after construction or Shutdown, before PreConfigure is called on it.
-                case CRFSOperatingMode.Pulsed: break;
+                // Pulsed picks no generator. m_sigGen keeps its previous value; with none yet,
+                // after construction or Shutdown, there is nothing to configure.
+                case CRFSOperatingMode.Pulsed: if (m_sigGen == null) return SigGenReturnCode.InvalidArgument; break;
             }
             m_sigGen.PreConfigure(sigGenConfig);
 
@@ -712,8 +711,8 @@ namespace Agilent.ObtPhysics
         #region Definations
         /// <summary>
         /// Copies the trigger settings and builds one segment per time step, one for PlayArb. With
-        /// MPA, each step's correction is stored by index in m_MpaSetupSteps and added to that
-        /// step's amplitude.
+        /// MPA, each step's correction is stored by index in m_MpaSetupSteps and kept with that
+        /// step's segment, which adds it to the amplitude it plays.
         /// </summary>
         private void SetupSignalGenerationConfiguration(ref SigGenBaseConfig sigGenConfig)
         {
@@ -770,10 +769,9 @@ namespace Agilent.ObtPhysics
                     this.Mpa.GetTxCorrection(userSetting, ref txResult);
                     //Save the setup steps, they will be use later when setup the Tx
                     m_MpaSetupSteps[i] = txResult;
-                    // Changes the caller's step. For example, a step at -10 dBm with a correction
-                    // of 1.5 dB becomes -8.5 dBm. Calling this again on the same parameters adds
-                    // the correction a second time.
-                    step.Amplitude += txResult.cfdBmCorrection;//Update amplitude
+                    // Kept with the segment, not added to the caller's step. For example, a step
+                    // at -10 dBm with a correction of 1.5 dB plays at -8.5 dBm, every call.
+                    sourceSegmentInfo.AmplitudeCorrection = txResult.cfdBmCorrection;
                 }
 
                 // With SequencedRFPath each step uses its own path. Otherwise every step uses the
@@ -1924,15 +1922,15 @@ namespace Agilent.ObtPhysics
             {
                 // The arb is replayed only when something that affects playback has changed: a new
                 // waveform, a sequence, the short-waveform settings, a new start event, or a
-                // Disable-event stepped or continuous play that loadarb does not cover. TriggerIn
-                // is dereferenced here even though it was null-checked above.
+                // Disable-event stepped or continuous play that loadarb does not cover. Without a
+                // TriggerIn setting the start event is left as it was.
                 if ((vsg.TestWaveform.Trim() != String.Empty && vsg.TestWaveform.Equals(currentWavform) == false)
                     || vsg.IsSequence || (currentUseShortWaveform != vsg.UseShortWaveform) ||
                     (vsg.UseShortWaveform && currentShortWaveformTime != vsg.ShortTime)
-                    || TriggerIn.ArbPlayStartEvent != backupState ||
-                    (TriggerIn.ArbPlayStartEvent == ArbPlayStartEvent.Disable && (TriggerIn.PlaybackMode == CRFSPlaybackMode.Stepped || TriggerIn.PlaybackMode == CRFSPlaybackMode.Continuous) && loadarb == false))
+                    || (TriggerIn != null && TriggerIn.ArbPlayStartEvent != backupState) ||
+                    (TriggerIn != null && TriggerIn.ArbPlayStartEvent == ArbPlayStartEvent.Disable && (TriggerIn.PlaybackMode == CRFSPlaybackMode.Stepped || TriggerIn.PlaybackMode == CRFSPlaybackMode.Continuous) && loadarb == false))
                 {
-                    backupState = TriggerIn.ArbPlayStartEvent;
+                    if (TriggerIn != null) backupState = TriggerIn.ArbPlayStartEvent;
                     try
                     {
                         if (vsg.UseShortWaveform)

@@ -22,14 +22,19 @@ namespace Agilent.ObtPhysics.SigGen
         public double PlatformRms { get; set; }
 
         /// <summary>
-        /// When set on a CW state, that step's own runtime scaling is kept instead of being forced
-        /// to 100.
+        /// When set on a CW state, that step takes the runtime scaling of the last IQ state instead
+        /// of being forced to 100.
         /// </summary>
         public bool BypassStoredPlatformRms { get; set; }
 
         public TimeStepData RequestedSourceStep { get; set; }
 
         public bool UseExternalMpa { get; set; }
+
+        /// <summary>
+        /// The external MPA's correction in dB, added to the step's amplitude when it is played.
+        /// </summary>
+        public double AmplitudeCorrection { get; set; }
 
     }
 }

@@ -175,7 +175,7 @@ namespace Agilent.ObtPhysics.SigGen
 
                 m_source.OutputEnabled = stepData.RFOutputOn;
 
-                m_source.PowerLevel = stepData.Amplitude;
+                m_source.PowerLevel = stepData.Amplitude + csInfo.AmplitudeCorrection;
                 if (stepData.RMS > 1.0 && stepData.WaveformType != CRFSWaveformType.Cw)
                 {
                     // The power is lowered by the RMS in dB for non-CW waveforms, for example an

@@ -108,7 +108,7 @@ namespace Agilent.ObtPhysics.SigGen
 
             configs.Frequency = tsd.Frequency;
             
-            configs.PowerLevel = tsd.Amplitude;
+            configs.PowerLevel = tsd.Amplitude + segmentInfo.AmplitudeCorrection;
             configs.OutputEnabled = tsd.RFOutputOn;
             configs.UserDefinedDataMarkRouting = tsd.UserDefinedDataMarkRouting;
             configs.RMS = tsd.RMS;
@@ -225,9 +225,8 @@ namespace Agilent.ObtPhysics.SigGen
 
                 // A mark-only segment uses the waveform type of the nearest earlier segment that
                 // is not mark-only, but keeps its own ID, play count and duration; if every
-                // earlier segment is mark-only, or it is the first, the index runs below zero and
-                // throws.
-                if (waveformType == CRFSWaveformType.CRFSWaveformTypeMarkOnly)
+                // earlier segment is mark-only, or it is the first, it stays mark-only.
+                if (waveformType == CRFSWaveformType.CRFSWaveformTypeMarkOnly && i > 0)
                 {
                     // Enhanced FMO calculate mark period from the previous config
                     int index = i;
@@ -235,7 +234,7 @@ namespace Agilent.ObtPhysics.SigGen
                     {
                         waveformType = configs[--index].WaveformType;
 
-                    } while (waveformType == CRFSWaveformType.CRFSWaveformTypeMarkOnly);
+                    } while (waveformType == CRFSWaveformType.CRFSWaveformTypeMarkOnly && index > 0);
                 }
 
                 // For durations the period is the duration times the channel sample rate, which

@@ -1006,10 +1006,9 @@ namespace Agilent.ObtPhysics.SigGen
             {
                 case CRFSWaveformType.Alc:
                 {
-                    // Idle output always takes its modulation depth from the first step, whichever
-                    // config is passed in. RMS = 1/(1 + depth/100); for example, a depth of 50
-                    // gives about 0.667.
-                    m_source.RmsModulation = 1/(1 + m_Config[0].SourceChannelConfig[0].ModulationDepth / 100);
+                    // Idle output takes its modulation depth from the config passed in.
+                    // RMS = 1/(1 + depth/100); for example, a depth of 50 gives about 0.667.
+                    m_source.RmsModulation = 1/(1 + config.SourceChannelConfig[0].ModulationDepth / 100);
                     break;
                 }
                 case CRFSWaveformType.CustomWaveform:
@@ -1135,6 +1134,7 @@ namespace Agilent.ObtPhysics.SigGen
                     {
                         int reps = Math.Min(cycles, sm_MaximumSequenceRepeats);
                         int callPrimitive = (i == 0) ? 1 : 0;
+                        UInt64 entryStart = totalWaveformSamples;
 
                         fieldList = new FieldList();
 
@@ -1160,9 +1160,9 @@ namespace Agilent.ObtPhysics.SigGen
                         }
 
                         seqList.Add(new Sequence(fieldList, callPrimitive, ++seqIndex, reps, false));
-                        // The count covers the repeated entry, so the remainder pass below is
-                        // truncated against the samples already played.
-                        totalWaveformSamples *= (UInt64)reps;
+                        // The count covers every repeat of this entry, so the next entry and the
+                        // remainder pass below are truncated against the samples already played.
+                        totalWaveformSamples += (totalWaveformSamples - entryStart) * (UInt64)(reps - 1);
                         cycles -= reps;
                     }
 

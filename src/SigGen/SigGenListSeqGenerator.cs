@@ -109,7 +109,7 @@ namespace Agilent.ObtPhysics.SigGen
                     {
                         // User wants to bypass platform RMS, that is, don't scale RF path loss
                         // So, automatically switch to the last IQ RMS
-                        m_CurrentIQRuntimeScaling = srcStep.RuntimeScaling;
+                        srcStep.RuntimeScaling = m_CurrentIQRuntimeScaling;
                     }
                     else
                     {

@@ -97,6 +97,8 @@ namespace Agilent.ObtPhysics.SigGen
 				var eventOccured = (SourceEvent)index;
 				bool pulse = false;
 
+				try
+				{
 				switch (eventOccured)
 				{
 					case SourceEvent.StartCS:
@@ -136,6 +138,9 @@ namespace Agilent.ObtPhysics.SigGen
                         break;
 
 					case SourceEvent.TriggerStateChanged:
+						// Reset before the status is read, so a change signalled during the read
+						// is handled on the next pass.
+						m_eventHandles[(int)SourceEvent.TriggerStateChanged].Reset();
 						if (m_arbStatusEnabled || m_triggerStatusEnabled)
 						{
 							// Trigger output is configured once per StartNonCS, on the first
@@ -155,7 +160,6 @@ namespace Agilent.ObtPhysics.SigGen
 							StatusReporter.Instance.SetSourceInControlStream(isInControlStream);
 						}
 
-						m_eventHandles[(int)SourceEvent.TriggerStateChanged].Reset();
                         break;
 
 					// The ARM event is not used in the B2000, but is in CS timing critical situations in the B2100 and B2500
@@ -171,6 +175,8 @@ namespace Agilent.ObtPhysics.SigGen
                         break;
 
 					case SourceEvent.UserEvent2:
+						// Reset before the register is read, as for a trigger state change.
+						m_eventHandles[(int)SourceEvent.UserEvent2].Reset();
 						if (m_sourceState == SourceState.InCSMode)
 						{
 							// User event 2 can stand in for a missing ARM event, setting the armed
@@ -200,8 +206,17 @@ namespace Agilent.ObtPhysics.SigGen
 								StatusReporter.Instance.SetSourceInControlStream(false);
 							}
 						}
-						m_eventHandles[(int)SourceEvent.UserEvent2].Reset();
                         break;
+				}
+				}
+				catch (Exception e)
+				{
+					// A hardware call that throws ends only this event: its handle is reset so it is not
+					// taken again, and a caller waiting for it is woken and given the exception.
+					m_eventHandles[index].Reset();
+					pulse = eventOccured == SourceEvent.StartCS || eventOccured == SourceEvent.StopActivity || eventOccured == SourceEvent.SWTrigger;
+					if (pulse)
+						m_eventException = e;
 				}
 
 				if (pulse)
@@ -289,6 +304,7 @@ namespace Agilent.ObtPhysics.SigGen
 					m_eventHandles[(int)SourceEvent.StartCS].Set();
 					// Blocks until the monitor thread has started recording and pulsed.
 					Monitor.Wait(this);
+					ThrowEventException();
 				}
 				
 			}
@@ -355,6 +371,7 @@ namespace Agilent.ObtPhysics.SigGen
 				// Waits for the monitor thread to finish the stop and pulse; callers must not hold
 				// the lock while Init has not started the thread.
 				Monitor.Wait(this);
+				ThrowEventException();
 			}
 			catch (Exception e)
 			{
@@ -365,6 +382,20 @@ namespace Agilent.ObtPhysics.SigGen
 				Monitor.Exit(this);
 			}
 		}
+
+        /// <summary>
+        /// Rethrows, once, what the monitor thread caught while handling the event the caller
+        /// waited for.
+        /// </summary>
+        private void ThrowEventException()
+        {
+            Exception e = m_eventException;
+            m_eventException = null;
+            if (e != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
+            }
+        }
 
         private void HandleUserEvent2(object sender, EventArgs arg)
         {
@@ -430,6 +461,7 @@ namespace Agilent.ObtPhysics.SigGen
 			{				
 				m_eventHandles[(int)SourceEvent.SWTrigger].Set();
 				Monitor.Wait(this);
+				ThrowEventException();
 			}
 			catch (Exception e)
 			{
@@ -453,6 +485,9 @@ namespace Agilent.ObtPhysics.SigGen
 		private bool m_triggerOutSet;
 
 		private int m_numberofIterations;
+
+		// Set by the monitor thread when a hardware call fails on an event a caller waits for.
+		private Exception m_eventException;
 
 		#endregion
 	}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -6,6 +7,7 @@ using Agilent.ModularInstruments.M9214.MoonstoneAPI;
 using Agilent.ModularInstruments.Trigger;
 using Agilent.ObtPhysics;
 using Agilent.ObtPhysics.Mpa;
+using Agilent.ObtPhysics.SigGen;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.BBG;
 using Agilent.ObtPhysics.ModuleDriver.TRxModule.Source;
 using Agilent.Physics;
@@ -169,6 +171,75 @@ namespace ObtPhysics.Tests
         }
 
         [Fact]
+        public void AListMayStartWithBreakingPoints()
+        {
+            SetupList(0, ListStep(CRFSWaveformType.BreakingPoint, 1e9, -10, CRFSPlaybackMode.StepAndRepeat),
+                ListStep(CRFSWaveformType.BreakingPoint, 1e9, -10, CRFSPlaybackMode.StepAndRepeat), ListStep(CRFSWaveformType.CW, 2e9, -20, CRFSPlaybackMode.StepAndRepeat));
+            // Breaking points add no sequence of their own.
+            Assert.Single(Module.BBG.Channels[0].Arb.SequenceList);
+        }
+
+        [Fact]
+        public void ATimedSequenceStepOfManyCyclesPlaysExactlyItsDuration()
+        {
+            LoadWaveform("wave", 8);
+            var records = new List<SequenceRecord> { new SequenceRecord { ID = "wave", Repetitions = 1 } };
+            m_source.InitiateArbWaveform(new CRFSArbMemoryConfigureParameters { ID = "seq", DataType = DataType.Sequence, SequenceData = records });
+            TimeStepData sequence = ListStep(CRFSWaveformType.Sequence, 1e9, -10, CRFSPlaybackMode.StepAndRepeat);
+            sequence.ID = "seq";
+            sequence.SampleRate = 1e6;
+            sequence.Duration = 0.600004;
+            SetupList(0, sequence, ListStep(CRFSWaveformType.CW, 2e9, -20, CRFSPlaybackMode.StepAndRepeat));
+
+            // 75000 cycles of 8 samples in entries of at most 65536 repeats, then the 4 samples left.
+            SequenceList sequences = Module.BBG.Channels[0].Arb.SequenceList;
+            Assert.Equal(new[] { 65536, 9464, 1 }, sequences.Take(3).Select(q => q.Repeats));
+            Assert.Equal(600004L, sequences.Take(3).Sum(q => q.FieldList.Sum(f => (long)f.Length) * q.Repeats));
+        }
+
+        [Fact]
+        public void ACwStateThatBypassesThePlatformRmsTakesTheLastIqScaling()
+        {
+            var trigger = new SigGenTrigger(Module);
+            trigger.Init();
+            var monitor = new SigGenMonitor(Module, trigger, StatusReporter.Instance);
+            monitor.Init();
+            var generator = new SigGenListSeqGenerator(Module, new SigGenFeldsparArbManager(Module), trigger, monitor);
+            TimeStepData iq = ListStep(CRFSWaveformType.USERFILEIQ, 1e9, -10, CRFSPlaybackMode.StepAndRepeat);
+            iq.RuntimeScaling = 50;
+            TimeStepData cw = ListStep(CRFSWaveformType.CW, 1e9, -10, CRFSPlaybackMode.StepAndRepeat);
+            cw.RuntimeScaling = 80;
+            TimeStepData smer = ListStep(CRFSWaveformType.SMERFILE, 1e9, -10, CRFSPlaybackMode.StepAndRepeat);
+            var config = new SigGenBaseConfig();
+            foreach (TimeStepData step in new[] { iq, cw, smer })
+            {
+                config.SourceSegmentInfoList.Add(new CWSourceSegmentInfo { RequestedSourceStep = step, RFPath = CRFSourceRFIO.CRFSourceRFIO1, BypassStoredPlatformRms = step == cw });
+            }
+
+            generator.PreConfigure(config);
+            generator.Configure();
+            monitor.Shutdown();
+            Assert.Equal(new[] { 50.0, 50.0, 50.0 }, new[] { iq.RuntimeScaling, cw.RuntimeScaling, smer.RuntimeScaling });
+        }
+
+        [Fact]
+        public void AHardwareCallFailingOnTheMonitorThreadReachesTheCaller()
+        {
+            SetupList(0, ListStep(CRFSWaveformType.CW, 1e9, -10, CRFSPlaybackMode.StepAndRepeat));
+            EventHandler noArm = (sender, e) => { throw new InvalidOperationException("No ARM"); };
+            Module.CoreEvents.Arm += noArm;
+            Task<SigGenReturnCode> start = Task.Run(() => m_source.StartSignalGeneration());
+            AggregateException ex = Assert.Throws<AggregateException>(() => start.Wait(5000));
+            Assert.Equal("No ARM", ex.InnerException.InnerException.Message);
+
+            // The monitor goes on: the stop and the next start are served.
+            Module.CoreEvents.Arm -= noArm;
+            Assert.True(Task.Run(() => m_source.stop()).Wait(5000), "stop did not return");
+            SetupList(0, ListStep(CRFSWaveformType.CW, 1e9, -10, CRFSPlaybackMode.StepAndRepeat));
+            Assert.Equal(SigGenReturnCode.Success, Start());
+        }
+
+        [Fact]
         public void SoftwareTriggerStartsAListThatDoesNotRepeat()
         {
             SetupList(0, ListStep(CRFSWaveformType.CW, 1e9, -10, CRFSPlaybackMode.StepAndRepeat),
@@ -211,6 +282,8 @@ namespace ObtPhysics.Tests
         [Fact]
         public void SignalGenerationRefusesHarmlessMistakes()
         {
+            // Pulsed picks no generator, and a new source has none to keep.
+            Assert.Equal(SigGenReturnCode.InvalidArgument, m_source.InitiateSignalGeneration(Play(CRFSOperatingMode.Pulsed, Step(CRFSWaveformType.CW, 1e9, -10)), new AbortHandler()));
             CRFSPlayParameters config = Play(CRFSOperatingMode.ListSequence, Step(CRFSWaveformType.CW, 1e9, -10), Step(CRFSWaveformType.CW, 5e9, -10));
             Assert.Equal(SigGenReturnCode.InvalidArgument, m_source.InitiateSignalGeneration(null, new AbortHandler()));
             Assert.Equal(SigGenReturnCode.InvalidArgument, m_source.InitiateSignalGeneration(config, null));
@@ -259,6 +332,30 @@ namespace ObtPhysics.Tests
             ICoreTrigger blanking = Module.GetTrigger(ICoreTriggerIndex.Out1);
             Assert.True(blanking.Enabled);
             Assert.Equal(TriggerSource.Marker2, blanking.OutputPortSource);
+        }
+
+        /// <summary>A fixture whose transmit path needs 1.5 dB more.</summary>
+        private class CorrectingMpa : SimulatedMpa, IMpa
+        {
+            public new void GetTxCorrection(MpaTxUserSetting userSetting, ref MpaTxResult result)
+            {
+                result.cfdBmCorrection = 1.5;
+            }
+        }
+
+        [Fact]
+        public void TheMpaCorrectionIsAddedOnceHoweverOftenThePlayIsInitiated()
+        {
+            m_source.Mpa = new CorrectingMpa();
+            CRFSPlayParameters config = Play(CRFSOperatingMode.PlayArb, Step(CRFSWaveformType.Cw, 1e9, -10));
+            config.UseExternalSwitchBox = true;
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(SigGenReturnCode.Success, m_source.InitiateSignalGeneration(config, new AbortHandler()));
+                Assert.Equal(SigGenReturnCode.Success, m_source.SetupSignalGeneration());
+                Assert.Equal(-8.5, Module.PowerLevel, 9);
+            }
+            Assert.Equal(-10.0, config.TimeStepData[0].Amplitude);
         }
 
         [Fact]

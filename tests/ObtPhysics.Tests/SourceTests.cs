@@ -116,6 +116,10 @@ namespace ObtPhysics.Tests
             m_source.PATestSetupVsg(Vsg("b", 0), null, NoTriggerIn());
             Assert.True(Module.IsPlaying);
             Assert.Equal("b", Module.PlayingWaveform);
+
+            // Without a trigger-in setting a changed waveform is replayed all the same.
+            m_source.PATestSetupVsg(Vsg("a", 0), null, null);
+            Assert.Equal("a", Module.PlayingWaveform);
         }
 
         [Fact]
