@@ -1927,8 +1927,8 @@ namespace Agilent.ObtPhysics
                 if ((vsg.TestWaveform.Trim() != String.Empty && vsg.TestWaveform.Equals(currentWavform) == false)
                     || vsg.IsSequence || (currentUseShortWaveform != vsg.UseShortWaveform) ||
                     (vsg.UseShortWaveform && currentShortWaveformTime != vsg.ShortTime)
-                    || (TriggerIn != null && TriggerIn.ArbPlayStartEvent != backupState) ||
-                    (TriggerIn != null && TriggerIn.ArbPlayStartEvent == ArbPlayStartEvent.Disable && (TriggerIn.PlaybackMode == CRFSPlaybackMode.Stepped || TriggerIn.PlaybackMode == CRFSPlaybackMode.Continuous) && loadarb == false))
+                    || (TriggerIn != null && (TriggerIn.ArbPlayStartEvent != backupState ||
+                    (TriggerIn.ArbPlayStartEvent == ArbPlayStartEvent.Disable && (TriggerIn.PlaybackMode == CRFSPlaybackMode.Stepped || TriggerIn.PlaybackMode == CRFSPlaybackMode.Continuous) && loadarb == false))))
                 {
                     if (TriggerIn != null) backupState = TriggerIn.ArbPlayStartEvent;
                     try

@@ -113,11 +113,11 @@ namespace Agilent.ObtPhysics.SigGen
                         break;
 
 					case SourceEvent.StopActivity:
+                        pulse = true;
                         if (m_sourceState == SourceState.InCSMode)
                         {
                             m_source.RecordingControl.Abort();
                         }
-                        pulse = true;
 
                         m_sourceState = SourceState.Idle;
                         StatusReporter.Instance.SetSourceWaitingForTrigger(false);
@@ -132,8 +132,8 @@ namespace Agilent.ObtPhysics.SigGen
 						return;
 
 					case SourceEvent.SWTrigger:
-                        m_sigGenTrigger.SwTrigger();
                         pulse = true;
+                        m_sigGenTrigger.SwTrigger();
                         m_eventHandles[(int)SourceEvent.SWTrigger].Reset();
                         break;
 
@@ -212,9 +212,9 @@ namespace Agilent.ObtPhysics.SigGen
 				catch (Exception e)
 				{
 					// A hardware call that throws ends only this event: its handle is reset so it is not
-					// taken again, and a caller waiting for it is woken and given the exception.
+					// taken again, and a caller waiting for it (each such case sets pulse before its
+					// hardware call) is woken and given the exception.
 					m_eventHandles[index].Reset();
-					pulse = eventOccured == SourceEvent.StartCS || eventOccured == SourceEvent.StopActivity || eventOccured == SourceEvent.SWTrigger;
 					if (pulse)
 						m_eventException = e;
 				}
