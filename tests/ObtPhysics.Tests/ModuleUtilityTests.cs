@@ -49,8 +49,6 @@ namespace ObtPhysics.Tests
             return (LatchBase)pim.GetLatch(name);
         }
 
-        // ---- Jobs, through the PIMs as CreatePimB2Modules makes them ----
-
         [Fact]
         public void LatchesReadAndWriteWhatTheModuleHolds()
         {
@@ -165,8 +163,6 @@ namespace ObtPhysics.Tests
             DeviceFinder.Instruments.Add(new FoundDevice { ResourceName = "PXI15::0::0::INSTR", DeviceId = "15BC:123C" });
             Assert.Equal("PXI15::0::0::INSTR", PimB2ModuleUtility.GetChassisAddress());
         }
-
-        // ---- Rules, branches and error paths the jobs rest on ----
 
         [Fact]
         public void GetLatchesSkipsBuffersAndSplitsMultiFieldRegisters()

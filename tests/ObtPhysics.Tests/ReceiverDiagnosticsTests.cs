@@ -73,8 +73,6 @@ namespace ObtPhysics.Tests
             return value;
         }
 
-        // ---- one test per job ----
-
         [Fact]
         public void DiagnosticsReadTheModulesHeadersFpgasSensorsAndSelfTest()
         {
@@ -196,8 +194,6 @@ namespace ObtPhysics.Tests
             Assert.False(Module.Digitizer.SyncPxieToSource);
             Assert.False(m_receiver.HwOptionIsAvailable("MMO"));
         }
-
-        // ---- rules, branches and error paths ----
 
         [Fact]
         public void OptionUpgradeLogsNoUpgradeThenRefusesTheListedOneAndUnknownFilesThrow()

@@ -125,7 +125,7 @@ namespace ObtPhysics.Tests
             return Math.Sqrt(Math.Pow(10.0, levelDbm / 10.0) / 20.0);
         }
 
-        // Job 1: IQ acquisition of the source's tone, into a double and a float buffer.
+        // IQ acquisition of the source's tone, into a double and a float buffer.
         [Fact]
         public void IqAcquisitionOfTheSourceToneRotatesAtItsOffsetAndFollowsItsLevel()
         {
@@ -218,7 +218,7 @@ namespace ObtPhysics.Tests
             Assert.Equal(CaptureBitPackingEnum.Pkt28AB, wide.CaptureBitPacking);
         }
 
-        // Job 2: the channel filter written to the digitizer for each shape, and the limits.
+        // The channel filter written to the digitizer for each shape, and the limits.
         [Fact]
         public void ChannelFilterFollowsTheShapeAndTheLimitsAreReported()
         {
@@ -297,7 +297,7 @@ namespace ObtPhysics.Tests
             Assert.Equal(FilterShapes.Disabled, IqChannel.ChannelFilter.Shape);
         }
 
-        // Job 3: capture into an allocated segment, play it back into every buffer type, free it.
+        // Capture into an allocated segment, play it back into every buffer type, free it.
         [Fact]
         public void CaptureIsPlayedBackIntoEachBufferTypeAndTheSegmentFreed()
         {
