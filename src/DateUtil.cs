@@ -20,18 +20,18 @@ namespace Agilent.ObtPhysics
     internal static string DoubleToDateString(double value)
     {
       // Decimal keeps the six fraction digits exact; the sign is dropped.
-      decimal d = (decimal)Math.Abs(value);
-      int i = (int)d;
-      int j = (int)((d - i) * 1000000);
+      decimal packed = (decimal)Math.Abs(value);
+      int dateDigits = (int)packed;
+      int timeDigits = (int)((packed - dateDigits) * 1000000);
 
-      int year = i / 10000;
-      i = i - (year * 10000);
-      int month = i / 100;
-      i = i - (month * 100);
-      int day = i;
+      int year = dateDigits / 10000;
+      dateDigits = dateDigits - (year * 10000);
+      int month = dateDigits / 100;
+      dateDigits = dateDigits - (month * 100);
+      int day = dateDigits;
 
-      int hour = j / 10000;
-      int tempMinute = j - (hour * 10000);
+      int hour = timeDigits / 10000;
+      int tempMinute = timeDigits - (hour * 10000);
       int minute = tempMinute / 100;
       int second = tempMinute - (minute * 100);
 
