@@ -181,15 +181,15 @@ namespace Agilent.ObtPhysics
 
         private static List<string> GetRegisterNamesByGroupName(IModule module, string groupName)
         {
-            String r = module.Service.GetRegisterNames(groupName);
+            String registerList = module.Service.GetRegisterNames(groupName);
             char[] delim = { ',', ';' };
-            String[] result = r.Split(delim, StringSplitOptions.RemoveEmptyEntries);
+            String[] entries = registerList.Split(delim, StringSplitOptions.RemoveEmptyEntries);
             List<string> registerNames = new List<string>();
             // The list alternates register names with other entries, so only the even positions
             // are taken as names.
-            for (int i = 0; i < result.Length; i += 2)
+            for (int i = 0; i < entries.Length; i += 2)
             {
-                registerNames.Add(result[i]);
+                registerNames.Add(entries[i]);
             }
 
             return registerNames;
