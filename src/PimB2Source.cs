@@ -832,7 +832,7 @@ namespace Agilent.ObtPhysics
             // The data holds interleaved I/Q doubles, so sample count = element count / 2.
             ulong LoadSample = (ulong)(formattedWaveformData.Count / 2);
             ulong samplesLoaded = waveform.SamplesLoaded;
-            ulong OldData = 0;
+            ulong heldBackSamples = 0;
 
             // The last chunk is cut off at the declared total, and any excess samples are dropped.
             // A middle chunk is trimmed to a multiple of 4. For example, 0 loaded of 100 with a
@@ -844,8 +844,8 @@ namespace Agilent.ObtPhysics
             }
             else if (LoadSample != totalLength - samplesLoaded)
             {
-                OldData = LoadSample % 4;
-                LoadSample -= OldData;
+                heldBackSamples = LoadSample % 4;
+                LoadSample -= heldBackSamples;
             }
 
             if (LoadSample > 0)
@@ -864,15 +864,15 @@ namespace Agilent.ObtPhysics
             // Now update the samples loaded
 
             waveform.SamplesLoaded += LoadSample;
-            if (OldData > 0)
+            if (heldBackSamples > 0)
             {
-                // Keeps the trimmed tail, OldData samples or 2*OldData values, which start right
+                // Keeps the trimmed tail, heldBackSamples samples or twice as many values, which start right
                 // after the loaded part. KeepAlive keeps it alive until the next call takes it.
-                var heldbackarray = MemoryManager.GetSegmentDouble((int)OldData * 2);
+                var heldbackarray = MemoryManager.GetSegmentDouble((int)heldBackSamples * 2);
                 heldbackarray.KeepAlive = true;
-                formattedWaveformData.CopyTo(heldbackarray, (int)LoadSample * 2, 0, (int)OldData * 2);
+                formattedWaveformData.CopyTo(heldbackarray, (int)LoadSample * 2, 0, (int)heldBackSamples * 2);
                 waveform.HeldBackData = heldbackarray;
-                waveform.HeldBackMarkers = markers.Skip((int)LoadSample).Take((int)OldData).ToArray();
+                waveform.HeldBackMarkers = markers.Skip((int)LoadSample).Take((int)heldBackSamples).ToArray();
             }
 
             return waveform.SamplesLoaded;
@@ -1656,13 +1656,13 @@ namespace Agilent.ObtPhysics
 
         public string GetWdifTrigger1User()
         {
-            var sourceModule = m_source.TransceiverModule;
-            if (sourceModule == null)
+            var transceiver = m_source.TransceiverModule;
+            if (transceiver == null)
             {
                 throw new Exception("No Traceiver Module");
             }
             // Reads trigger 0's user from the receiver module, not from the source.
-            return sourceModule.ReceiverModule.GetTrigger(0).User;
+            return transceiver.ReceiverModule.GetTrigger(0).User;
         }
 
         public int GetZeroIndexModuleNumber()
