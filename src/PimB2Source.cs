@@ -2745,10 +2745,10 @@ namespace Agilent.ObtPhysics
                     // boundaries. At 200 MS/s, lcm = 200e6, so the step is 20 samples (100 ns). A
                     // 4000-sample total already fits, while 4005 rounds to 4000.
                     long commonFactor = lcm((long)arbSampleRate, 10000000);
-                    double sampleStep = (double)(commonFactor / 10000000) / arbSampleRate;
+                    double sampleStep = (commonFactor / 10000000) / arbSampleRate;
 
                     //Align 10MHz phase improved non-REF phase noise. 
-                    sampleNumber = (int)(Math.Round(Math.Round((double)sampleNumber10 / arbSampleRate / sampleStep) * sampleStep * arbSampleRate))
+                    sampleNumber = (int)(Math.Round(Math.Round(sampleNumber10 / arbSampleRate / sampleStep) * sampleStep * arbSampleRate))
                         - ((int)(leadTime * arbSampleRate) + GetNumberSamples(refName));
                 }
 
