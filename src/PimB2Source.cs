@@ -1640,12 +1640,8 @@ namespace Agilent.ObtPhysics
         /// </summary>
         private int ConvertDoubleToLatchValue(double inputCalibrationValue)
         {
-            int retVal;
-
             // Scale the input value to DAC range.
-            retVal = (int)Math.Round(Math.Min(32767, Math.Max(-32768, inputCalibrationValue * 32768)));
-
-            return retVal;
+            return (int)Math.Round(Math.Min(32767, Math.Max(-32768, inputCalibrationValue * 32768)));
         }
         #endregion
 
