@@ -312,7 +312,7 @@ namespace Agilent.ObtPhysics.SigGen
         /// </summary>
         private int ConvertToMoonstoneSample(double sample)
         {
-            const int twentyThreeBits = (int)(1 << (24 - 1));
+            const int twentyThreeBits = 1 << (24 - 1);
             double temp = Math.Min(twentyThreeBits - 1, Math.Max(-twentyThreeBits, (sample * twentyThreeBits)));
 
             temp = Math.Round(temp);

@@ -554,7 +554,7 @@ namespace Agilent.ObtPhysics.SigGen
                                 double numSamples = Math.Round(nextConfig.PlayDuration * nextConfig.SourceChannelConfig[0].SampleRate);
                                 // Same clamp as for the first step: rounded samples limited to
                                 // between 2 and UInt32.MaxValue.
-                                totalSamples = (uint)Math.Max(2, Math.Min(numSamples, (double)UInt32.MaxValue));
+                                totalSamples = (uint)Math.Max(2, Math.Min(numSamples, UInt32.MaxValue));
                             }
 
                             m_source.BBG.SequenceAbortInterval = (uint)totalSamples;
@@ -1051,7 +1051,7 @@ namespace Agilent.ObtPhysics.SigGen
                     // Example: 10,000,000,000 samples gives 2 repeats of 4,294,967,295 and a
                     // remainder of 1,410,065,410. Below UInt32.MaxValue it is one segment of
                     // totalSamples with no remainder.
-                    maxRepeats = (int)Math.Min(sm_MaximumSequenceRepeats, (Math.Max(1, Math.Floor((double)totalSamples / (double)UInt32.MaxValue))));
+                    maxRepeats = (int)Math.Min(sm_MaximumSequenceRepeats, (Math.Max(1, Math.Floor((double)totalSamples / UInt32.MaxValue))));
 
                     remainder = (totalSamples < UInt32.MaxValue) ? 0 : (totalSamples - (UInt64)maxRepeats * UInt32.MaxValue);
                     segmentSize = (uint)Math.Min(totalSamples, UInt32.MaxValue);
@@ -1080,7 +1080,7 @@ namespace Agilent.ObtPhysics.SigGen
                     // repeats is at least 1, so a duration shorter than the waveform still plays
                     // once, truncated to totalSamples. Example: 2500 samples of a 1000-sample
                     // waveform gives 2 repeats plus a 500-sample remainder entry.
-                    int repeats = (int)Math.Max(1, Math.Floor((double)totalSamples / (double)segmentSamples));
+                    int repeats = (int)Math.Max(1, Math.Floor((double)totalSamples / segmentSamples));
                     // Repeat counts are spread over entries of up to 65536 each. Each entry takes
                     // at most sm_MaximumSequenceRepeats from what is left.
                     int numSeqEntries = (int)Math.Max(1, Math.Ceiling(repeats / 65536.0));
@@ -1142,7 +1142,7 @@ namespace Agilent.ObtPhysics.SigGen
                         {
                             SigGenArbWaveform waveform = m_sigGenFeldsparArbManager.FindArbWaveform(seq.SequenceRecords[j].ID);
                             int repetitions = (int)seq.SequenceRecords[j].Repetitions;
-                            int waveformMask = (int)m_sigGenFeldsparArbManager.GetDataMarkMask(seq.SequenceRecords[j]);
+                            int waveformMask = m_sigGenFeldsparArbManager.GetDataMarkMask(seq.SequenceRecords[j]);
 
                             for (int k = 0; k < repetitions; k++)
                             {
@@ -1174,7 +1174,7 @@ namespace Agilent.ObtPhysics.SigGen
                         {
                             SigGenArbWaveform waveform = m_sigGenFeldsparArbManager.FindArbWaveform(seq.SequenceRecords[i].ID);
                             int repetitions = (int)seq.SequenceRecords[i].Repetitions;
-                            int waveformMask = (int)m_sigGenFeldsparArbManager.GetDataMarkMask(seq.SequenceRecords[i]);
+                            int waveformMask = m_sigGenFeldsparArbManager.GetDataMarkMask(seq.SequenceRecords[i]);
 
                             for (int j = 0; j < repetitions; j++)
                             {
@@ -1246,7 +1246,7 @@ namespace Agilent.ObtPhysics.SigGen
                         SigGenArbWaveform waveform = m_sigGenFeldsparArbManager.FindArbWaveform(seq.SequenceRecords[i].ID);
                         UInt64 waveformSamples = waveform.NumberOfSamples;
                         int repetitions = (int)seq.SequenceRecords[i].Repetitions;
-                        int waveformMask = (int)m_sigGenFeldsparArbManager.GetDataMarkMask(seq.SequenceRecords[i]);
+                        int waveformMask = m_sigGenFeldsparArbManager.GetDataMarkMask(seq.SequenceRecords[i]);
 
                         // Every repetition becomes its own field, so one loop iteration plays the
                         // whole sequence record by record.
