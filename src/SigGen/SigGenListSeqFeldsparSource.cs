@@ -46,8 +46,7 @@ namespace Agilent.ObtPhysics.SigGen
             // trigger port and the recording untouched.
             m_sigGenTrigger.PreConfigureRemoteTriggerPort(m_Config);
 
-            var result = SetupControlStream(repeatCount);
-            return result;
+            return SetupControlStream(repeatCount);
         }
 
         /// <summary>
