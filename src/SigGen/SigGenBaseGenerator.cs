@@ -298,8 +298,8 @@ namespace Agilent.ObtPhysics.SigGen
         /// </summary>
         public void SetupSrcRfPathOut(CRFSourceRFIO srcRfPathOut)
         {
-            if (m_source.RFIO.HardwareID == 175 ||
-                m_source.RFIO.HardwareID == 193)
+            if (m_source.RFIO.HardwareID == (int)HADS.SigAcq.RFIO.M9113HardwareIDEnum.M9113Serial ||
+                m_source.RFIO.HardwareID == (int)HADS.SigAcq.RFIO.M9117HardwareIDEnum.M9117Serial)
             {
                 switch (srcRfPathOut)
                 {
@@ -311,7 +311,7 @@ namespace Agilent.ObtPhysics.SigGen
                         break;
                     case CRFSourceRFIO.CRFSourceRFIO500:
                         // Hardware 193 shares the branch with 175 but has no 500 path.
-                        if (m_source.RFIO.HardwareID == 193)
+                        if (m_source.RFIO.HardwareID == (int)HADS.SigAcq.RFIO.M9117HardwareIDEnum.M9117Serial)
                             throw new Exception("Not\u00A0supported\u00A0RfPathOut\u00A0choice");
                         m_source.PortOut = RFIOPort.Port2;
                         break;

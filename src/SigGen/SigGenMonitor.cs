@@ -31,7 +31,7 @@ namespace Agilent.ObtPhysics.SigGen
 
             // One handle per SourceEvent value; the enum values are used as indexes, so they must
             // stay within 0 to 7 and match this count.
-            int nbOfEvt = 8;
+            int nbOfEvt = (int)SourceEvent.Count;
 
             m_eventHandles = new EventWaitHandle[nbOfEvt];
             for (int i = 0; i < nbOfEvt; i++)
