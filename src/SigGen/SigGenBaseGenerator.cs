@@ -59,7 +59,7 @@ namespace Agilent.ObtPhysics.SigGen
             // Builds one source config per segment, in list order; an empty segment list gives an
             // empty array that is still passed on with the repeat count.
             SigGenFeldsparSourceConfig[] configs = new SigGenFeldsparSourceConfig[m_Config.SourceSegmentInfoList.Count];
-            SigGenFeldsparSourceConfig previousConfigs = null;
+            SigGenFeldsparSourceConfig previousConfig = null;
 
             for (int i = 0; i < m_Config.SourceSegmentInfoList.Count; i++)
             {
@@ -68,9 +68,9 @@ namespace Agilent.ObtPhysics.SigGen
                 // Each segment gets the config built just before it, so a mark-only segment can
                 // inherit the main channel settings of its predecessor; the first segment gets
                 // null.
-                SetupFeldspar(configs[i], previousConfigs, m_Config.SourceSegmentInfoList[i]);
+                SetupFeldspar(configs[i], previousConfig, m_Config.SourceSegmentInfoList[i]);
 
-                previousConfigs = configs[i];
+                previousConfig = configs[i];
             }
 
             // Mark periods are filled in only after every segment is built, since a mark-only
@@ -85,37 +85,37 @@ namespace Agilent.ObtPhysics.SigGen
         /// according to the waveform type; the alternate channel is always parked as unused.
         /// </summary>
         protected void SetupFeldspar(
-            SigGenFeldsparSourceConfig configs,
-            SigGenFeldsparSourceConfig previousConfigs,
+            SigGenFeldsparSourceConfig config,
+            SigGenFeldsparSourceConfig previousConfig,
             CWSourceSegmentInfo segmentInfo)
         {
             TimeStepData tsd = segmentInfo.RequestedSourceStep;
 
             #region Common TSD settings
-            configs.WaveformType = tsd.WaveformType;
+            config.WaveformType = tsd.WaveformType;
 
-            configs.ID = tsd.ID;
-            configs.PlaybackMode = tsd.PlaybackMode;
-            configs.PlayCount = tsd.PlayCount;
-            configs.PlayDuration = tsd.Duration;
-            configs.TriggerSource = tsd.TriggerSource;
-            configs.NextTriggerAction = m_Config.NextTriggerAction;
-            configs.TriggerOut = tsd.TriggerOut;
-            configs.TriggerOutSelection = tsd.TriggerOutSelection;
-            configs.ALCHoldRouting = tsd.ALCHoldRouting;
-            configs.PulseRouting = tsd.PulseRouting;
-            configs.MarkerPolarity = tsd.MarkerPolarity;
+            config.ID = tsd.ID;
+            config.PlaybackMode = tsd.PlaybackMode;
+            config.PlayCount = tsd.PlayCount;
+            config.PlayDuration = tsd.Duration;
+            config.TriggerSource = tsd.TriggerSource;
+            config.NextTriggerAction = m_Config.NextTriggerAction;
+            config.TriggerOut = tsd.TriggerOut;
+            config.TriggerOutSelection = tsd.TriggerOutSelection;
+            config.ALCHoldRouting = tsd.ALCHoldRouting;
+            config.PulseRouting = tsd.PulseRouting;
+            config.MarkerPolarity = tsd.MarkerPolarity;
 
-            configs.Frequency = tsd.Frequency;
+            config.Frequency = tsd.Frequency;
             
-            configs.PowerLevel = tsd.Amplitude + segmentInfo.AmplitudeCorrection;
-            configs.OutputEnabled = tsd.RFOutputOn;
-            configs.UserDefinedDataMarkRouting = tsd.UserDefinedDataMarkRouting;
-            configs.RMS = tsd.RMS;
-            configs.MarkerBlankingOutTrig1 = segmentInfo.UseExternalMpa;
+            config.PowerLevel = tsd.Amplitude + segmentInfo.AmplitudeCorrection;
+            config.OutputEnabled = tsd.RFOutputOn;
+            config.UserDefinedDataMarkRouting = tsd.UserDefinedDataMarkRouting;
+            config.RMS = tsd.RMS;
+            config.MarkerBlankingOutTrig1 = segmentInfo.UseExternalMpa;
             // The level is set here, but a mark-only segment that copies its predecessor's channel
             // afterwards takes that segment's level instead.
-            SetupSourceLevel(configs, segmentInfo);
+            SetupSourceLevel(config, segmentInfo);
             #endregion
 
             switch (tsd.WaveformType)
@@ -123,8 +123,8 @@ namespace Agilent.ObtPhysics.SigGen
                 case CRFSWaveformType.CRFSWaveformTypeCW:
                     // CW plays from block RAM with no frequency offset; modulation and sample rate
                     // come from the modulation type.
-                    configs.SourceChannelConfig[sm_MainChannel].CenterFrequency = 0;
-                    SetupModulationParameters(configs, tsd);
+                    config.SourceChannelConfig[sm_MainChannel].CenterFrequency = 0;
+                    SetupModulationParameters(config, tsd);
 
                     break;
 
@@ -132,35 +132,35 @@ namespace Agilent.ObtPhysics.SigGen
                 case CRFSWaveformType.CRFSWaveformTypeSequence:
                     // Arb and sequence playback shift by the requested offset, carry no analog
                     // modulation and run at the waveform's own sample rate.
-                    configs.SourceChannelConfig[sm_MainChannel].CenterFrequency = tsd.FrequencyOffset;
-                    configs.SourceChannelConfig[sm_MainChannel].DeviationScale = 0;
-                    configs.SourceChannelConfig[sm_MainChannel].ModulationDepth = 0;
-                    configs.SourceChannelConfig[sm_MainChannel].ModulationType = CRFSModulationType.CRFSModulationTypeNone;
-                    configs.SourceChannelConfig[sm_MainChannel].SampleRate = tsd.SampleRate;
+                    config.SourceChannelConfig[sm_MainChannel].CenterFrequency = tsd.FrequencyOffset;
+                    config.SourceChannelConfig[sm_MainChannel].DeviationScale = 0;
+                    config.SourceChannelConfig[sm_MainChannel].ModulationDepth = 0;
+                    config.SourceChannelConfig[sm_MainChannel].ModulationType = CRFSModulationType.CRFSModulationTypeNone;
+                    config.SourceChannelConfig[sm_MainChannel].SampleRate = tsd.SampleRate;
 
                     break;
 
                 case CRFSWaveformType.CRFSWaveformTypeMarkOnly:
                     // A mark-only first segment has no predecessor and keeps the channel defaults,
                     // including the 200e6 sample rate.
-                    if (previousConfigs != null)
+                    if (previousConfig != null)
                     {
-                        configs.SourceChannelConfig[sm_MainChannel].CopyFrom(previousConfigs.SourceChannelConfig[sm_MainChannel]);
+                        config.SourceChannelConfig[sm_MainChannel].CopyFrom(previousConfig.SourceChannelConfig[sm_MainChannel]);
                     }
 
                     break;
             }
             // These are set after the switch so they override whatever a mark-only copy brought
             // over.
-            configs.SourceChannelConfig[sm_MainChannel].InputMode = CRFSourceInputMode.CRFSourceInputModeDigitalIQ;
-            configs.SourceChannelConfig[sm_MainChannel].OutputMode = CRFSourceOutputMode.CRFSourceOutputModeRFIQ;
-            configs.SourceChannelConfig[sm_MainChannel].PhaseNoiseBreakHigh = 20000000;
-            configs.SourceChannelConfig[sm_MainChannel].PhaseNoiseBreakLow = 10000000;
-            configs.SourceChannelConfig[sm_MainChannel].PhaseNoiseLevel = -1000.0;
+            config.SourceChannelConfig[sm_MainChannel].InputMode = CRFSourceInputMode.CRFSourceInputModeDigitalIQ;
+            config.SourceChannelConfig[sm_MainChannel].OutputMode = CRFSourceOutputMode.CRFSourceOutputModeRFIQ;
+            config.SourceChannelConfig[sm_MainChannel].PhaseNoiseBreakHigh = 20000000;
+            config.SourceChannelConfig[sm_MainChannel].PhaseNoiseBreakLow = 10000000;
+            config.SourceChannelConfig[sm_MainChannel].PhaseNoiseLevel = -1000.0;
 
             // Alternate channel do not care
-            configs.SourceChannelConfig[sm_AlternateChannel].InputMode = CRFSourceInputMode.CRFSourceInputModeAlternateChannel;
-            configs.SourceChannelConfig[sm_AlternateChannel].OutputMode = CRFSourceOutputMode.CRFSourceOutputModeUnused;
+            config.SourceChannelConfig[sm_AlternateChannel].InputMode = CRFSourceInputMode.CRFSourceInputModeAlternateChannel;
+            config.SourceChannelConfig[sm_AlternateChannel].OutputMode = CRFSourceOutputMode.CRFSourceOutputModeUnused;
         }
 
         /// <summary>
@@ -269,9 +269,9 @@ namespace Agilent.ObtPhysics.SigGen
                                 SigGenArbWaveform arbWaveformData = 
                                     m_sigGenFeldsparArbManager.FindArbWaveform(sequenceData.SequenceRecords[j].ID);
 
-                                int numberofRepetition = (int)sequenceData.SequenceRecords[j].Repetitions;
+                                int recordRepetitions = (int)sequenceData.SequenceRecords[j].Repetitions;
 
-                                waveformSampleCount += arbWaveformData.NumberOfSamples * (ulong)numberofRepetition;
+                                waveformSampleCount += arbWaveformData.NumberOfSamples * (ulong)recordRepetitions;
                             }
 
                             // Ex. play count: 2, number of samples: 2000 => mark period: 4000

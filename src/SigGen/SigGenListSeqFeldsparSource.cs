@@ -1205,7 +1205,7 @@ namespace Agilent.ObtPhysics.SigGen
         private void SetupPlayContinuous(CRFSWaveformType waveformType, SigGenArbWaveform arbWaveform, SigGenSequence seq,
                                    SequenceList seqList, ref int seqIndex, bool continuousAbort)
         {
-            uint maxSegSize;
+            uint segmentSize;
             FieldList fieldList;
 
             switch (waveformType)
@@ -1213,9 +1213,9 @@ namespace Agilent.ObtPhysics.SigGen
                 case CRFSWaveformType.Alc:
                 {
                     // idle segment
-                    maxSegSize = sm_MinimumTriggerAdvanceFieldLength;
+                    segmentSize = sm_MinimumTriggerAdvanceFieldLength;
                     fieldList = new FieldList();
-                    fieldList.Add(new Field(true, ArbDataFormat.Int16, ArbDataSource.ZeroFill, maxSegSize, 0, 0,
+                    fieldList.Add(new Field(true, ArbDataFormat.Int16, ArbDataSource.ZeroFill, segmentSize, 0, 0,
                                                 m_BlockRamMemorySegment, 0));
                     seqList.Add(new Sequence(fieldList, 1, ++seqIndex, 1, true));
 
