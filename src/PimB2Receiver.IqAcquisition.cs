@@ -441,7 +441,7 @@ namespace Agilent.ObtPhysics
                     m_receiver.Digitizer.Channels[0].ChannelFilter.Bandwidth = m_inputs.ChannelFilterBandwidth;
                     // The filter delay is half the tap count, using integer division, so 63 taps
                     // gives 31.
-                    m_receiver.Digitizer.Channels[0].ChannelFilter.Delay = (double)(m_inputs.ChannelFilterTapCount / 2);
+                    m_receiver.Digitizer.Channels[0].ChannelFilter.Delay = m_inputs.ChannelFilterTapCount / 2;
                     m_receiver.Digitizer.Channels[0].ChannelFilter.Shape = TranslateChannelFilterShape(m_inputs.ChannelFilterShape);
                     m_receiver.Digitizer.Channels[0].ChannelFilter.TapCount = m_inputs.ChannelFilterTapCount;
                 }

@@ -314,11 +314,11 @@ namespace Agilent.ObtPhysics
                         // This is the smallest allowed power accumulation delay for a video
                         // trigger. It is the trigger path's transit delay, less the measurement
                         // pipeline depth in power samples and less the trigger delay.
-                        measFramingDelay = iChTransitDelay - (double) (updatedPmtPeDepth - 1) / (double) powerAccConfig.SampleRate - currentConfig.TriggerConfig.TriggerDelaySec;
+                        measFramingDelay = iChTransitDelay - (double) (updatedPmtPeDepth - 1) / powerAccConfig.SampleRate - currentConfig.TriggerConfig.TriggerDelaySec;
                     }
                     else if (currentConfig.TriggerConfig.TriggerType == Physics.TriggerSource.Video_B)
                     {
-                        measFramingDelay = vChTransitDelay - (double) (updatedPmtPeDepth - 1) / (double) powerAccConfig.SampleRate - currentConfig.TriggerConfig.TriggerDelaySec;
+                        measFramingDelay = vChTransitDelay - (double) (updatedPmtPeDepth - 1) / powerAccConfig.SampleRate - currentConfig.TriggerConfig.TriggerDelaySec;
                     }
                     // Only video triggers give a nonzero minimum here. For any other trigger,
                     // measFramingDelay stays 0, so only a negative delay is rejected.
@@ -388,7 +388,7 @@ namespace Agilent.ObtPhysics
             }
 
             // notify completion of the sweep acquisition to FPGA
-            digi.WriteUserRegister(3, (int) 0x1E);
+            digi.WriteUserRegister(3, 0x1E);
             digi.SetUserEvent();
 
             bool success = true;

@@ -400,7 +400,7 @@ namespace Agilent.ObtPhysics
             // 3-point segment.
             if (numberOfAcqPoints <= 2)
             {
-                capSeg = m_receiver.Digitizer.MemoryManager.Allocate((uint)3, CaptureMemoryType.Normal);
+                capSeg = m_receiver.Digitizer.MemoryManager.Allocate(3, CaptureMemoryType.Normal);
             }
             else
             {
@@ -787,7 +787,7 @@ namespace Agilent.ObtPhysics
                 {
                     // Gaps under 5 samples become 0 or 5, because a discard entry needs at least
                     // 5. 0..2 becomes 0 and 3..4 becomes 5. Negative gaps become 0.
-                    gap = gap < 2.5 ? (int)0 : (int)5;
+                    gap = gap < 2.5 ? 0 : 5;
                 }
                 acqconfig2.GapCount = gap;
                 acqconfig2.CombinedInSampleCount = 0;
@@ -798,12 +798,12 @@ namespace Agilent.ObtPhysics
                 double measurementEnd = acqresult2.ActualDelay + prevNumSamples / sampleRate;
                 //measure number of samples lost due to rounding the delay (negative number)
                 int delta = (int)Math.Round((acqconfig2.PwrAccDelay + acqconfig2.PwrAccTime - measurementEnd) * sampleRate);
-                delta = (int)Math.Min(0, delta);
+                delta = Math.Min(0, delta);
 
                 //adjust number of samples by the shrinkage due to the delay rounding
-                prevNumSamples = (int)Math.Max(5, prevNumSamples + delta);
-                acqconfig2.PwrAccSamples = (int)prevNumSamples;
-                combinedTotalInputSamples += (int)gap + (int)prevNumSamples;
+                prevNumSamples = Math.Max(5, prevNumSamples + delta);
+                acqconfig2.PwrAccSamples = prevNumSamples;
+                combinedTotalInputSamples += gap + prevNumSamples;
                 combinedOutSampleCount += acqconfig2.OutSampleCount;
 
             }
