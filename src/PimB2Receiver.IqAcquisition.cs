@@ -639,8 +639,6 @@ namespace Agilent.ObtPhysics
             }
 
             // retrieve I/Q Data
-            double scaleFactor = m_scaleFactor;
-
             bool overRange = false;
 
             // get IQ values from the digitizer
@@ -652,13 +650,13 @@ namespace Agilent.ObtPhysics
                 // types.
                 var resultReferences = (double[])result.Signal.Data.Buffer;
                 var resultDataBuffer = new ArraySegment<double>(resultReferences, result.Signal.Data.Offset, iqValueCount);
-                m_receiver.Digitizer.GetData(0, resultDataBuffer, scaleFactor, m_captureSettings, out overRange);
+                m_receiver.Digitizer.GetData(0, resultDataBuffer, m_scaleFactor, m_captureSettings, out overRange);
             }
             else
             {
                 var resultReferences = (float[])result.Signal.Data.Buffer;
                 var resultDataBuffer = new ArraySegment<float>(resultReferences, result.Signal.Data.Offset, iqValueCount);
-                m_receiver.Digitizer.GetData(0, resultDataBuffer, scaleFactor, m_captureSettings, out overRange);
+                m_receiver.Digitizer.GetData(0, resultDataBuffer, m_scaleFactor, m_captureSettings, out overRange);
             }
 
             //Trigger conditions inflence digitizer states.  It has a minimum time needed to settle before the 

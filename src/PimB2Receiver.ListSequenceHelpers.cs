@@ -818,8 +818,7 @@ namespace Agilent.ObtPhysics
                         m_Result.Acquisitions[highLevelAcqIndex].PwrAccResults[pwrIndex].ADCOverRange = clippingFlag;
                         SacqListSeqAcqResult acqResult = m_Result.Acquisitions[highLevelAcqIndex];
                         ((SacqBaseResult)acqResult).ADCOverRange = ((SacqBaseResult)acqResult).ADCOverRange | clippingFlag;
-                        SacqListSeqResult sacqListSeqResult = m_Result;
-                        ((SacqBaseResult)sacqListSeqResult).ADCOverRange = ((SacqBaseResult)sacqListSeqResult).ADCOverRange | clippingFlag;
+                        ((SacqBaseResult)m_Result).ADCOverRange = ((SacqBaseResult)m_Result).ADCOverRange | clippingFlag;
                     }
                 }
             }
