@@ -308,7 +308,7 @@ namespace Agilent.ObtPhysics
                     break;
                 case RBWType.Custom:
                     array = m_CustomIfBw;
-                    length = 2;
+                    length = m_CustomLength;
                     break;
                 default:
                     return false;

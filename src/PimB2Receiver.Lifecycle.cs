@@ -54,7 +54,7 @@ namespace Agilent.ObtPhysics
             // Boards with hardware ID 175 or 193 recognise only Input2, Input1 and End. Any other
             // valid port is dropped without error, and the list is sized to what was actually
             // matched.
-            if(m_receiver.RFIO.HardwareID == 175 || m_receiver.RFIO.HardwareID == 193)
+            if(m_receiver.RFIO.HardwareID == (int)HADS.SigAcq.RFIO.M9113HardwareIDEnum.M9113Serial || m_receiver.RFIO.HardwareID == (int)HADS.SigAcq.RFIO.M9117HardwareIDEnum.M9117Serial)
             {
                 // This will go through the valid inputs and map them to signal inputs
                 // so that we will still do calibration iterations on these channels
