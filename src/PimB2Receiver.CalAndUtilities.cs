@@ -498,11 +498,11 @@ namespace Agilent.ObtPhysics
             {
                 var arraySegment = (Agilent.Common.MemoryManager.ArraySegmentEx<double>)settings.OutputBuffer;
 
-                var xyzData = arraySegment.InnerArray();
+                var innerArray = arraySegment.InnerArray();
 
                 if (arraySegment.Count < readLengthInBytes) throw new Exception("ReadCaptureData: outputBuffer.Count < storeLength");
 
-                var ramp = new ArraySegment<double>(xyzData, arraySegment.InnerLowerBound, readLengthInBytes);
+                var ramp = new ArraySegment<double>(innerArray, arraySegment.InnerLowerBound, readLengthInBytes);
 
                 m_receiver.Digitizer.GetData<double>(
                     settings.Channel,
@@ -516,11 +516,11 @@ namespace Agilent.ObtPhysics
             {
                 var arraySegment = (Agilent.Common.MemoryManager.ArraySegmentEx<float>)settings.OutputBuffer;
 
-                var xyzData = arraySegment.InnerArray();
+                var innerArray = arraySegment.InnerArray();
 
                 if (arraySegment.Count < readLengthInBytes) throw new Exception("ReadCaptureData: outputBuffer.Count < storeLength");
 
-                var ramp = new ArraySegment<float>(xyzData, arraySegment.InnerLowerBound, readLengthInBytes);
+                var ramp = new ArraySegment<float>(innerArray, arraySegment.InnerLowerBound, readLengthInBytes);
 
                 m_receiver.Digitizer.GetData<float>(
                     settings.Channel,

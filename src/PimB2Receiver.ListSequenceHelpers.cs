@@ -246,13 +246,13 @@ namespace Agilent.ObtPhysics
             int transitDelay0Samples = 0;
             if (curAcqConfig.NumPowerAccumulations > 0)
             {
-                // Despite the variable name, this uses the first power accumulation. It sets the
+                // This uses the first power accumulation. It sets the
                 // power channel (0) transit delay in samples.
-                SacqListSeqPowerAccConfig lastPowerAccum = curAcqConfig.PowerAccumulations[0];
-                FilterShapes powerChanFilShape = TranslateChannelFilterShape(lastPowerAccum.ChannelFilterShape);
+                SacqListSeqPowerAccConfig firstPowerAccum = curAcqConfig.PowerAccumulations[0];
+                FilterShapes powerChanFilShape = TranslateChannelFilterShape(firstPowerAccum.ChannelFilterShape);
                 bool powerBurstTrigger = (curAcqConfig.TriggerConfig.TriggerType == TriggerSource.RfBurstInternal);
-                transitDelay0Samples = DigitizerSubModule.EstimateTransitDelay(0, lastPowerAccum.SampleRate, powerChanFilShape,
-                    lastPowerAccum.ChannelFilterTapCount, curAcqConfig.SampleRate, powerBurstTrigger);
+                transitDelay0Samples = DigitizerSubModule.EstimateTransitDelay(0, firstPowerAccum.SampleRate, powerChanFilShape,
+                    firstPowerAccum.ChannelFilterTapCount, curAcqConfig.SampleRate, powerBurstTrigger);
             }
 
             FilterShapes channelFilShape = TranslateChannelFilterShape(curAcqConfig.ChannelFilterShape);
@@ -606,9 +606,9 @@ namespace Agilent.ObtPhysics
                 // Wait for trigger event
                 try
                 {
-                    Boolean saveState = false;
+                    Boolean alreadyAborted = false;
 
-                    AutoResetEvent abortEvent = abortHandler.getAbortEvent(ref saveState);
+                    AutoResetEvent abortEvent = abortHandler.getAbortEvent(ref alreadyAborted);
 
                     m_receiver.CoreEvents.WaitForEvent(waitEvent, Timeout.Infinite, abortEvent);
                 }
@@ -685,7 +685,7 @@ namespace Agilent.ObtPhysics
 
             m_waitEventUser = m_receiver.CoreEvents.RegisterWaitForEvent(DigitizerEventBits.UserEvent2);
             Int32 timeout = Timeout.Infinite;
-            bool saveState = false;
+            bool alreadyAborted = false;
 
             // The loop exits on an abort request or when user register 3 holds the Abort command.
             // Each pass takes the abort event and releases it. An abort ends the wait and the loop
@@ -693,7 +693,7 @@ namespace Agilent.ObtPhysics
             while (!abortHandler.abortRequested() && m_receiver.Digitizer.ReadUserRegister(3) != ((int)DigitizerCommand.Abort))
                 try
                 {
-                    AutoResetEvent waitAbortEvent = abortHandler.getAbortEvent(ref saveState);
+                    AutoResetEvent waitAbortEvent = abortHandler.getAbortEvent(ref alreadyAborted);
                     m_receiver.CoreEvents.WaitForEvent(m_waitEventUser, timeout, waitAbortEvent);
                 }
                 catch (Agilent.ModularInstruments.Core.Utility.WaitForEventAbortException) { }

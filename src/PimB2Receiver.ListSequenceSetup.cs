@@ -271,8 +271,8 @@ namespace Agilent.ObtPhysics
                 // This is the part of the requested delay that the sample-quantized hardware delay
                 // can express. The difference from the request is stored as the remainder for the
                 // result.
-                double remainderInSecs = sampleDelay / (double) ich.SampleRate;
-                listResult.Acquisitions[sequenceIndex].TriggerDelayRemainderInSecs  = currentConfig.TriggerConfig.TriggerDelaySec - remainderInSecs;
+                double hardwareDelayInSecs = sampleDelay / (double) ich.SampleRate;
+                listResult.Acquisitions[sequenceIndex].TriggerDelayRemainderInSecs  = currentConfig.TriggerConfig.TriggerDelaySec - hardwareDelayInSecs;
 
                 // if RF burst trigger, adjust the trigger delay
                 if (trigConfig.TriggerType == Physics.TriggerSource.RFBurst || trigConfig.TriggerType == Physics.TriggerSource.RFBurstExt)
@@ -292,7 +292,7 @@ namespace Agilent.ObtPhysics
                 double iChTransitDelay = currentConfig.TransitDelay1 / ich.SampleRate;
                 // prevAcqTime carries this step's time offset into the next step's holdoff
                 // calculation. Video triggers add the channel's transit delay on top of it.
-                prevAcqTime = -remainderInSecs;
+                prevAcqTime = -hardwareDelayInSecs;
                 // if video trigger, add the PM delay
                 if (currentConfig.TriggerConfig.TriggerType == Physics.TriggerSource.Video_A)
                 {

@@ -167,7 +167,7 @@ namespace Agilent.ObtPhysics
             // supplied.
             int numAcquisitions = Math.Min(m_Config.NumAcquisitions, m_Config.Acquisitions.Length);
             int totalCaptures = 0;
-            int tempPoints = 0;
+            int transferredSteps = 0;
             SacqReturnCODE result;
 
             bool allCapture = false;
@@ -182,8 +182,8 @@ namespace Agilent.ObtPhysics
                     // An AutoTrigger of 0 means wait forever (-1). An AutoTrigger of 0.25 s gives
                     // a 250 ms timeout.
                     int timeoutMs = autoTrig == 0 ? -1 : (int)(autoTrig * 1000);
-                    bool abortEventCreated = false;
-                    AutoResetEvent abortEvent1 = abortHandler.getAbortEvent(ref abortEventCreated);
+                    bool alreadyAborted = false;
+                    AutoResetEvent abortEvent1 = abortHandler.getAbortEvent(ref alreadyAborted);
                     if (!m_receiver.CoreEvents.WaitForEvent(m_waitEventRunState1, timeoutMs, abortEvent1))
                     {
                         return SacqReturnCODE.Timeout;
@@ -233,18 +233,18 @@ namespace Agilent.ObtPhysics
                 {
                     return SacqReturnCODE.NoErrors;
                 }
-                // tempPoints counts the steps already transferred. While DataAvailableMethod
+                // transferredSteps counts the steps already transferred. While DataAvailableMethod
                 // reports fewer points done than that, it is called again. A return of -1, or the
                 // transfer of every step, ends the data hand-off.
-                if (!allDone && (onePointsDone < tempPoints))
+                if (!allDone && (onePointsDone < transferredSteps))
                 {
-                    onePointsDone = m_Config.DataAvailableMethod(totalCaptures - 1, (tempPoints - 1), m_Result);
-                    allDone = (onePointsDone == -1) || (tempPoints == numAcquisitions);
+                    onePointsDone = m_Config.DataAvailableMethod(totalCaptures - 1, (transferredSteps - 1), m_Result);
+                    allDone = (onePointsDone == -1) || (transferredSteps == numAcquisitions);
                 }
-                else if (totalCaptures > tempPoints)
+                else if (totalCaptures > transferredSteps)
                 {
                     //have data but not ready to transfer, do it now. probably a slower machine and even the underrun detection somehow failed.
-                    int doneAcqIndex = tempPoints;
+                    int doneAcqIndex = transferredSteps;
                     result = FillAcqResult(doneAcqIndex, abortHandler);
                     if (result != SacqReturnCODE.NoErrors)
                     {
@@ -259,7 +259,7 @@ namespace Agilent.ObtPhysics
                     m_Config.AcquisitionCompleteMethod(doneAcqIndex);
                     // Moves on only after FillAcqResult and AcquisitionCompleteMethod have
                     // succeeded for this step. A failed step is therefore never skipped.
-                    tempPoints++;
+                    transferredSteps++;
                 }
                 else if (!allCapture)
                 {
@@ -335,8 +335,8 @@ namespace Agilent.ObtPhysics
         {
             // The abort event is kept in a field as well as passed to the wait. The handler's
             // release in the finally block pairs with this get.
-            bool abortEventCreated = false;
-            abortEvent = abortHandler.getAbortEvent(ref abortEventCreated);
+            bool alreadyAborted = false;
+            abortEvent = abortHandler.getAbortEvent(ref alreadyAborted);
             int timeout = -1;
             // Only external-style triggers after the first step change the wait-for-trigger and
             // triggered states. Auto and Time triggers, and the first step, wait silently with an
@@ -763,7 +763,7 @@ namespace Agilent.ObtPhysics
             SacqListSeqPowerAccConfig acqconfig1 = acqConfig.PowerAccumulations[0];
             SacqListSeqPwrAccResult acqresult1 = acqResult.PwrAccResults[0];
 
-            int combinedInSampleCount = 0;
+            int firstIndex = 0;
             acqconfig1.GapCount = 0;
             acqresult1.ActualDelay = acqconfig1.PwrAccDelay;
 
@@ -779,7 +779,7 @@ namespace Agilent.ObtPhysics
                 double sampleRate = acqconfig.SampleRate;
                 double measurementTime = acqconfig.PwrAccSamples / sampleRate;
 
-                int prevNumSamples = acqconfig2.PwrAccSamples;
+                int nextNumSamples = acqconfig2.PwrAccSamples;
                 // The gap is the requested start minus the end of the previous window, in samples.
                 // It is measured from that window's achieved delay, so rounding does not build up.
                 int gap = (int)Math.Round((acqconfig2.PwrAccDelay - acqresult.ActualDelay - measurementTime) * sampleRate);
@@ -795,20 +795,20 @@ namespace Agilent.ObtPhysics
                 double gapTime = gap / sampleRate;
                 acqresult2.ActualDelay = acqresult.ActualDelay + measurementTime + gapTime;
 
-                double measurementEnd = acqresult2.ActualDelay + prevNumSamples / sampleRate;
+                double measurementEnd = acqresult2.ActualDelay + nextNumSamples / sampleRate;
                 //measure number of samples lost due to rounding the delay (negative number)
                 int delta = (int)Math.Round((acqconfig2.PwrAccDelay + acqconfig2.PwrAccTime - measurementEnd) * sampleRate);
                 delta = Math.Min(0, delta);
 
                 //adjust number of samples by the shrinkage due to the delay rounding
-                prevNumSamples = Math.Max(5, prevNumSamples + delta);
-                acqconfig2.PwrAccSamples = prevNumSamples;
-                combinedTotalInputSamples += gap + prevNumSamples;
+                nextNumSamples = Math.Max(5, nextNumSamples + delta);
+                acqconfig2.PwrAccSamples = nextNumSamples;
+                combinedTotalInputSamples += gap + nextNumSamples;
                 combinedOutSampleCount += acqconfig2.OutSampleCount;
 
             }
-            acqConfig.PowerAccumulations[combinedInSampleCount].CombinedInSampleCount = combinedTotalInputSamples;
-            acqConfig.PowerAccumulations[combinedInSampleCount].CombinedOutSampleCount = combinedOutSampleCount;
+            acqConfig.PowerAccumulations[firstIndex].CombinedInSampleCount = combinedTotalInputSamples;
+            acqConfig.PowerAccumulations[firstIndex].CombinedOutSampleCount = combinedOutSampleCount;
         }
 
         /// <summary>
