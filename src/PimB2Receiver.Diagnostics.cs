@@ -640,17 +640,17 @@ namespace Agilent.ObtPhysics
 			int desination_offset = destination.Data.Offset;
 			// Adds to the existing values rather than replacing them, so the buffer must already
 			// hold data for offset + 2 * numberOfPoints entries.
-			for (int index2 = 0; index2 < numberOfPoints; index2++)
+			for (int index = 0; index < numberOfPoints; index++)
 			{
 			    if (destination.Data.DataType == DataType.DataType64)
 			    {
-			        destination.Data.Buffer.SetValue((double)((double)destination.Data.Buffer.GetValue(desination_offset + (index2 * 2)) + (double)GenerateRandomNoise(noiseVoltage)), desination_offset + (index2 * 2));
-			        destination.Data.Buffer.SetValue((double)((double)destination.Data.Buffer.GetValue(desination_offset + (index2 * 2 + 1)) + (double)GenerateRandomNoise(noiseVoltage)), desination_offset + (index2 * 2 + 1));
+			        destination.Data.Buffer.SetValue((double)((double)destination.Data.Buffer.GetValue(desination_offset + (index * 2)) + (double)GenerateRandomNoise(noiseVoltage)), desination_offset + (index * 2));
+			        destination.Data.Buffer.SetValue((double)((double)destination.Data.Buffer.GetValue(desination_offset + (index * 2 + 1)) + (double)GenerateRandomNoise(noiseVoltage)), desination_offset + (index * 2 + 1));
 			    }
 			    else
 			    {
-			        destination.Data.Buffer.SetValue((float)((float)destination.Data.Buffer.GetValue(desination_offset + (index2 * 2)) + (float)GenerateRandomNoise(noiseVoltage)), desination_offset + (index2 * 2));
-			        destination.Data.Buffer.SetValue((float)((float)destination.Data.Buffer.GetValue(desination_offset + (index2 * 2 + 1)) + (float)GenerateRandomNoise(noiseVoltage)), desination_offset + (index2 * 2 + 1));
+			        destination.Data.Buffer.SetValue((float)((float)destination.Data.Buffer.GetValue(desination_offset + (index * 2)) + (float)GenerateRandomNoise(noiseVoltage)), desination_offset + (index * 2));
+			        destination.Data.Buffer.SetValue((float)((float)destination.Data.Buffer.GetValue(desination_offset + (index * 2 + 1)) + (float)GenerateRandomNoise(noiseVoltage)), desination_offset + (index * 2 + 1));
 			    }
 			}
         }

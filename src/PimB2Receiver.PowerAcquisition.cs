@@ -33,7 +33,7 @@ namespace Agilent.ObtPhysics {
             bool decimationSatisfied = true;
             var powAcqInputs = parameters;
 
-            var requestedAcquisitionBW = powAcqInputs.FilterShape;
+            var requestedFilterShape = powAcqInputs.FilterShape;
             var acqFilterBW = powAcqInputs.AcquisitionBW;
             double acqBW = acqFilterBW;
             int acqPoints = powAcqInputs.AcquisitionPoints;
@@ -86,23 +86,23 @@ namespace Agilent.ObtPhysics {
             {
                 // Ratio of filter span to acquisition bandwidth; every case of the switch
                 // currently replaces the 3.0 default with 4.
-                double m_OffsetTunedBWRatio = 3.0;            // header - PowerAcq.cpp
+                double offsetTunedBWRatio = 3.0;            // header - PowerAcq.cpp
 
-                switch (requestedAcquisitionBW)
+                switch (requestedFilterShape)
                 {
                     case RBWType.Gaussian:
                     case RBWType.BlackmanHarris:
                         selectedFilter = FilterShapeSelect.Gaussian;
-                        m_OffsetTunedBWRatio = 4;
+                        offsetTunedBWRatio = 4;
                         break;
                     case RBWType.FlatTop:
                         selectedFilter = FilterShapeSelect.Gaussian;
-                        m_OffsetTunedBWRatio = 4;
+                        offsetTunedBWRatio = 4;
                         break;
                     case RBWType.Unspecified:
                     default:
                         selectedFilter = FilterShapeSelect.Gaussian;
-                        m_OffsetTunedBWRatio = 4;
+                        offsetTunedBWRatio = 4;
                         break;
                 }
 
@@ -119,11 +119,11 @@ namespace Agilent.ObtPhysics {
                 {
                     // Sample rate a Gaussian filter of the requested width would need, e.g. 10 MHz
                     // * 4 = 40 MS/s.
-                    var filterBWActual = acqFilterBW * m_OffsetTunedBWRatio;
+                    var filterBWActual = acqFilterBW * offsetTunedBWRatio;
 
                     //one special case worth taking out is where we could use shortnyquist filtering
                     //instead of gaussian/blackman/flattop since its not that narrow from nyquist
-                    if (requestedAcquisitionBW == RBWType.Gaussian
+                    if (requestedFilterShape == RBWType.Gaussian
                         && (filterBWActual > IF_maxSampleRate)
                         && ((acqFilterBW / 0.387) < IF_maxSampleRate))   //This check is to be able to use IF FILT ON/Gauss for the case of RBW==0.387*SR
                     {
@@ -146,7 +146,7 @@ namespace Agilent.ObtPhysics {
                     {
                         // Smallest decimation whose rate holds the 4x filter span, e.g. 10 MHz * 4
                         // / 1 MS/s = 40; the ceiling rounds up so the filter is never starved.
-                        actualIFDecimation = (int)System.Math.Ceiling((acqBW * m_OffsetTunedBWRatio / IF_MaxSR));
+                        actualIFDecimation = (int)System.Math.Ceiling((acqBW * offsetTunedBWRatio / IF_MaxSR));
                         if (actualIFDecimation < 1)
                         {
                             actualIFDecimation = 1;
@@ -207,8 +207,8 @@ namespace Agilent.ObtPhysics {
 			SetupSignalPath(inputs.CenterFrequency, inputs.FrontEndSetup, 0, inputs.SignalInput, resolvedSettings.AcquisitionBW, resolvedSettings.SampleRate, useExternalMpa);
 
 			if (useExternalMpa) {
-				int attenuator = (int)m_inputs.ExternalRxInSwitch;
-				Mpa.SetupRx(attenuator, m_MpaPreampLevel);
+				int rxInSwitch = (int)m_inputs.ExternalRxInSwitch;
+				Mpa.SetupRx(rxInSwitch, m_MpaPreampLevel);
 			}
 
 			return SacqReturnCODE.SACQ_NO_ERROR;

@@ -32,22 +32,22 @@ namespace Agilent.ObtPhysics
         /// </summary>
         public void PrepareMaster(HADS.SigGen.PhysicsPeerToPeerDigitizerArgs args, int PortIndex)
         {
-            PeerToPeerDigitizerArgs a = new PeerToPeerDigitizerArgs();
-            a.CaptureID = args.CaptureID;
-            a.NumSamples = args.NumSamples;
-            a.NumBytes = args.NumBytes;
-            a.DataFormat = args.DataFormat;
-            a.Overload = args.Overload;
-            a.ScaleFactor = args.ScaleFactor;
-            a.StartSample = args.StartSample;
-            m_receiver.AvailablePeerToPeerPorts[PortIndex].Prepare(a);
+            PeerToPeerDigitizerArgs portArgs = new PeerToPeerDigitizerArgs();
+            portArgs.CaptureID = args.CaptureID;
+            portArgs.NumSamples = args.NumSamples;
+            portArgs.NumBytes = args.NumBytes;
+            portArgs.DataFormat = args.DataFormat;
+            portArgs.Overload = args.Overload;
+            portArgs.ScaleFactor = args.ScaleFactor;
+            portArgs.StartSample = args.StartSample;
+            m_receiver.AvailablePeerToPeerPorts[PortIndex].Prepare(portArgs);
 
             // Only DataFormat, ScaleFactor, Overload and NumBytes flow back to the caller;
             // CaptureID, NumSamples and StartSample are treated as input only.
-            args.DataFormat = a.DataFormat;
-            args.ScaleFactor = a.ScaleFactor;
-            args.Overload = a.Overload;
-            args.NumBytes = a.NumBytes;
+            args.DataFormat = portArgs.DataFormat;
+            args.ScaleFactor = portArgs.ScaleFactor;
+            args.Overload = portArgs.Overload;
+            args.NumBytes = portArgs.NumBytes;
         }
 
         /// <summary>

@@ -109,14 +109,14 @@ namespace Agilent.ObtPhysics
             case TriggerSource.RFBurst:
                 {
                     // Set the trigger source for digitalizer
-                    TriggerSlopes i1 = TranslateTriggerSlope(trigConfig.TriggerSlope);
+                    TriggerSlopes slope = TranslateTriggerSlope(trigConfig.TriggerSlope);
                     // Any slope other than Positive or Negative leaves sense false.
                     bool sense = false;
-                    if (i1 == TriggerSlopes.Positive)
+                    if (slope == TriggerSlopes.Positive)
                     {
                         sense = true;
                     }
-                    else if (i1 == TriggerSlopes.Negative)
+                    else if (slope == TriggerSlopes.Negative)
                     {
                         sense = false;
                     }

@@ -708,14 +708,14 @@ namespace Agilent.ObtPhysics
                 // * 2500 = 640 kHz below the tuned frequency.
                 double firstBucketFreq = centerFreq - (fftSize / 2 * delta_f);
 
-                bool bRecur = false;
-                bool bGrap = false;
+                bool useRrcWeight = false;
+                bool useGaussianWeight = false;
                 // expand the BW at edges.
                 double effectiveBW = filterSetup.FilterBW;
 
                 if (filterSetup.FilteType == ChannelFilterShapeEnum.RootRaisedCosineSquared)
                 {
-                    bRecur = true;
+                    useRrcWeight = true;
                     // The summing window is widened beyond the filter bandwidth: 1.3x for
                     // RRC-squared, 2x for Gaussian and 1.1x otherwise. This lets the filter skirts
                     // contribute; the weights below still shape each bin.
@@ -723,7 +723,7 @@ namespace Agilent.ObtPhysics
                 }
                 else if (filterSetup.FilteType == ChannelFilterShapeEnum.Gaussian)
                 {
-                    bGrap = true;
+                    useGaussianWeight = true;
                     effectiveBW = filterSetup.FilterBW * 2.0;
                 }
                 else
@@ -750,13 +750,13 @@ namespace Agilent.ObtPhysics
                     // plus offset), which is the input to the filter weight.
                     double freqDiff = firstBucketFreq + i * delta_f - centerFreq - offset;
                     double factor;
-                    if (bRecur)
+                    if (useRrcWeight)
                     {
                         factor = getRrcFilterWeight(freqDiff, filterSetup.FilterBW, filterSetup.FilterAlpha);
                     }
                     else
                     {
-                        if (bGrap)
+                        if (useGaussianWeight)
                         {
                             factor = getGausFilterWeight(freqDiff, filterSetup.FilterBW);
                         }
@@ -826,7 +826,7 @@ namespace Agilent.ObtPhysics
                 // CalcPowerFromFftData, so bin i spans [first + i*delta_f, first + (i+1)*delta_f).
                 double firstBucketFreq = centerFreq - (fftSize / 2 * delta_f) - (delta_f / 2.0);
 
-                bool bRecur = false;
+                bool useRrcWeight = false;
                 // expand the BW at edges.
                 double effectiveBW = filterSetup.FilterBW;
 
@@ -834,7 +834,7 @@ namespace Agilent.ObtPhysics
                 // window with fractional edge bins.
                 if (filterSetup.FilteType == ChannelFilterShapeEnum.RootRaisedCosine)
                 {
-                    bRecur = true;
+                    useRrcWeight = true;
                     effectiveBW = (filterSetup.FilterBW * 1.3);
                 }
 
@@ -851,7 +851,7 @@ namespace Agilent.ObtPhysics
                     double freqDiff = firstBucketFreq + i * delta_f - centerFreq - offset;
                     double factor = 1.0;
                     // Check which filter is being used
-                    if (bRecur)
+                    if (useRrcWeight)
                     {
                         // The RRC weight here uses the SymbolRate property, not FilterBW, so
                         // SymbolRate must be set before calling with an RRC filter.
@@ -878,24 +878,22 @@ namespace Agilent.ObtPhysics
                         }
                     }
 
-                    // In this method max holds the current weighted bin and curPow holds the
-                    // result, the reverse of CalcPowerFromFftData.
-                    max = m_FftData[i] * factor;
+                    curPow = m_FftData[i] * factor;
                     if (detectPeakValue)
                     {
-                        if (max > curPow)
+                        if (curPow > max)
                         {
-                            curPow = max;
+                            max = curPow;
                         }
                     }
                     else
                     {
-                        curPow += max;
+                        max += curPow;
                     }
                 }
-                curPow = 10.0 * Math.Log10(curPow);
-                curPow -= 10.0 * Math.Log10(this.windowEnbw);
-                return curPow;
+                max = 10.0 * Math.Log10(max);
+                max -= 10.0 * Math.Log10(this.windowEnbw);
+                return max;
             }
             catch
             {

@@ -684,12 +684,12 @@ namespace Agilent.ObtPhysics
                 = new List<Agilent.SAPhysics.PowerServo.PeerToPeerPort>();
             foreach (IPeerToPeerPort port in m_receiver.AvailablePeerToPeerPorts)
             {
-                Agilent.SAPhysics.PowerServo.PeerToPeerPort ii = new Agilent.SAPhysics.PowerServo.PeerToPeerPort();
-                ii.PortID = port.PortID;
-                ii.Role = port.Role;
-                ii.IsFifo = port.IsFifo;
-                ii.VisaSessionID = port.VisaSessionID;
-                ports.Add(ii);
+                Agilent.SAPhysics.PowerServo.PeerToPeerPort peerPort = new Agilent.SAPhysics.PowerServo.PeerToPeerPort();
+                peerPort.PortID = port.PortID;
+                peerPort.Role = port.Role;
+                peerPort.IsFifo = port.IsFifo;
+                peerPort.VisaSessionID = port.VisaSessionID;
+                ports.Add(peerPort);
             }
             return ports.ToArray<Agilent.SAPhysics.PowerServo.PeerToPeerPort>();
 
