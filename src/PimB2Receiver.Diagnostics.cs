@@ -486,8 +486,8 @@ namespace Agilent.ObtPhysics
 			{
 				if (destination.Data.DataType == DataType.DataType64)
 				{
-					destination.Data.Buffer.SetValue((double)IrampValue, desination_offset + (index * 2));
-					destination.Data.Buffer.SetValue((double)QrampValue, desination_offset + (index * 2 + 1));
+					destination.Data.Buffer.SetValue(IrampValue, desination_offset + (index * 2));
+					destination.Data.Buffer.SetValue(QrampValue, desination_offset + (index * 2 + 1));
 				}
 				else
 				{
@@ -644,13 +644,13 @@ namespace Agilent.ObtPhysics
 			{
 			    if (destination.Data.DataType == DataType.DataType64)
 			    {
-			        destination.Data.Buffer.SetValue((double)((double)destination.Data.Buffer.GetValue(desination_offset + (index * 2)) + (double)GenerateRandomNoise(noiseVoltage)), desination_offset + (index * 2));
-			        destination.Data.Buffer.SetValue((double)((double)destination.Data.Buffer.GetValue(desination_offset + (index * 2 + 1)) + (double)GenerateRandomNoise(noiseVoltage)), desination_offset + (index * 2 + 1));
+			        destination.Data.Buffer.SetValue((double)destination.Data.Buffer.GetValue(desination_offset + (index * 2)) + GenerateRandomNoise(noiseVoltage), desination_offset + (index * 2));
+			        destination.Data.Buffer.SetValue((double)destination.Data.Buffer.GetValue(desination_offset + (index * 2 + 1)) + GenerateRandomNoise(noiseVoltage), desination_offset + (index * 2 + 1));
 			    }
 			    else
 			    {
-			        destination.Data.Buffer.SetValue((float)((float)destination.Data.Buffer.GetValue(desination_offset + (index * 2)) + (float)GenerateRandomNoise(noiseVoltage)), desination_offset + (index * 2));
-			        destination.Data.Buffer.SetValue((float)((float)destination.Data.Buffer.GetValue(desination_offset + (index * 2 + 1)) + (float)GenerateRandomNoise(noiseVoltage)), desination_offset + (index * 2 + 1));
+			        destination.Data.Buffer.SetValue((float)destination.Data.Buffer.GetValue(desination_offset + (index * 2)) + (float)GenerateRandomNoise(noiseVoltage), desination_offset + (index * 2));
+			        destination.Data.Buffer.SetValue((float)destination.Data.Buffer.GetValue(desination_offset + (index * 2 + 1)) + (float)GenerateRandomNoise(noiseVoltage), desination_offset + (index * 2 + 1));
 			    }
 			}
         }
