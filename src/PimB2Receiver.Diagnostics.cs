@@ -382,8 +382,7 @@ namespace Agilent.ObtPhysics
 			{
 				string ModelNumber = transceiver.ModelNumber;
 				string SerialNumber = transceiver.SerialNumber;
-				string HistoryFileName = string.Format("AlignmentHistory_{0}_{1}.txt", ModelNumber, SerialNumber);
-				return HistoryFileName;
+				return string.Format("AlignmentHistory_{0}_{1}.txt", ModelNumber, SerialNumber);
 			}
 			catch
 			{
@@ -671,9 +670,7 @@ namespace Agilent.ObtPhysics
 			else
 				randomSign = 1;
 
-			Double voltage = 0.7071 * noiseVoltage * random * randomSign;
-
-			return voltage;
+			return 0.7071 * noiseVoltage * random * randomSign;
         }
 
 		/// <summary>
@@ -683,8 +680,7 @@ namespace Agilent.ObtPhysics
 		{
 			// These names are the only ones GetTemperatorSensorShadowValue recognizes. Keep the
 			// two lists in step.
-			string[] thermometerList = new string[] { "TEMP_SENSOR", "DC_A_TEMP" };
-			return thermometerList;
+			return new string[] { "TEMP_SENSOR", "DC_A_TEMP" };
 		}
 
 

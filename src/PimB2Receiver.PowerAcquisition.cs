@@ -31,19 +31,17 @@ namespace Agilent.ObtPhysics {
             // cannot be met; the Gaussian and flat-top branches below set it back to true
             // explicitly.
             bool decimationSatisfied = true;
-            var powAcqInputs = parameters;
 
-            var requestedFilterShape = powAcqInputs.FilterShape;
-            var acqFilterBW = powAcqInputs.AcquisitionBW;
+            var requestedFilterShape = parameters.FilterShape;
+            var acqFilterBW = parameters.AcquisitionBW;
             double acqBW = acqFilterBW;
-            int acqPoints = powAcqInputs.AcquisitionPoints;
+            int acqPoints = parameters.AcquisitionPoints;
             // Points span acqPoints - 1 intervals, so the IF rate is derived from intervals, not
             // points; a request for 0 or 1 point is clamped to one interval so the rate below
             // never divides by zero.
             int minIFAcqPoints = (acqPoints > 1 ? (acqPoints - 1) : 1);
-            double requestedAcqTime = powAcqInputs.AcquisitionTime;
+            double requestedAcqTime = parameters.AcquisitionTime;
             var maxSampleRate = m_receiver.Digitizer.MaxSampleRate;
-            var oversampleRatio = sm_OverSampleRatio;
 
             double clampedMaxIFFiltBW_Gauss = this.m_HWCapabilities.MaxIFBWGaussian;
 
@@ -59,7 +57,7 @@ namespace Agilent.ObtPhysics {
             var IF_maxSampleRate = IF_Decimation * IF_MaxSR;
             // Widest bandwidth the short Nyquist filter can pass at this rate with the class
             // oversample ratio applied.
-            var IF_shortNyquistSampleRate = IF_maxSampleRate / oversampleRatio;
+            var IF_shortNyquistSampleRate = IF_maxSampleRate / sm_OverSampleRatio;
 
             var selectedFilter = FilterShapeSelect.ShortNyquist;
             var actualIFSR = IF_maxSampleRate;

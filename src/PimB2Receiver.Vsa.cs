@@ -113,8 +113,7 @@ namespace Agilent.ObtPhysics
                         // BASE_RF is rejected on M9117 but routed to port 1 on M9113.
                         if (m_receiver.RFIO.HardwareID == (int)RFIO.M9117HardwareIDEnum.M9117Serial)
                         {
-                            System.Exception ex = new Exception("Not supported SignalInput choice");
-                            throw ex;
+                            throw new Exception("Not supported SignalInput choice");
                         }
                         else
                         {
@@ -139,8 +138,7 @@ namespace Agilent.ObtPhysics
                         m_receiver.RFIO.LoopBackLimiting = true;
                         break;
                     default:
-                        System.Exception ex1 = new Exception("Not supported SignalInput choice");
-                        throw ex1;
+                        throw new Exception("Not supported SignalInput choice");
                 }
             }
             else
@@ -190,8 +188,7 @@ namespace Agilent.ObtPhysics
                         m_receiver.RFIO.LoopBackLimiting = true;
                         break;
                     default:
-                        System.Exception ex = new Exception("Not supported SignalInput choice");
-                        throw ex;
+                        throw new Exception("Not supported SignalInput choice");
                 }
             }
         }
@@ -355,8 +352,7 @@ namespace Agilent.ObtPhysics
                     ActiveLimiting = true;
                     break;
                 default:
-                    System.Exception ex = new Exception("Not supported SignalInput choice");
-                    throw ex;
+                    throw new Exception("Not supported SignalInput choice");
             }
 
             return m_receiver.GetDanlValue(Frequency, PeakPower, PathOut, ActiveLimiting);
@@ -452,8 +448,7 @@ namespace Agilent.ObtPhysics
                     break;
                 default:
                     {
-                        System.Exception ex = new Exception("Unsupported Optimization Mode");
-                        throw ex;
+                        throw new Exception("Unsupported Optimization Mode");
                     }
             }
 

@@ -149,8 +149,7 @@ namespace Agilent.ObtPhysics
         {
             double alpha = 0.5 * bandwidth / Math.Sqrt(Math.Log(2.0) / (2.0 * Math.PI));
             double fAbs = Math.Abs(freq);
-            double weight = Math.Exp(-Math.PI * (fAbs / alpha) * (fAbs / alpha));
-            return weight;
+            return Math.Exp(-Math.PI * (fAbs / alpha) * (fAbs / alpha));
         }
         #region Setup Trigger
         void SetupTriggerForPaTest(DigitizerChannel rxChannel, HADS.SigAcq.ReceiverTriggerInSetting trigIn, double centerFrequency)
